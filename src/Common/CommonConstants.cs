@@ -8,14 +8,35 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     #region enum
 
     public enum OffOnState { Off, On };
+    /// <summary>
+    /// Same values as OffOnState, under the name CommonV2 uses.
+    /// </summary>
+    public enum OnOffState { Off, On };
     public enum InstallState { Not_Installed, Installed };
+    /// <summary>
+    /// Same values as InstallState, under the names CommonV2 uses.
+    /// </summary>
+    public enum QDInstalledStatus { STATUS_NOT_INSTALLED, STATUS_INSTALLED };
+    /// <summary>
+    /// Value of a channel's acquisition state property: 0 is idle, anything else acquiring.
+    /// </summary>
+    public enum AcquisitionState { Idle };
     /// <summary>
     /// Values are explicit, so reordering members does not change them.
     /// </summary>
-    public enum enQdCellType { Invalid = 0, Capillary = 1, Analytical_2mm = 2, Analytical_4mm = 3, Calibration = 4 };
+    public enum enQdCellType { Invalid = 0, Capillary = 1, Analytical_2mm = 2, Analytical_4mm = 3, Calibration = 4,
+      // Names used by QDDevice (qdAny skips the pump check; a capillary pump needs qdMicro) and
+      // by CommonV2; aliases come after the values so that the first name of a value stays first.
+      qdAny = Invalid, qdMicro = Capillary, qdLowVolume = Analytical_2mm, qdStandard = Analytical_4mm,
+      weQdCellTypeAWAC = 5 };
     public enum DisableEnableState { Disable, Enable };
     public enum LoadInjectState { LoadPosition, InjectPosition };
-    public enum ConnectionStatus { Disconnected, Connected };
+    /// <summary>
+    /// NotAvailable is the status shown before the first reading. On (used by EDDevice) and the
+    /// upper-case names (used by CommonV2) are aliases.
+    /// </summary>
+    public enum ConnectionStatus { Disconnected, Connected, NotAvailable,
+      On = Connected, DISCONNECTED = Disconnected, CONNECTED = Connected };
     public enum ConnectMode { Local, Remote };
     public enum FalseTrueState { False, True };
 

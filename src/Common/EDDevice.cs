@@ -1128,12 +1128,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             switch (DetectorNode)
             {
                 case ConfigNode.ED:
-                    signalSource = DCMode ? ConfigNode.SignalDcAmp : ConfigNode.SignalIntAmp;
-                    totalSignalSource = DCMode ? ConfigNode.TotalSignalDcAmp : ConfigNode.TotalSignalIntAmp;
+                    signalSource = DCMode ? ConfigNode.ED1DCAmpMain : ConfigNode.ED1IntAmpMain;
+                    totalSignalSource = DCMode ? ConfigNode.ED1DCAmpTotal : ConfigNode.ED1IntAmpTotal;
                     break;
                 case ConfigNode.ED2:
-                    signalSource = DCMode ? ConfigNode.SignalDcAmp2 : ConfigNode.SignalIntAmp2;
-                    totalSignalSource = DCMode ? ConfigNode.TotalSignalDcAmp2 : ConfigNode.TotalSignalIntAmp2;
+                    signalSource = DCMode ? ConfigNode.ED2DCAmpMain : ConfigNode.ED2IntAmpMain;
+                    totalSignalSource = DCMode ? ConfigNode.ED2DCAmpTotal : ConfigNode.ED2IntAmpTotal;
                     break;
                 default:
                     break;

@@ -657,14 +657,14 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
         protected override void ProcessData(ConfigNode channelNode, bool lastRead)
         {
-            if (SignalNode != ConfigNode.NA)
+            if (SignalNode != ConfigNode.None)
             {
                 // The point arrays are replaced on every call and sized to the current buffer, so
                 // a node gets no values from earlier blocks.
                 DataPoints[SignalNode] = new long[m_DataBuffer.Length];
             }
 
-            if (TotalSignalNode != ConfigNode.NA)
+            if (TotalSignalNode != ConfigNode.None)
             {
                 DataPoints[TotalSignalNode] = new long[m_DataBuffer.Length];
             }
@@ -680,12 +680,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 // trend data keep their original sign.
                 CheckToInvertValue(DataPolarityProperty, ref mainValue);
                 
-                if (SignalNode != ConfigNode.NA)
+                if (SignalNode != ConfigNode.None)
                 {
                     DataPoints[SignalNode][i] = mainValue;
                 }
 
-                if (TotalSignalNode != ConfigNode.NA)
+                if (TotalSignalNode != ConfigNode.None)
                 {
                     DataPoints[TotalSignalNode][i] = totalValue;
                 }

@@ -156,6 +156,41 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
             return (ushort)((systemCmd << 12) | (((ushort)subCmd) & 0x0FFF));
         }
 
+        public static byte GetSystemCmd(byte highCmdByte)
+        {
+            // The system command is the top nibble of the command field's high byte, the inverse
+            // of CombineCmds. Example: 0x30 (from 0x3002) gives 3, an error reply 0xF.
+            return (byte)(highCmdByte >> 4);
+        }
+
+        public static ushort GetSubCmd(ushort combinedCmds)
+        {
+            // The command id is the low 12 bits of the command field. Example: 0x3002 gives 0x002.
+            return (ushort)(combinedCmds & 0x0FFF);
+        }
+
+        public static byte[] DevicePacketPayload(byte[] packet)
+        {
+            // The payload with its command field turned low byte first, the order in which
+            // EmulatorHelper.TryWrite reads it (system command from byte 1, the field through
+            // BitConverter). Example: command field 0x30 0x02 gives 0x02 0x30, data unchanged.
+            byte[] payload = DevicePacketPayloadSmallEndian(packet);
+            Array.Reverse(payload, 0, 2);
+            return payload;
+        }
+
+        public static byte[] DevicePacketPayloadSmallEndian(byte[] packet)
+        {
+            // The payload of a host-to-device packet as sent: command field (high byte first) and
+            // data, without preamble, CRC and terminator. The length field counts exactly these
+            // bytes, so the packet may sit in a longer buffer. EmulatorHelper.TryWriteSmallEndian
+            // reads the command field in this order.
+            int payloadSize = ((packet[2] & 0x7F) << 8) | packet[3];
+            byte[] payload = new byte[payloadSize];
+            Array.Copy(packet, m_PacketPreambleSize, payload, 0, payloadSize);
+            return payload;
+        }
+
         public static byte[] CreateDeviceToHostPacket(byte[] payload)
         {
             // Here the payload already includes the two command bytes, so its length goes straight

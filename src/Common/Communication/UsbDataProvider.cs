@@ -108,7 +108,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         public void Read(byte[] buffer, uint size, ref uint bytes)
         {
             // Each read asks for size - totalBytesRead, which must fit in this buffer.
-            byte[] tmpBuffer = new byte[Communication.m_MaxUsbBufferSize];
+            byte[] tmpBuffer = new byte[SerialPortCommunication.m_MaxUsbBufferSize];
             uint totalBytesRead = 0;
             uint temp;
             int timeOutCount = 0;
