@@ -8,15 +8,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     #region enum
 
     public enum OffOnState { Off, On };
-    /// <summary>
-    /// Same values as OffOnState, under the name CommonV2 uses.
-    /// </summary>
-    public enum OnOffState { Off, On };
     public enum InstallState { Not_Installed, Installed };
-    /// <summary>
-    /// Same values as InstallState, under the names CommonV2 uses.
-    /// </summary>
-    public enum QDInstalledStatus { STATUS_NOT_INSTALLED, STATUS_INSTALLED };
     /// <summary>
     /// Value of a channel's acquisition state property: 0 is idle, anything else acquiring.
     /// </summary>
@@ -32,11 +24,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     public enum DisableEnableState { Disable, Enable };
     public enum LoadInjectState { LoadPosition, InjectPosition };
     /// <summary>
-    /// NotAvailable is the status shown before the first reading. On (used by EDDevice) and the
-    /// upper-case names (used by CommonV2) are aliases.
+    /// NotAvailable is the status shown before the first reading.
     /// </summary>
-    public enum ConnectionStatus { Disconnected, Connected, NotAvailable,
-      On = Connected, DISCONNECTED = Disconnected, CONNECTED = Connected };
+    public enum ConnectionStatus { Disconnected, Connected, NotAvailable };
     public enum ConnectMode { Local, Remote };
     public enum FalseTrueState { False, True };
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
@@ -17,7 +18,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     /// </summary>
     public class DetectorChannel : ConnectableSymbolGroup, IDataFilter<long>
     {
-        private Preflight PreflightData { get; set; }
+        public Preflight PreflightData { get; private set; }
         /// <summary>
         /// Counts points handed to the channel after filtering. It is distinct from
         /// AcquiredDataPoints, which counts raw samples, and it drives each point's timestamp in
@@ -51,6 +52,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         public int AcquiredDataPoints { get; private set; }
 
         public DateTime AcquisitionOnDateTime { get; private set; }
+
+        /// <summary>
+        /// Time since acquisition on, restarted by InitData.
+        /// </summary>
+        public Stopwatch AcquisitionOnStopwatch { get; } = new Stopwatch();
 
         /// <summary>
         /// Retention time at which acquisition was switched on, in milliseconds. Every point's
@@ -245,6 +251,18 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             AcquisitionOnOffsetMilliseconds = args.RetentionTime.HundredthSeconds * 10;
 
             AcquisitionOnDateTime = DateTime.Now;
+        }
+
+        /// <summary>
+        /// Restarts the run's data: both counters restart at zero and the stopwatch restarts.
+        /// BufferFlushed takes the given value.
+        /// </summary>
+        public void InitData(bool bufferFlushed)
+        {
+            BufferFlushed = bufferFlushed;
+            StoredDataPoints = 0;
+            AcquiredDataPoints = 0;
+            AcquisitionOnStopwatch.Restart();
         }
 
         private void OnDataFinished(DataFinishedEventArgs args)
@@ -537,7 +555,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             get { return PreflightData.Average != null; }
         }
 
-        private class Preflight
+        public class Preflight
         {
             public IList<RetentionTime> AcqOnRetentionTimes { get; set; }
             public IList<RetentionTime> AcqOffRetentionTimes { get; set; }

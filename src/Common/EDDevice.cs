@@ -828,7 +828,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             {
                 CellStatusProperty = DriverHelper.CreateNamedValueIntProperty(DDK, Device, DetectorConstants.CellStatus, HelpId.CellStatus, typeof(CommonConstants.ConnectionStatus));
                 CellStatusProperty.AuditLevel = AuditLevel.Daily;
-                CellStatusProperty.Update((int)CommonConstants.ConnectionStatus.On);
+                CellStatusProperty.Update((int)CommonConstants.ConnectionStatus.Connected);
                 SymbolsData[CellStatusProperty] = CommandsData[EDCommandType.CellStatus];
                 // Status is read-only, so only a getter is emulated.
                 EmulatorHelper.Add(SymbolsData[CellStatusProperty].Getter, m_Emulator.GetCellStatus);
@@ -856,7 +856,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             {
                 m_ElectrodeStatusProperty = DriverHelper.CreateNamedValueIntProperty(DDK, Device, EDConstants.ElectrodeStatus, HelpId.ElectrodeStatus, typeof(CommonConstants.ConnectionStatus));
                 m_ElectrodeStatusProperty.AuditLevel = AuditLevel.Qualification;
-                m_ElectrodeStatusProperty.Update((int)CommonConstants.ConnectionStatus.On);
+                m_ElectrodeStatusProperty.Update((int)CommonConstants.ConnectionStatus.Connected);
                 SymbolsData[m_ElectrodeStatusProperty] = CommandsData[EDCommandType.ElectrodeStatus];
                 EmulatorHelper.Add(SymbolsData[m_ElectrodeStatusProperty].Getter, m_Emulator.GetElectrodeStatus);
             }

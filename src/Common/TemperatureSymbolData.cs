@@ -4,7 +4,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     /// These strings are used as symbol names, so changing one changes the name under which the
     /// symbol is found.
     /// </summary>
-    public static class TemperatureSymbolData
+    internal static class TemperatureSymbolData
     {
         // Temperature symbol names
         public static readonly string TemperatureSet = "TemperatureSet";

@@ -34,6 +34,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         private static readonly double s_DataCollectionRateMin = 1;
         private static readonly double s_DataCollectionRateMax = 100;
         private static readonly int s_DataCollectionRateDigits = 1;
+        /// <summary> Audit level of the serial-number-like properties of the detectors. </summary>
+        protected static readonly AuditLevel SerialNumberAuditLevel = AuditLevel.Instrument | AuditLevel.User | AuditLevel.Numeric;
 
         /// <summary>
         /// This is how long to wait after connecting before the first flow read, in milliseconds.

@@ -8,6 +8,7 @@ using CmHelpers;
 using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.DDK.IC.Common.Properties;
 using Mivotor.Chromeleon.DDK.IC.CommonV2.Communication;
+using ByteConverterHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.ByteConverterHelper;
 using Mivotor.Chromeleon.Symbols;
 using System.ServiceModel;
 using Properties = Mivotor.Chromeleon.DDK.IC.Common.Properties;
@@ -165,7 +166,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
       var cellControl = Common.DriverHelper.GetPreflightCellControl(args.RunContext, DetectorNode);
       // A null cell control counts as off.
-      if (!PreflightData.CellMustOnChecked && (cellControl == null || cellControl == (int)CommonConstants.OnOffState.Off))
+      if (!PreflightData.CellMustOnChecked && (cellControl == null || cellControl == (int)CommonConstants.OffOnState.Off))
       {
         Device.AuditMessage(AuditLevel.Abort, Resources.CellMustOnBeforeAcqOn);
         PreflightData.CellMustOnChecked = true;
@@ -765,7 +766,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         CellControlProperty = Common.DriverHelper.CreateNamedValueIntProperty(Ddk, Device, DetectorConstants.CellControl, Properties.HelpId.CellControl, typeof(CellControlPartialOption));
         CellControlProperty.Writeable = true;
         CellControlProperty.AuditLevel = AuditLevel.IO | AuditLevel.Error | AuditLevel.Preflight | AuditLevel.System;
-        CellControlProperty.Update((int)CommonConstants.OnOffState.On);
+        CellControlProperty.Update((int)CommonConstants.OffOnState.On);
         CellControlProperty.OnSetProperty += OnSetProperty;
         CellControlProperty.OnPreflightSetProperty += PreflightCellControl;
 
@@ -773,7 +774,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           Properties.HelpId.CellControl, typeof(CellControlOption));
         CellControlServiceProperty.Writeable = true;
         CellControlServiceProperty.AuditLevel = AuditLevel.Debug | AuditLevel.IO | AuditLevel.Error | AuditLevel.Preflight;
-        CellControlServiceProperty.Update((int)CommonConstants.OnOffState.On);
+        CellControlServiceProperty.Update((int)CommonConstants.OffOnState.On);
         CellControlServiceProperty.OnSetProperty += OnSetProperty;
         CellControlServiceProperty.OnPreflightSetProperty += PreflightCellControl;
 
@@ -1034,12 +1035,12 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
       switch (DetectorNode)
       {
         case ConfigNode.ED:
-          signalNode = DcMode ? ConfigNode.EDDCSignal : ConfigNode.EDIASignal;
-          totalSignalNode = DcMode ? ConfigNode.EDDCTotalSignal : ConfigNode.EDIATotalSignal;
+          signalNode = DcMode ? ConfigNode.ED1DCAmpMain : ConfigNode.ED1IntAmpMain;
+          totalSignalNode = DcMode ? ConfigNode.ED1DCAmpTotal : ConfigNode.ED1IntAmpTotal;
           break;
         case ConfigNode.ED2:
-          signalNode = DcMode ? ConfigNode.ED2DCSignal : ConfigNode.ED2IASignal;
-          totalSignalNode = DcMode ? ConfigNode.ED2DCTotalSignal : ConfigNode.ED2IATotalSignal;
+          signalNode = DcMode ? ConfigNode.ED2DCAmpMain : ConfigNode.ED2IntAmpMain;
+          totalSignalNode = DcMode ? ConfigNode.ED2DCAmpTotal : ConfigNode.ED2IntAmpTotal;
           break;
       }
 
@@ -1322,7 +1323,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
       }
 
       // A null cell control counts as off, which zeroes every point.
-      var cellOn = CellControlProperty.Value > (int)CommonConstants.OnOffState.Off;
+      var cellOn = CellControlProperty.Value > (int)CommonConstants.OffOnState.Off;
       for (var i = 0; i < m_DataBuffer.Length; i++)
       {
         long mainValue, totalValue;
@@ -1406,7 +1407,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           var firFilterLongChannel = Channels.Values.FirstOrDefault(value => value.FirFilterLongDownsampling != null);
           if (firFilterLongChannel == null)
           {
-            if (Channels.Values.Any(value => value.Channel.AverageProperty.Value == (int) CommonConstants.OnOffState.On))
+            if (Channels.Values.Any(value => value.Channel.AverageProperty.Value == (int) CommonConstants.OffOnState.On))
             {
               if (!Channels.Values.Any(value => value.FirFilterLongDownsampling != null))
               {
@@ -1439,7 +1440,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           // others get the plain downsampling filter.
           foreach (var detectorChannel in Channels.Values)
           {
-            if (detectorChannel.Channel.AverageProperty.Value == (int)CommonConstants.OnOffState.On)
+            if (detectorChannel.Channel.AverageProperty.Value == (int)CommonConstants.OffOnState.On)
             {
               detectorChannel.DetectorFilter.SetFilterData(FilterType.FirFilterLong, filterStep);
             }

@@ -11,6 +11,7 @@ using CmHelpers;
 
 using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.DDK.IC.CommonV2.Communication;
+using ByteConverterHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.ByteConverterHelper;
 using Mivotor.Chromeleon.Symbols;
 
 using CommandHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.CommunicationHelper;
@@ -305,7 +306,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 					Common.Properties.HelpId.CellStatus,
 					typeof(CommonConstants.ConnectionStatus));
 				CellStatusProperty.AuditLevel = DetectorConstants.PropertyAuditLevel;
-				CellStatusProperty.Update((short)CommonConstants.ConnectionStatus.DISCONNECTED);
+				CellStatusProperty.Update((short)CommonConstants.ConnectionStatus.Disconnected);
 				SymbolsData[CellStatusProperty] = CommandsData[QDCommandType.CellStatus];
 				EmulatorHelper.Add(SymbolsData[CellStatusProperty].Getter(), m_Emulator.GetCellStatus);
 			}
@@ -319,7 +320,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 					typeof(CommonConstants.ConnectionStatus));
 				HeadAmpStatusProperty.Writeable = false;
 				HeadAmpStatusProperty.AuditLevel = DetectorConstants.DefaultPropertyAuditLevel;
-				HeadAmpStatusProperty.Update((short)CommonConstants.ConnectionStatus.CONNECTED);
+				HeadAmpStatusProperty.Update((short)CommonConstants.ConnectionStatus.Connected);
 				SymbolsData[HeadAmpStatusProperty] = CommandsData[QDCommandType.HeadAmpStatus];
 				EmulatorHelper.Add(SymbolsData[HeadAmpStatusProperty].Getter(), m_Emulator.GetHeadAmpStatus);
 			}
@@ -422,7 +423,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 					// reports installed. The On command is queued after the voltage command, and
 					// its value is the position of CellOn in CellControlOptions.
 					if (SetVoltageProperty == arguments.Property && CellInstalledProperty != null &&
-						CellInstalledProperty.Value == (int)CommonConstants.QDInstalledStatus.STATUS_INSTALLED)
+						CellInstalledProperty.Value == (int)CommonConstants.InstallState.Installed)
 					{
 						// Send the cell control ON command after setting the voltage
 						DriverHelper.AddCommand(Communication, SymbolsData[CellControlProperty],
@@ -741,7 +742,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 							}
 
 							if (CellInstalledProperty != null &&
-								CellInstalledProperty.Value == (int)CommonConstants.QDInstalledStatus.STATUS_NOT_INSTALLED)
+								CellInstalledProperty.Value == (int)CommonConstants.InstallState.Not_Installed)
 							{
 								Device.AuditMessage(AuditLevel.Warning, QDResources.QDCellNotInstalled);
 							}
@@ -806,8 +807,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
 			private readonly short m_BoardType = s_DefaultBoardType;
 			private readonly short m_CellType = (int)CommonConstants.enQdCellType.weQdCellTypeAWAC;
-			private readonly short m_CellStatus = (int)CommonConstants.ConnectionStatus.CONNECTED;
-			private readonly short m_HeadAmpStatus = (int)CommonConstants.ConnectionStatus.CONNECTED;
+			private readonly short m_CellStatus = (int)CommonConstants.ConnectionStatus.Connected;
+			private readonly short m_HeadAmpStatus = (int)CommonConstants.ConnectionStatus.Connected;
 
 			private float m_Voltage = s_DefaultVoltage;
 			private float m_AppliedVoltage = s_DefaultVoltage;
@@ -817,7 +818,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			/// Never assigned, so simulated running hours are always zero.
 			/// </summary>
 			private readonly uint m_RunningHours;
-			private readonly short m_CellInstalled = (int)CommonConstants.QDInstalledStatus.STATUS_INSTALLED;
+			private readonly short m_CellInstalled = (int)CommonConstants.InstallState.Installed;
 			private uint m_CellActivationDate = DateTimeHelper.GetOneWiredTodayDate();
 
 			public QdDeviceEmulator(DetectorBase device)

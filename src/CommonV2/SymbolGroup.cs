@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.DDK.IC.CommonV2.Communication;
+using EmulatorHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.EmulatorHelper;
 using Mivotor.Chromeleon.Symbols;
 
 namespace Mivotor.Chromeleon.DDK.IC.CommonV2

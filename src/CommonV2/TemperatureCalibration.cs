@@ -677,7 +677,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
         // Registers the simulator's getter and setter on the result entry, so requests for this
         // value are answered without a device.
-        CommandsData[id2].CommandInfos.Add(getter, setter);
+        EmulatorHelper.Add(CommandsData[id2].CommandInfos, getter, setter);
         m_HighLowProperties[id] = variable;
         return variable;
       }

@@ -1,6 +1,7 @@
 namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication;
 
 using Mivotor.Chromeleon.DDK.IC.Common;
+using FirmwareCalibrationData = Mivotor.Chromeleon.DDK.IC.CommonV2.FirmwareCalibrationData;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

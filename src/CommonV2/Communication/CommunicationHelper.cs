@@ -190,7 +190,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
         /// trailing CR. A comma in last position is passed over for an earlier one. Null if there
         /// is none.
         /// </summary>
-        public static byte[] GetLastDataBytes(byte[] bytes)
+        public static byte[] GetLastDataBytes(this byte[] bytes)
         {
             if (bytes == null)
             {

@@ -8,6 +8,8 @@ using System.Reflection;
 
 using Mivotor.Chromeleon.Symbols;
 using Mivotor.Chromeleon.DDK.IC.Common;
+// The usings sit inside the namespace, so without this alias DriverHelper would bind to the V1 Common.DriverHelper.
+using DriverHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.DriverHelper;
 
 /// <summary>
 /// This class defines a firmware command with optional data.

@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Reflection;
 
 using Mivotor.Chromeleon.DDK.IC.Common;
+// The usings sit inside the namespace, so without this alias DriverHelper would bind to the V1 Common.DriverHelper.
+using DriverHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.DriverHelper;
 using Mivotor.Chromeleon.Symbols;
 
 /// <summary>
