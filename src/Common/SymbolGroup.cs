@@ -112,9 +112,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
         /// <summary>
         /// Must be set before EmulateWrite is used; it selects both the payload extraction and the
-        /// emulator write variant.
+        /// emulator write variant. The payload as sent keeps the command field high byte first, so
+        /// that the replies' echo of it matches the request.
         /// </summary>
-        protected bool m_UseSmallEndian = false;
+        protected bool m_UseSmallEndian = true;
 
         /// <summary>
         /// The input is a whole device packet, and only its payload reaches EmulateWriteCore.

@@ -845,9 +845,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                             byte systemCmdId = (byte)(ReceivedBuffer[4] >> 4); //only 12 LSBits are CmdID; the 4 MSBits form the system command, in this case Error message 0xF
                             // A reply whose top nibble is 0xF is accepted whatever its command
                             // field, so instrument error replies reach ProcessResponse. Any other
-                            // reply must match both the last command id and the last system
-                            // command id.
-                            if ((0xF == systemCmdId || (LastSentCommandId == respCombindedCmd) &&
+                            // reply must match both the last command id (the low 12 bits) and the
+                            // last system command id.
+                            if ((0xF == systemCmdId || (LastSentCommandId == SerialPortCommunicationHelper.GetSubCmd(respCombindedCmd)) &&
                                 (LastSentSystemCommandId == systemCmdId)))
                             {
                                 // Adding the 4 preamble bytes gives the frame's full length, so

@@ -1,0 +1,135 @@
+// The host stand-in's program: creates the stand-in Ddk and the driver for a config.xml, connects,
+// then runs typed lines from stdin until end of input or "quit":
+//   list                          every symbol, properties with their values
+//   set <Dev.Prop> <value>        sets a property as the user does
+//   run <Dev.Cmd> [name=value ..] runs a command
+//   check set ... / check run ... checks the same as a preflight
+//   acq on|off <Dev.Channel>      starts or stops a channel's acquisition
+//   broadcast <name>              sends a run-state notification (Broadcast)
+//   wait <seconds>                lets the driver work
+//   points <Dev.Channel>          the points acquired since acquisition on
+//   audit                         the audit trail so far (its lines also print as they come)
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Mivotor.Chromeleon.DDK.IC.Common.Driver;
+using Mivotor.Chromeleon.Symbols;
+
+namespace Mivotor.Chromeleon.HostStub
+{
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: mono HostProgram.exe <config.xml>");
+                return 2;
+            }
+
+            var ddk = new Ddk();
+            var driver = new IcDriver(ddk, File.ReadAllText(args[0]));
+            driver.Connect();
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                try
+                {
+                    Run(ddk, line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+                }
+                catch (Exception exception)
+                {
+                    Console.WriteLine("error: " + exception.Message);
+                }
+            }
+            driver.Disconnect();
+            return 0;
+        }
+
+        private static void Run(Ddk ddk, string[] words)
+        {
+            bool check = words.Length > 0 && words[0] == "check";
+            if (check)
+            {
+                words = words.Skip(1).ToArray();
+            }
+            if (words.Length == 0)
+            {
+                return;
+            }
+
+            switch (check ? "check " + words[0] : words[0])
+            {
+                case "list":
+                    foreach (Symbol symbol in ddk.AllSymbols())
+                    {
+                        var property = symbol as Property;
+                        Console.WriteLine(property != null ? symbol.Path + " = " + property.ValueText : symbol.Path);
+                    }
+                    break;
+                case "set":
+                    Find<Property>(ddk, words[1]).SetFromHost(string.Join(" ", words.Skip(2)));
+                    break;
+                case "check set":
+                    Preflight(ddk, new PropertyAssignmentStep(Find<Property>(ddk, words[1]), string.Join(" ", words.Skip(2))));
+                    break;
+                case "run":
+                    Find<Command>(ddk, words[1]).Execute(Parameters(words));
+                    break;
+                case "check run":
+                    Preflight(ddk, new CommandStep(Find<Command>(ddk, words[1]), Parameters(words)));
+                    break;
+                case "acq":
+                    Channel channel = Find<Channel>(ddk, words[2]);
+                    (words[1] == "on" ? channel.AcquisitionOnCommand : channel.AcquisitionOffCommand).Execute();
+                    break;
+                case "broadcast":
+                    ddk.Broadcast((Broadcast)Enum.Parse(typeof(Broadcast), words[1], true));
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
+                    break;
+                case "points":
+                    IList<DataPointEx> points = Find<Channel>(ddk, words[1]).Points;
+                    Console.WriteLine(points.Count + " points" + (points.Count == 0 ? string.Empty : string.Format(CultureInfo.InvariantCulture,
+                        ", last at {0} ms: {1}", points.Last().Retention, points.Last().Data)));
+                    break;
+                case "audit":
+                    foreach (AuditEntry entry in ddk.AuditTrail.Entries)
+                    {
+                        Console.WriteLine(entry);
+                    }
+                    break;
+                default:
+                    Console.WriteLine("error: unknown command: " + string.Join(" ", words));
+                    break;
+            }
+        }
+
+        private static T Find<T>(Ddk ddk, string path) where T : Symbol
+        {
+            T symbol = ddk.Find(path) as T;
+            if (symbol == null)
+            {
+                throw new ArgumentException("no " + typeof(T).Name.ToLowerInvariant() + " " + path);
+            }
+            return symbol;
+        }
+
+        private static IDictionary<string, string> Parameters(string[] words)
+        {
+            return words.Skip(2).Select(word => word.Split(new[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : string.Empty);
+        }
+
+        private static void Preflight(Ddk ddk, IProgramStep step)
+        {
+            RunContext runContext = Ddk.ManualContext();
+            runContext.ProgramSteps.Add(step);
+            ddk.Preflight(runContext);
+            Console.WriteLine("checked");
+        }
+    }
+}
