@@ -277,6 +277,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                     // Every property except Range is sent as written, through its own
                     // PropertyConverter, with no scaling.
                     Communication.Execute(Command.CreateOneWayCommand(SymbolsData[arguments.Property].Setter, arguments, SymbolsData[arguments.Property].PropertyConverter));
+                    // Full scale is not polled, so a write is shown here.
+                    if (arguments.Property == FullScaleProperty)
+                    {
+                        DriverHelper.SimplyUpdateProperty(arguments);
+                    }
                 }
             }
 		}

@@ -81,6 +81,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         // m_ButtonCancel
         // 
         resources.ApplyResources(this.m_ButtonCancel, "m_ButtonCancel");
+        this.m_ButtonCancel.CausesValidation = false;
         this.m_ButtonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
         this.m_ButtonCancel.Name = "m_ButtonCancel";
         this.m_ButtonCancel.UseVisualStyleBackColor = true;

@@ -21,6 +21,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         {
           base.WndProc (ref m);
         }
+        return;
       }
       base.WndProc (ref m);
     }

@@ -109,7 +109,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 				string pn = node.Attributes.GetNamedItem(m_Name).Value;
 				string text = driverName + "\\" + pn;
 
-				if (driverName.IndexOf("ICS-") > 0)
+				if (driverName.IndexOf("ICS-") >= 0)
 				{
 					comboBox.Items.Add(text);
 					if (text == portName)
@@ -136,6 +136,20 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 				return result;
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// The driver configuration's firmware download: the progress window sends the file to the
+		/// module at the configured USB address and keeps the version it then reports.
+		/// </summary>
+		public static bool DownloadFirmware(string fileName, ConfigManager configManager, IConfigSendReceive configSendReceive)
+		{
+			using (var form = new DownloadForm(fileName, configManager.UsbAddress, configSendReceive) { FirmwareVersion = configManager.FirmwareVersion })
+			{
+				form.ShowDialog();
+				configManager.FirmwareVersion = form.FirmwareVersion;
+				return form.FirmwareDownloaded;
+			}
 		}
 
 		public static void SetDefaultAnalogOutSource(ConfigManager configManager, ConfigNode defaultNode, ConfigNode analogOutNode, params ConfigNode[] nodes)

@@ -391,8 +391,6 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             {
                 case ConfigNode.CD:
                 case ConfigNode.CD2:
-                case ConfigNode.ED:
-                case ConfigNode.ED2:
                 case ConfigNode.QD:
                     using (var dlg = new CdChannelDialog(selectedItem))
                     {
@@ -401,9 +399,28 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                             selectedItem.SubItems[(int) ColumnIndex.Column0].Text = dlg.ChannelName;
                             selectedItem.SubItems[(int)ColumnIndex.Column1].Text = dlg.Unit;
                             // The factor is shown with three decimals in the UI culture, for
-                            // example 2.5 becomes "2.500" or "2,500". SaveSignalPage later passes
-                            // this displayed text to SetNumericNodeValue.
+                            // example 2.5 becomes "2.500" or "2,500". SaveSignalPage stores it
+                            // in the invariant culture.
                             selectedItem.SubItems[(int) ColumnIndex.Column2].Text = dlg.Factor.ToString("F3",CultureInfo.CurrentCulture);
+                        }
+                    }
+                    break;
+
+                case ConfigNode.ED:
+                case ConfigNode.ED2:
+                    // A signal's DCAmp row (0 main, 1 total) and IntAmp row (2, 3) are edited together.
+                    ListViewItem dcItem = m_ListViewDetectorChannels.Items[selectedItem.Index % 2];
+                    ListViewItem iaItem = m_ListViewDetectorChannels.Items[selectedItem.Index % 2 + 2];
+                    using (var dlg = new EdChannelDialog(new ListViewItem(new[] { selectedItem.Text, iaItem.SubItems[1].Text,
+                        iaItem.SubItems[2].Text, dcItem.SubItems[1].Text, dcItem.SubItems[2].Text })))
+                    {
+                        if (DialogResult.OK == dlg.ShowDialog())
+                        {
+                            selectedItem.Text = dlg.ChannelName;
+                            iaItem.SubItems[1].Text = dlg.IaUnit;
+                            iaItem.SubItems[2].Text = dlg.IaFactor.ToString("F3", CultureInfo.CurrentCulture);
+                            dcItem.SubItems[1].Text = dlg.DcUnit;
+                            dcItem.SubItems[2].Text = dlg.DcFactor.ToString("F3", CultureInfo.CurrentCulture);
                         }
                     }
                     break;
@@ -506,7 +523,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                                                    m_ListViewDetectorChannels.Items[index].SubItems[1].Text);
                         ConfigManager.SetNumericNodeValue(ConfigNode.Detectors, DetectorNode, channel,
                                                           ConfigNode.Factor,
-                                                          m_ListViewDetectorChannels.Items[index].SubItems[2].Text);
+                                                          Convert.ToSingle(m_ListViewDetectorChannels.Items[index].SubItems[2].Text,
+                                                              CultureInfo.CurrentCulture).ToString(CultureInfo.InvariantCulture));
                         ConfigManager.SetChecked(ConfigNode.Detectors, DetectorNode, channel,
                                                  m_ListViewDetectorChannels.Items[index].Checked);
                     }

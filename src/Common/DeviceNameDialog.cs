@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
+using Mivotor.Chromeleon.DDK.IC.Common.Config;
 
 namespace Mivotor.Chromeleon.DDK.IC.Common
 {
@@ -13,15 +14,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         private IContainer components;
         private Button m_ButtonOK;
         private Button m_ButtonCancel;
-        private Label m_LabelDeviceName;
-        private TextBox m_TextBoxDeviceName;
-        private ErrorProvider m_ErrorProvider;
+        private DeviceNameUserControl m_DeviceNameUserControl;
 
         public string DeviceName { get; private set; }
 
         public DeviceNameDialog(string name)
         {
-            // Set before InitializeComponent because Load copies it into the text box.
+            // Set before InitializeComponent because Load copies it into the name control.
             DeviceName = name;
             InitializeComponent();
         }
@@ -30,29 +29,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
         private void OnDeviceNameDialogLoad(object sender, EventArgs e)
         {
-            m_TextBoxDeviceName.Text = DeviceName;
+            m_DeviceNameUserControl.DeviceName = DeviceName;
         }
 
         private void OnButtonOKClick(object sender, EventArgs e)
         {
-            DeviceName = m_TextBoxDeviceName.Text;
+            DeviceName = m_DeviceNameUserControl.DeviceName;
         }
-
-        #region Validation
-        // Clear the error icon if the user addresses the problem.
-        private void OnDeviceNameValidated(object sender, EventArgs e)
-        {
-            m_ErrorProvider.SetError((Control)sender, string.Empty);
-        }
-
-        // Validate the input of the device name control.
-        private void OnDeviceNameValidating(object sender, CancelEventArgs e)
-        {
-            // The Cancel button does not cause validation, so an invalid name never blocks Cancel.
-            ConfigHelper.ValidateDeviceNameControl(sender as Control, e, m_ErrorProvider);
-        }
-
-        #endregion
 
         #endregion
 
@@ -73,10 +56,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(DeviceNameDialog));
             m_ButtonOK = new Button();
             m_ButtonCancel = new Button();
-            m_LabelDeviceName = new Label();
-            m_TextBoxDeviceName = new TextBox();
-            m_ErrorProvider = new ErrorProvider(components);
-            ((ISupportInitialize)(m_ErrorProvider)).BeginInit();
+            m_DeviceNameUserControl = new DeviceNameUserControl();
             SuspendLayout();
             // 
             // m_ButtonOK
@@ -95,21 +75,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             m_ButtonCancel.Name = "m_ButtonCancel";
             m_ButtonCancel.UseVisualStyleBackColor = true;
             // 
-            // m_LabelDeviceName
+            // m_DeviceNameUserControl (validates the name; the Cancel button does not cause validation)
             // 
-            resources.ApplyResources(m_LabelDeviceName, "m_LabelDeviceName");
-            m_LabelDeviceName.Name = "m_LabelDeviceName";
-            // 
-            // m_TextBoxDeviceName
-            // 
-            resources.ApplyResources(m_TextBoxDeviceName, "m_TextBoxDeviceName");
-            m_TextBoxDeviceName.Name = "m_TextBoxDeviceName";
-            m_TextBoxDeviceName.Validating += OnDeviceNameValidating;
-            m_TextBoxDeviceName.Validated += OnDeviceNameValidated;
-            // 
-            // m_ErrorProvider
-            // 
-            m_ErrorProvider.ContainerControl = this;
+            resources.ApplyResources(m_DeviceNameUserControl, "m_DeviceNameUserControl");
+            m_DeviceNameUserControl.Name = "m_DeviceNameUserControl";
             // 
             // DeviceNameDlg
             // 
@@ -117,8 +86,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             resources.ApplyResources(this, "$this");
             AutoScaleMode = AutoScaleMode.Font;
             CancelButton = m_ButtonCancel;
-            Controls.Add(m_TextBoxDeviceName);
-            Controls.Add(m_LabelDeviceName);
+            Controls.Add(m_DeviceNameUserControl);
             Controls.Add(m_ButtonCancel);
             Controls.Add(m_ButtonOK);
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -128,7 +96,6 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             ShowIcon = false;
             ShowInTaskbar = false;
             Load += OnDeviceNameDialogLoad;
-            ((ISupportInitialize)(m_ErrorProvider)).EndInit();
             ResumeLayout(false);
             PerformLayout();
         }

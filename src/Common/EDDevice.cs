@@ -2043,7 +2043,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 {
                     // Warns above if only some acquiring channels do not match the mode; aborts
                     // here if none of them match.
-                    Device.AuditMessage(AuditLevel.Abort, Resources.OnlyMismatchingChannel);
+                    Device.AuditMessage(AuditLevel.Abort,
+                        string.Format(Resources.OnlyMismatchingChannel, ((EDConstants.EdMode)PreflightData.Mode).ToString()));
                 }
             }
             

@@ -147,6 +147,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // m_ButtonCancel
             // 
             resources.ApplyResources(m_ButtonCancel, "m_ButtonCancel");
+            m_ButtonCancel.CausesValidation = false;
             m_ButtonCancel.DialogResult = DialogResult.Cancel;
             m_ButtonCancel.Name = "m_ButtonCancel";
             m_ButtonCancel.UseVisualStyleBackColor = true;

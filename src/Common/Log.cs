@@ -33,10 +33,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// </summary>
         public static  readonly string TraceCategory = "CmDrv";
         /// <summary>
-        /// Starts at stack frame 5, the standard depth 2 plus 3, counted from GetCallerMethodName.
-        /// Calling this lookup from a different depth names a different method.
+        /// Starts at stack frame 3, the standard depth 2 plus 1, counted from GetCallerMethodName:
+        /// the caller of the Log method that reads it.
         /// </summary>
-        private static string CallerMethodName { [DebuggerStepThrough] get => GetCallerMethodName(3); }
+        private static string CallerMethodName { [DebuggerStepThrough] get => GetCallerMethodName(1); }
 
         /// <summary>
         /// The standard stack depth to count three deep, your caller, the log caller, and method base for

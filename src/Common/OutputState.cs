@@ -175,6 +175,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 // state revert once it elapses.
                 InitiateDurationTimer();
                 Communication.Execute(Command.CreateOneWayCommand(PropertiesData[args.Property].Setter, args, PropertiesData[args.Property].PropertyConverter));
+                // Shown at once, so that the timer reverts this state even before the poll reads it.
+                DriverHelper.SimplyUpdateProperty(args);
             });
         }
 
@@ -217,6 +219,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             }
             Communication.Execute(
                 Command.CreateOneWayCommand<short>(PropertiesData[PropertyState].Setter, state));
+            // Shown at once, so that the timer reverts this state even before the poll reads it.
+            PropertyState.Update(state);
         }
 
         private void OnSetDurationProperty(SetPropertyEventArgs args)

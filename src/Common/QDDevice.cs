@@ -873,7 +873,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                             BoardTypeProperty.Update(boardType);
                             // Show a message that the QD board has changed.
                             if (showMessage &&
-                                Communication.UsbAddress.CompareTo(CommonConstants.Demo) != 0)
+                                ConfigManager.UsbAddress.CompareTo(CommonConstants.Demo) != 0)
                             {
                                 Device.AuditMessage(s_WarningMessageLevel, Resources.QdBoardChanged);
                             }

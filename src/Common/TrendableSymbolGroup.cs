@@ -212,7 +212,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
         // Precision 2 builds the format "F2", e.g. an average of 12.346 prints as 12.35 with the
         // current culture's decimal separator.
-        string str = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1:F" + decimalPoints + "} {2}", m_Name, results, m_Unit);
+        string str = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1:F" + decimalPoints + "} {2}", m_Name, results, TrendUnit ?? m_Unit);
 
         m_Device.AuditMessage(Symbols.AuditLevel.Info, str);
       }

@@ -1133,6 +1133,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             AddStatusCommand(commandList, RiseTimeProperty);
             AddStatusCommand(commandList, DataPolarityProperty);
             AddStatusCommand(commandList, ModelVariantProperty);            
+            AddStatusCommand(commandList, SerialNoProperty);
             commandList.AddRange(base.CreateStatusCommands());
 
             return commandList;

@@ -236,7 +236,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
         if (!atLeastOneChannelMatchingMode)
         {
-          Device.AuditMessage(AuditLevel.Abort, Resources.OnlyMismatchingChannel);
+          Device.AuditMessage(AuditLevel.Abort, String.Format(Resources.OnlyMismatchingChannel, ((EDConstants.EdMode)PreflightData.Mode).ToString()));
         }
       }
 
@@ -1467,7 +1467,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
     {
       var commands = new List<IFirmwareCommand>();
 
-      commands.Add(new FirmwareCommand(CommunicationHelper.UploadDataCommands[ConfigNode.ED], UploadDataCallback));
+      commands.Add(new FirmwareCommand(UploadDataCommand, UploadDataCallback));
       commands.Add(new FirmwareCommand(CommandsData[EDCommandType.Waveform].Getter(), UploadWaveformCallback));
       commands.Add(new FirmwareCommand(SymbolsData[CellControlServiceProperty].Getter(), x =>
       {

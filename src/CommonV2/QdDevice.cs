@@ -604,7 +604,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		{
 			var commands = new List<IFirmwareCommand>();
 
-			commands.Add(new FirmwareCommand(CommandHelper.UploadDataCommands[ConfigNode.QD], UploadDataCallback));
+			commands.Add(new FirmwareCommand(UploadDataCommand, UploadDataCallback));
 
 			AddStatusCommand(commands, AppliedVoltageProperty);
 			AddStatusCommand(commands, SetVoltageProperty);
@@ -651,7 +651,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 						{
 							FirmwareString value = new FirmwareString(x);
 							string newCellSerialNo = value.ToString(CultureInfo.InvariantCulture);
-							if (!string.Equals(newCellSerialNo, CommonStringId.Simulation.ToString(), StringComparison.InvariantCultureIgnoreCase))
+							if (!string.Equals(newCellSerialNo, CommonStringId.Simulation.ToString(), StringComparison.InvariantCultureIgnoreCase)
+								&& newCellSerialNo.Length > CommonConstants.QdVisibleCellSerialNumberBits)
 							{
 								// Apart from the simulation value, only the first
 								// QdVisibleCellSerialNumberBits characters of the serial number

@@ -839,7 +839,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           CommandsData,
           CalibrationId.Temperature,
           m_TempData.Value,
-          new[] { m_CurrentTemperatureSlope, m_PreviousTemperatureSlope, m_CurrentTemperatureSlope }
+          new[] { m_CurrentTemperatureSlope, m_PreviousTemperatureSlope, m_FactoryTemperatureSlope }
         );
 
         return CommunicationHelper.PacketListToBytesArray(packets);
@@ -887,7 +887,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           CommandsData,
           CalibrationId.Temperature,
           m_TempData.Value,
-          new[] { m_CurrentTemperatureOffset, m_PreviousTemperatureOffset, m_CurrentTemperatureOffset }
+          new[] { m_CurrentTemperatureOffset, m_PreviousTemperatureOffset, m_FactoryTemperatureOffset }
         );
 
         return CommunicationHelper.PacketListToBytesArray(packets);
@@ -929,7 +929,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           CommandsData,
           CalibrationId.Temperature2,
           m_TempData.Value,
-          new[] { m_CurrentTemperature2Slope, m_PreviousTemperature2Slope, m_CurrentTemperature2Slope }
+          new[] { m_CurrentTemperature2Slope, m_PreviousTemperature2Slope, m_FactoryTemperature2Slope }
         );
 
         return CommunicationHelper.PacketListToBytesArray(packets);
@@ -971,7 +971,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           CommandsData,
           CalibrationId.Temperature2,
           m_TempData.Value,
-          new[] { m_CurrentTemperature2Offset, m_PreviousTemperature2Offset, m_CurrentTemperature2Offset }
+          new[] { m_CurrentTemperature2Offset, m_PreviousTemperature2Offset, m_FactoryTemperature2Offset }
         );
 
         return CommunicationHelper.PacketListToBytesArray(packets);

@@ -105,9 +105,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 m_Device.OnBroadcast += OnBroadcast;
             }
 
-            // This resets to None on every initialization. A derived class must set its audit
+            // This resets to Info on every initialization. A derived class may set its audit
             // level after calling InitializeTrend.
-            TrendAuditLevel = AuditLevel.None;
+            TrendAuditLevel = AuditLevel.Info;
             var channel = m_Device as IChannel;
             if (channel != null)
             {
@@ -301,7 +301,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 string prec = TrendPrecision.ToString(CultureInfo.InvariantCulture);
                 string message = string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    "{0}: {1:F" + prec + "} {2}", TrendName, trendArg, m_Unit);
+                    "{0}: {1:F" + prec + "} {2}", TrendName, trendArg, TrendUnit ?? m_Unit);
 
                 m_Device.AuditMessage(TrendAuditLevel, message);
             }

@@ -1,4 +1,5 @@
-// The host stand-in's program: creates the stand-in Ddk and the driver for a config.xml, connects,
+// The host stand-in's program: creates the stand-in Ddk and the driver for a config.xml (the V2
+// driver when its General/Generation is V2, otherwise V1), connects,
 // then runs typed lines from stdin until end of input or "quit":
 //   list                          every symbol, properties with their values
 //   set <Dev.Prop> <value>        sets a property as the user does
@@ -9,13 +10,18 @@
 //   wait <seconds>                lets the driver work
 //   points <Dev.Channel>          the points acquired since acquisition on
 //   audit                         the audit trail so far (its lines also print as they come)
+// The configuration program's part (WinForms, needs an X display):
+//   config <config.xml> <detector node>   the detector's configuration pages; OK saves the file
+//   download <config.xml> <file>          downloads the firmware file to the module
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.DDK.IC.Common.Driver;
+using Mivotor.Chromeleon.DDK.IC.CommonV2.Driver;
 using Mivotor.Chromeleon.Symbols;
 
 namespace Mivotor.Chromeleon.HostStub
@@ -24,6 +30,10 @@ namespace Mivotor.Chromeleon.HostStub
     {
         private static int Main(string[] args)
         {
+            if (args.Length == 3 && (args[0] == "config" || args[0] == "download"))
+            {
+                return Configure(args[0], args[1], args[2]);
+            }
             if (args.Length != 1)
             {
                 Console.Error.WriteLine("usage: mono HostProgram.exe <config.xml>");
@@ -31,8 +41,21 @@ namespace Mivotor.Chromeleon.HostStub
             }
 
             var ddk = new Ddk();
-            var driver = new IcDriver(ddk, File.ReadAllText(args[0]));
-            driver.Connect();
+            // General/Generation V2 in the config starts the V2 driver.
+            string configXml = File.ReadAllText(args[0]);
+            Action disconnect;
+            if (new ConfigManager(configXml).GetNodeValue(ConfigNode.General, "Generation", "V1") == "V2")
+            {
+                var driverV2 = new IcDriverV2(ddk, configXml);
+                driverV2.Connect();
+                disconnect = driverV2.Disconnect;
+            }
+            else
+            {
+                var driver = new IcDriver(ddk, configXml);
+                driver.Connect();
+                disconnect = driver.Disconnect;
+            }
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
@@ -45,7 +68,7 @@ namespace Mivotor.Chromeleon.HostStub
                     Console.WriteLine("error: " + exception.Message);
                 }
             }
-            driver.Disconnect();
+            disconnect();
             return 0;
         }
 
@@ -130,6 +153,41 @@ namespace Mivotor.Chromeleon.HostStub
             runContext.ProgramSteps.Add(step);
             ddk.Preflight(runContext);
             Console.WriteLine("checked");
+        }
+
+        /// <summary>The configuration program: the driver answers the dialogs' requests.</summary>
+        private static int Configure(string command, string file, string argument)
+        {
+            var config = new ConfigManager(File.ReadAllText(file));
+            var driver = new IcDriver(new Ddk(), config.ToString());
+            bool save;
+            if (command == "download")
+            {
+                driver.Connect();
+                save = ConfigHelper.DownloadFirmware(argument, config, new ConfigSendReceive(driver.SendReceive));
+                driver.Disconnect();
+            }
+            else
+            {
+                var node = (ConfigNode)Enum.Parse(typeof(ConfigNode), argument, true);
+                var exchange = new ConfigDriverExchange(driver.SendReceive);
+                exchange.AddPort("ICS-6000", "Pump");
+                string name = config.GetNodeValue(ConfigNode.Detectors, node, ConfigNode.Name, node.ToString());
+                using (var tab = new DetectorConfigTab(exchange, node, name, config, null, exchange) { PumpFlowPortUser = true,
+                    SimulationMode = config.IsSimulationMode, Caption = name, DemoFileExtension = "ICS4000", DetectorSerialNumber = config.SerialNumber })
+                {
+                    tab.FillPages();
+                    save = tab.ShowDialog() == System.Windows.Forms.DialogResult.OK;
+                    config.SetNodeValue(ConfigNode.Detectors, node, ConfigNode.Name, tab.DetectorName);
+                    config.SerialNumber = tab.DetectorSerialNumber;
+                }
+            }
+            if (save)
+            {
+                File.WriteAllText(file, config.ToString());
+            }
+            Console.WriteLine(save ? "saved " + file : "not saved");
+            return save ? 0 : 1;
         }
     }
 }

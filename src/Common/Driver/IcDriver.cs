@@ -159,8 +159,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
             {
                 if (m_Config.UsbAddress != CommonConstants.Demo)
                 {
-                    m_Communication = new SerialPortCommunication(this, new UsbDataProvider(m_Config.UsbAddress, m_Config.ModuleName));
-                    real = m_Communication.Open();
+                    var usb = new UsbDataProvider(m_Config.UsbAddress, m_Config.ModuleName);
+                    m_Communication = new SerialPortCommunication(this, usb);
+                    // The USB library's Open finds no device without failing; then the link is not open.
+                    real = m_Communication.Open() && usb.IsOpenUsb();
                     if (!real)
                     {
                         SerialPortHelper.CloseCommunication(ref m_Communication, ref m_PreviousRealCommunicationExisted);
@@ -259,9 +261,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
             if (node == ConfigNode.QD)
             {
                 var qd = new QDDevice(m_Ddk, this, m_SymbolGroups, m_Config, channels, node.ToString(), m_Module);
-                // BoardType is not simulated: its change check asks the serial link for a USB
-                // address (QDDevice.cs:875). Without a location the QD is not an Arca QD.
-                qd.CommandsData = Table<QDCommandType>(block + FirmwareIds.DeviceCommands, QDCommandType.BoardType);
+                // Without a location the QD is not an Arca QD.
+                qd.CommandsData = Table<QDCommandType>(block + FirmwareIds.DeviceCommands);
                 qd.CommandsData.Remove(QDCommandType.DetectorLocation);
                 qd.CellControlOptions = new List<string>(QDConstants.QDCellControlOptions);
                 PrepareDetector(qd, block);

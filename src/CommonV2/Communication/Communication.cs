@@ -1065,7 +1065,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
 
         public static bool IsUploadDataCommand(IFirmwareCommandInfo command)
         {
-            return CommunicationHelper.UploadDataCommands.Values.Any(cmd => cmd.Equals(command));
+            return command.CommandType == CommandType.UploadData;
         }
 
         private static bool IsFirmwareDownloadCommand(IFirmwareCommandInfo command)

@@ -374,7 +374,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
 
         internal static bool IsUploadCommand(IFirmwareCommandInfo command)
         {
-            return command != null && UploadDataCommands.Values.Contains(command);
+            return command != null && command.CommandType == CommandType.UploadData;
         }
 
         public static bool IsGetOperationType(byte[] response)
@@ -486,8 +486,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
         }
 
         /// <summary>
-        /// Upload data command per configuration node. IsUploadCommand checks membership against
-        /// these values.
+        /// Default upload data command per configuration node. IsUploadCommand checks the command
+        /// type, so a detector's own upload data command counts as well.
         /// </summary>
         public static readonly IDictionary<ConfigNode, IFirmwareCommandInfo> UploadDataCommands = new Dictionary
             <ConfigNode, IFirmwareCommandInfo>
