@@ -208,7 +208,15 @@ namespace Tests
             {
                 tab.FillPages();
                 WhenShown("DetectorConfigTab", form => act((DetectorConfigTab)form));
+                var watchdog = new System.Windows.Forms.Timer { Interval = 30000 };
+                watchdog.Tick += (sender, e) =>
+                {
+                    m_Failure = m_Failure ?? new TimeoutException("a dialog stayed open");
+                    Application.OpenForms.Cast<Form>().Reverse().ToList().ForEach(Close);
+                };
+                watchdog.Start();
                 DialogResult result = tab.ShowDialog();
+                watchdog.Dispose();
                 Rethrow();
                 Assert.Equal(DialogResult.OK, result);
             }
@@ -245,11 +253,18 @@ namespace Tests
                 catch (Exception exception)
                 {
                     m_Failure = m_Failure ?? exception;
-                    form.DialogResult = DialogResult.Cancel;
-                    form.Close();
+                    Close(form);
                 }
             };
             timer.Start();
+        }
+
+        /// <summary>Closes a dialog whatever its entries hold, so that a failed test never leaves it open.</summary>
+        private static void Close(Form form)
+        {
+            form.AutoValidate = AutoValidate.Disable;
+            form.DialogResult = DialogResult.Cancel;
+            form.Close();
         }
 
         private static void Ok(Form form, Action change = null)

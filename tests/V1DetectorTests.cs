@@ -76,10 +76,10 @@ namespace Tests
             using (V1Session session = Start())
             {
                 IList<DataPointEx> points = Acquire(session, 4, "ED.ED_1_IntAmp", "ED.ED_1_IntAmp_Total");
-                // 2 Hz from acquisition on; the total adds the emulator's offset (400000) to the signal.
+                // 2 Hz from acquisition on; the total channel adds the emulator's offset (400000).
                 Assert.Equal(new[] { 0.0, 500, 1000, 1500 }, points.Take(4).Select(point => point.Retention));
-                Assert.All(points, point => Assert.InRange(point.Data, 0, 400000));
-                Assert.All(session.Find<Channel>("ED.ED_1_IntAmp_Total").Points, point => Assert.True(point.Data >= 400000));
+                Assert.All(points.Zip(session.Find<Channel>("ED.ED_1_IntAmp_Total").Points, (main, total) => total.Data - main.Data),
+                    difference => Assert.Equal(400000, difference, 3));
                 Assert.Equal("Idle", Text(session, "ED.ED_1_IntAmp.AcqState"));
             }
         }

@@ -975,7 +975,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         private void CreateEDChannels(IDDK ddk)
         {
             CreateChannels();
-            SymbolGroups.AddRange(AllChannels.OfType<ISymbolGroup>());
+            SymbolGroups.AddRange(AllChannels.Values.OfType<ISymbolGroup>());
         }
 
         /// <summary>

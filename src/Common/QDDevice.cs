@@ -510,7 +510,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             mainChannelData.SignalDigits = SignalDigits;
 
             CreateChannels(mainChannelData);
-            SymbolGroups.AddRange(Channels.OfType<ISymbolGroup>());
+            SymbolGroups.AddRange(Channels.Values.OfType<ISymbolGroup>());
         }
 
         #region Overrides of DetectorBase
