@@ -34,7 +34,7 @@ namespace Tests
                 shown = tab;
                 Find<TextBox>(tab, "m_TextBoxDetectorName").Text = "ED_A";
                 var link = Find<ComboBox>(tab, "m_ComboLinkToPump");
-                link.SelectedIndex = link.Items.IndexOf(@"ICS-6000\Pump");
+                link.SelectedIndex = link.Items.IndexOf(@"ICS-1\Pump");
                 Find<ListView>(tab, "m_ListViewDetectorChannels").Items[1].Checked = false;
                 Find<ListView>(tab, "m_ListViewAnalogOut").Items[0].Checked = false;
                 Find<ComboBox>(tab, "m_ComboBoxTrendTime").SelectedIndex = (int)TrendFunction.ProgramStart;
@@ -47,7 +47,7 @@ namespace Tests
             });
 
             Assert.Equal("ED_A", shown.DetectorName);
-            Assert.Equal(@"ICS-6000\Pump", config.GetNodeValue(ConfigNode.Detectors, ConfigNode.ED, ConfigNode.PumpFlowPortLink, ConfigNode.Name, null));
+            Assert.Equal(@"ICS-1\Pump", config.GetNodeValue(ConfigNode.Detectors, ConfigNode.ED, ConfigNode.PumpFlowPortLink, ConfigNode.Name, null));
             Assert.False(config.IsChecked(ConfigNode.Detectors, ConfigNode.ED, ConfigNode.ED1DCAmpTotal));
             Assert.True(config.IsChecked(ConfigNode.Detectors, ConfigNode.ED, ConfigNode.ED1DCAmpMain));
             Assert.False(config.IsChecked(ConfigNode.Detectors, ConfigNode.ED, ConfigNode.AnalogOut));
@@ -202,7 +202,7 @@ namespace Tests
             var config = new ConfigManager(V1Session.SampleConfig);
             var driver = new IcDriver(new Ddk(), config.ToString());
             var exchange = new ConfigDriverExchange(driver.SendReceive);
-            exchange.AddPort("ICS-6000", "Pump");
+            exchange.AddPort("ICS-1", "Pump");
             using (var tab = new DetectorConfigTab(exchange, node, node.ToString(), config, null, exchange)
                 { PumpFlowPortUser = true, SimulationMode = config.IsSimulationMode, DemoFileExtension = "ICS4000" })
             {

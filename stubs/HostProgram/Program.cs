@@ -171,7 +171,7 @@ namespace Mivotor.Chromeleon.HostStub
             {
                 var node = (ConfigNode)Enum.Parse(typeof(ConfigNode), argument, true);
                 var exchange = new ConfigDriverExchange(driver.SendReceive);
-                exchange.AddPort("ICS-6000", "Pump");
+                exchange.AddPort("ICS-1", "Pump");
                 string name = config.GetNodeValue(ConfigNode.Detectors, node, ConfigNode.Name, node.ToString());
                 using (var tab = new DetectorConfigTab(exchange, node, name, config, null, exchange) { PumpFlowPortUser = true,
                     SimulationMode = config.IsSimulationMode, Caption = name, DemoFileExtension = "ICS4000", DetectorSerialNumber = config.SerialNumber })
