@@ -598,7 +598,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
             }
         }
 
-        protected static bool IsTotalChannel(ConfigNode id) {
+        protected internal static bool IsTotalChannel(ConfigNode id) {
             switch (id) {
                 case ConfigNode.CD1Main:
                 case ConfigNode.CD2Main:

@@ -355,20 +355,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         /// </summary>
         public static bool IsTotalChannel(ConfigNode channelNode)
         {
-            switch (channelNode)
-            {
-                case ConfigNode.CD1Total:
-                case ConfigNode.CD2Total:
-                case ConfigNode.ED1DCAmpTotal:
-                case ConfigNode.ED1IntAmpTotal:
-                case ConfigNode.ED2DCAmpTotal:
-                case ConfigNode.ED2IntAmpTotal:
-                case ConfigNode.QD1Total:
-                    return true;
-            }
-
-            // Main channels and nodes not listed count as main.
-            return false;
+            return Common.DetectorBase.IsTotalChannel(channelNode);
         }
 
         /// <summary>
