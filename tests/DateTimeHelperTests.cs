@@ -18,5 +18,11 @@ namespace Tests
             Assert.Equal(expected, DateTimeHelper.GetFirmwareDateTimeString(minutes));
             Assert.Equal(DateTimeHelper.Dashes, DateTimeHelper.GetFirmwareDateTimeString(0));
         }
+
+        [Fact]
+        public void OneWireDateIsTheWholeDayAfterNoonToo()
+        {
+            Assert.Equal((uint)new DateTime(2026, 12, 13).ToOADate(), DateTimeHelper.GetOleAutomationDate(new DateTime(2026, 12, 13, 18, 0, 0)));
+        }
     }
 }

@@ -139,8 +139,11 @@ namespace Tests
 
                 session.Find<Property>("DC.InjectValve_2.State").PreflightFromHost("Intransit");
                 Assert.Contains(session.Ddk.AuditTrail.Entries, entry => entry.Device == "InjectValve_2" && entry.Level == Mivotor.Chromeleon.Symbols.AuditLevel.Error);
+                // A duration set right after a state counts down from that state.
                 Set(session, "DC.InjectValve_2.State", "InjectPosition");
+                Set(session, "DC.InjectValve_2.Duration", "1");
                 WaitFor(session.Ddk, "DC.InjectValve_2.State", "InjectPosition");
+                WaitFor(session.Ddk, "DC.InjectValve_2.State", "LoadPosition");
                 Assert.Equal("LoadPosition", Text(session, "DC.InjectValve_1.State"));
             }
         }

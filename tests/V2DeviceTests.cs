@@ -89,6 +89,21 @@ namespace Tests
         }
 
         [Fact]
+        public void InjectValveStateReachesItsInputPortAndASampleCountsTheInjection()
+        {
+            using (var session = new V2Session())
+            {
+                var port = (InputPort)session.Ddk.AllocatePort(session.Driver, Mivotor.Chromeleon.DDK.PortTypes.Input, "DC\\InjectValve_1");
+                Until(() => port.State == false);
+                session.Ddk.Broadcast(Broadcast.BeginSample);
+                session.Find<Command>("DC.InjectValve_1.InjectPosition").Execute();
+
+                Until(() => port.State == true);
+                Until(() => Value(session, "DC.InjectValve_1.ValveCycle.ProgrammedValue") == "12");
+            }
+        }
+
+        [Fact]
         public void AnalogOutSettingsAreSentAndReadBack()
         {
             using (var session = new V2Session())

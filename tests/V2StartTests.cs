@@ -32,5 +32,16 @@ namespace Tests
             }
             Assert.True(Communication.IsClosed(link));
         }
+
+        [Fact]
+        public void UsbLinkWithoutDeviceFallsBackToTheEmulator()
+        {
+            using (var session = new V2Session(V2Session.SampleConfig.Replace("<SimulationMode>True", "<SimulationMode>False")))
+            {
+                Assert.Contains(session.Ddk.AuditTrail.Entries, entry => entry.Level == AuditLevel.Warning && entry.Text.Contains("did not open"));
+                Assert.Equal("6.0 V", session.Find<Property>("DC.Suppressor.OneWireRecommendedVoltage").ValueText);
+                Assert.DoesNotContain(session.Ddk.AuditTrail.Entries, entry => entry.Text.Contains("invalid waveform"));
+            }
+        }
     }
 }

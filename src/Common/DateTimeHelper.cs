@@ -260,16 +260,14 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             {
                 oleAutomationDate = s_MinCapillaryEGCDate;
             }
-            // Rounds to the nearest whole day, so a time after noon gives the next day's number.
-            // Exactly noon rounds to the even number.
-            return (uint)Math.Round(oleAutomationDate, 0);
+            // Whole days: any time of a day gives that day's number.
+            return (uint)Math.Floor(oleAutomationDate);
         }
 
         /// <summary> Gets the current date in Ole Automation format. </summary>
         public static uint GetOneWiredTodayDate()
         {
-            // Uses local time, so in the afternoon the value is one day ahead of the calendar
-            // date.
+            // Uses local time.
             return GetOleAutomationDate(DateTime.Now);
         }
 

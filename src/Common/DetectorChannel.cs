@@ -54,7 +54,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         public DateTime AcquisitionOnDateTime { get; private set; }
 
         /// <summary>
-        /// Time since acquisition on, restarted by InitData.
+        /// Time since acquisition on, restarted then and by InitData.
         /// </summary>
         public Stopwatch AcquisitionOnStopwatch { get; } = new Stopwatch();
 
@@ -251,6 +251,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             AcquisitionOnOffsetMilliseconds = args.RetentionTime.HundredthSeconds * 10;
 
             AcquisitionOnDateTime = DateTime.Now;
+            AcquisitionOnStopwatch.Restart();
         }
 
         /// <summary>

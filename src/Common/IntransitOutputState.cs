@@ -71,6 +71,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         // PropertiesData must hold an entry for this property. Its setter and converter build the
         // one-way command.
         this.Communication.Execute(Command.CreateOneWayCommand(this.PropertiesData[args.Property].Setter, args, this.PropertiesData[args.Property].PropertyConverter));
+        // Shown at once, so that the timer reverts this state even before the poll reads it.
+        DriverHelper.SimplyUpdateProperty(args);
       };
     }
   }

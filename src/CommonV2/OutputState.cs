@@ -206,6 +206,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         ValveCycleValueProperty.Update(s_ValveCycleValueDefault);
         var data = m_CommandData[CommandKey.UsageCounter];
         PropertiesData[ValveCycleValueProperty] = data;
+        m_Emulator.UsageCounterCommandData = data;
         EmulatorHelper.Add(data.CommandInfos, m_Emulator.GetValveCycleValue, m_Emulator.SetValveCycleValue);
 
         // Plain reads and writes of the ValveCycle struct go to the counter.
@@ -609,6 +610,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
     private class OutputStateEmulator
     {
       internal CommandData ActualStateCommandData { private get; set; }
+      internal CommandData UsageCounterCommandData { private get; set; }
       
       private short m_Type;
       private short m_State;
@@ -688,9 +690,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         return CommunicationHelper.DefaultSetResponse(data, ref m_ValveCycleWarning);
       }
 
+      /// <summary>
+      /// The simulated module counts each injection in the valve's usage counter and reports it.
+      /// </summary>
       internal byte[] SetIncrementInjection(byte[] data)
       {
-        return CommunicationHelper.DefaultSetResponse(data, ref m_IncrementInjectionParameter);
+        var response = CommunicationHelper.DefaultSetResponse(data, ref m_IncrementInjectionParameter);
+        var counterResponse = UsageCounterCommandData == null ? null : CommunicationHelper.CreateSimulateResponse(
+          () => m_ValveCycleValue + m_IncrementInjectionParameter, UsageCounterCommandData.Getter(), ref m_ValveCycleValue);
+        return CommunicationHelper.PacketListToBytesArray(new List<byte[]> { response, counterResponse });
       }
     }
   }

@@ -12,6 +12,8 @@ namespace Mivotor.Chromeleon.DDK
 	{
 		Flow,
 		chPORT_TYPE_PUMP_FLOWPATH,
+		/// <summary>The input port of a driver's digital input (a TTL input or an inject valve).</summary>
+		Input,
 	}
 
 	/// <summary>

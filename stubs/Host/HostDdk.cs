@@ -13,6 +13,7 @@ namespace Mivotor.Chromeleon.HostStub
 	{
 		internal readonly List<Symbol> m_Devices = new List<Symbol>();
 		readonly Dictionary<string, PumpFlowPort> m_PumpFlowPorts = new Dictionary<string, PumpFlowPort>(StringComparer.OrdinalIgnoreCase);
+		readonly Dictionary<string, InputPort> m_InputPorts = new Dictionary<string, InputPort>(StringComparer.OrdinalIgnoreCase);
 
 		public Ddk(string instrumentName = "Instrument")
 		{
@@ -63,10 +64,11 @@ namespace Mivotor.Chromeleon.HostStub
 			return InstrumentName;
 		}
 
-		/// <summary>Pump-flow ports: the port of the link "driver\port"; other port types are not offered.</summary>
+		/// <summary>The pump-flow port or input port of a link "driver\port"; other port types are not offered.</summary>
 		public IPort AllocatePort(IPortUsingDriver driver, PortTypes portType, string link)
 		{
-			return portType == PortTypes.chPORT_TYPE_PUMP_FLOWPATH ? GetPumpFlowPort(link) : null;
+			return portType == PortTypes.chPORT_TYPE_PUMP_FLOWPATH ? GetPumpFlowPort(link)
+				: portType == PortTypes.Input ? GetPort(m_InputPorts, link, () => new InputPort(link)) : (IPort)null;
 		}
 		#endregion
 
@@ -98,13 +100,18 @@ namespace Mivotor.Chromeleon.HostStub
 		/// <summary>The pump-flow port of a link "driver\port", made on first use (so a test can prepare it).</summary>
 		public PumpFlowPort GetPumpFlowPort(string link)
 		{
-			lock (m_PumpFlowPorts)
+			return GetPort(m_PumpFlowPorts, link, () => new PumpFlowPort(link));
+		}
+
+		static T GetPort<T>(Dictionary<string, T> ports, string link, Func<T> create)
+		{
+			lock (ports)
 			{
-				PumpFlowPort port;
-				if (!m_PumpFlowPorts.TryGetValue(link, out port))
+				T port;
+				if (!ports.TryGetValue(link, out port))
 				{
-					port = new PumpFlowPort(link);
-					m_PumpFlowPorts.Add(link, port);
+					port = create();
+					ports.Add(link, port);
 				}
 				return port;
 			}

@@ -1,6 +1,8 @@
 // Stand-in for the host's pump-flow port between a pump driver and detector drivers: the detector
 // side (IPumpFlowPort_User) reads the flow and receives pump messages; the pump side
-// (IPumpFlowPort_Provider), the host program or a test fires messages and sets the flow.
+// (IPumpFlowPort_Provider), the host program or a test fires messages and sets the flow. The host's
+// input port of a driver's digital input keeps its state and prints each change.
+using System;
 using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.Symbols;
 
@@ -62,6 +64,28 @@ namespace Mivotor.Chromeleon.HostStub
 		public void PreflightSetFlowRate(IRunContext runContext, float flowRate)
 		{
 			PreflightOnSetFlowRate?.Invoke(this, runContext, flowRate);
+		}
+	}
+
+	public class InputPort : IInputPort_Provider
+	{
+		public InputPort(string link)
+		{
+			Link = link;
+		}
+
+		public string Link { get; }
+
+		/// <summary>The last state the driver reported, or null before the first.</summary>
+		public bool? State { get; private set; }
+
+		public void Update(bool state)
+		{
+			if (State != state)
+			{
+				State = state;
+				Console.Out.WriteLine("[input port] " + Link + ": " + (state ? "on" : "off"));
+			}
 		}
 	}
 }

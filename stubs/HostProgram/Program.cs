@@ -1,6 +1,7 @@
 // The host stand-in's program: creates the stand-in Ddk and the driver for a config.xml (the V2
 // driver when its General/Generation is V2, otherwise V1), connects,
-// then runs typed lines from stdin until end of input or "quit":
+// then runs typed lines from stdin until end of input or "quit" (a failed connect prints "error: ..."
+// and ends with 1; a TTL input's or inject valve's input port prints each change of its state):
 //   list                          every symbol, properties with their values
 //   set <Dev.Prop> <value>        sets a property as the user does
 //   run <Dev.Cmd> [name=value ..] runs a command
@@ -9,6 +10,8 @@
 //   broadcast <name>              sends a run-state notification (Broadcast)
 //   wait <seconds>                lets the driver work
 //   points <Dev.Channel>          the points acquired since acquisition on
+//   pump <link> flow <value>      the linked pump sets its flow (pump side of the port "driver\port")
+//   pump <link> <message>         the linked pump sends a message (PumpFlowPort_MessageEN)
 //   audit                         the audit trail so far (its lines also print as they come)
 // The configuration program's part (WinForms, needs an X display):
 //   config <config.xml> <detector node>   the detector's configuration pages; OK saves the file
@@ -19,6 +22,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Mivotor.Chromeleon.DDK;
 using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.DDK.IC.Common.Driver;
 using Mivotor.Chromeleon.DDK.IC.CommonV2.Driver;
@@ -43,18 +47,29 @@ namespace Mivotor.Chromeleon.HostStub
             var ddk = new Ddk();
             // General/Generation V2 in the config starts the V2 driver.
             string configXml = File.ReadAllText(args[0]);
-            Action disconnect;
+            Action connect, disconnect;
             if (new ConfigManager(configXml).GetNodeValue(ConfigNode.General, "Generation", "V1") == "V2")
             {
                 var driverV2 = new IcDriverV2(ddk, configXml);
-                driverV2.Connect();
+                connect = driverV2.Connect;
                 disconnect = driverV2.Disconnect;
             }
             else
             {
                 var driver = new IcDriver(ddk, configXml);
-                driver.Connect();
+                connect = driver.Connect;
                 disconnect = driver.Disconnect;
+            }
+            try
+            {
+                connect();
+            }
+            catch (Exception exception)
+            {
+                Console.WriteLine("error: " + exception.Message);
+                // The link's thread ends with the driver.
+                disconnect();
+                return 1;
             }
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -120,6 +135,17 @@ namespace Mivotor.Chromeleon.HostStub
                     Console.WriteLine(points.Count + " points" + (points.Count == 0 ? string.Empty : string.Format(CultureInfo.InvariantCulture,
                         ", last at {0} ms: {1}", points.Last().Retention, points.Last().Data)));
                     break;
+                case "pump":
+                    PumpFlowPort port = ddk.GetPumpFlowPort(words[1]);
+                    if (words[2] == "flow")
+                    {
+                        port.SetFlowRate(float.Parse(words[3], CultureInfo.InvariantCulture));
+                    }
+                    else
+                    {
+                        port.FirePumpMessage((PumpFlowPort_MessageEN)Enum.Parse(typeof(PumpFlowPort_MessageEN), words[2], true));
+                    }
+                    break;
                 case "audit":
                     foreach (AuditEntry entry in ddk.AuditTrail.Entries)
                     {
@@ -161,6 +187,12 @@ namespace Mivotor.Chromeleon.HostStub
             var config = new ConfigManager(File.ReadAllText(file));
             var driver = new IcDriver(new Ddk(), config.ToString());
             bool save;
+            if (command == "download" && !File.Exists(argument))
+            {
+                // The configuration program hands over only files that exist.
+                Console.WriteLine("error: no file " + argument);
+                return 1;
+            }
             if (command == "download")
             {
                 driver.Connect();

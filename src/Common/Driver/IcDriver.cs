@@ -303,16 +303,26 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                     break;
                 case InputOutputKind.InjectValve:
                     m_SymbolGroups.Add(new OutputState(m_Ddk, m_Module, this, name, Table<OutputState.CommandKey>(block),
-                        CommonConstants.InjectValveStates, CommonConstants.LoadInjectHelpIds));
+                        CommonConstants.InjectValveStates, CommonConstants.LoadInjectHelpIds) { InputPort = AllocateInputPort(m_Ddk, this, m_Config, name) });
                     break;
                 case InputOutputKind.IntransitValve:
                     m_SymbolGroups.Add(new IntransitOutputState(m_Ddk, m_Module, this, name, Table<OutputState.CommandKey>(block),
-                        CommonConstants.InjectValve3States, CommonConstants.LoadInjectHelpIds));
+                        CommonConstants.InjectValve3States, CommonConstants.LoadInjectHelpIds) { InputPort = AllocateInputPort(m_Ddk, this, m_Config, name) });
                     break;
                 default:
-                    m_SymbolGroups.Add(new InputState(m_Ddk, m_Module, this, name, Table<InputState.CommandKey>(block)));
+                    m_SymbolGroups.Add(new InputState(m_Ddk, m_Module, this, name, Table<InputState.CommandKey>(block))
+                        { InputPort = AllocateInputPort(m_Ddk, this, m_Config, name) });
                     break;
             }
+        }
+
+        /// <summary>
+        /// The host's input port "module\device" of a TTL input or inject valve, which hands its
+        /// state on to the host (asked for as the pump flow link asks for its port).
+        /// </summary>
+        internal static IInputPort_Provider AllocateInputPort(IDDK ddk, IPortUsingDriver driver, ConfigManager config, string name)
+        {
+            return ddk.AllocatePort(driver, PortTypes.Input, config.ModuleName + "\\" + name) as IInputPort_Provider;
         }
 
         /// <summary>

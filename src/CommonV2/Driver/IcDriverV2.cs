@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Mivotor.Chromeleon.DDK.IC.Common;
+using Mivotor.Chromeleon.DDK.IC.Common.Driver;
 using Mivotor.Chromeleon.DDK.IC.CommonV2.Communication;
 using Mivotor.Chromeleon.Symbols;
 using ByteConverterHelper = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.ByteConverterHelper;
@@ -206,21 +207,41 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
 
         /// <summary>
         /// Connects: the emulator in simulation mode, otherwise the USB address the configuration
-        /// names; then reads every status with GetAll and starts the devices' connect tasks, the
-        /// detectors' trends (their timers read the data) and the pump flow links.
+        /// names (falling back to the emulator when it does not open); then reads every status with
+        /// GetAll and starts the devices' connect tasks, the detectors' trends (their timers read the
+        /// data) and the pump flow links.
         /// </summary>
         public void Connect()
         {
-            IDataProvider dataProvider = m_Config.IsSimulationMode
-                ? new Emulator(m_SymbolGroups, m_Config.UsbAddress, m_Config.ModuleName)
-                : (IDataProvider)new UsbDataProvider(m_Config.UsbAddress, m_Config.ModuleName);
+            if (!m_Config.IsSimulationMode)
+            {
+                var usb = new UsbDataProvider(m_Config.UsbAddress, m_Config.ModuleName);
+                // The USB library's Open finds no device without failing; then the link is not open.
+                if (Open(usb) && usb.IsOpenUsb())
+                {
+                    ConnectDevices();
+                    return;
+                }
+                m_Communication.Close();
+                m_Communication.Dispose();
+                AuditMessage(AuditLevel.Warning, "The instrument link did not open; the module runs in simulation mode.");
+            }
+            if (Open(new Emulator(m_SymbolGroups, m_Config.UsbAddress, m_Config.ModuleName)))
+            {
+                ConnectDevices();
+            }
+        }
+
+        private bool Open(IDataProvider dataProvider)
+        {
             m_Communication = new UsbCommunication(this, dataProvider);
             // The emulator's GetAll and the reply dispatch both need the groups' status commands.
             m_Communication.UpdateStatusCommandCollection();
-            if (!m_Communication.Open())
-            {
-                return;
-            }
+            return m_Communication.Open();
+        }
+
+        private void ConnectDevices()
+        {
             // Queued commands and polling wait for the end of a GetAll, so it cannot be queued.
             m_Communication.Execute(FirmwareCommand.CreateCommand(UsbCommunication.MultiplePacketsCommands[MultiplePacketsType.GetAll]));
 
@@ -341,7 +362,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
         {
             if (kind == InputOutputKind.TtlInput)
             {
-                m_SymbolGroups.Add(new InputState(m_Ddk, m_Module, this, name, Table(block, s_InputKeys)));
+                m_SymbolGroups.Add(new InputState(m_Ddk, m_Module, this, name, Table(block, s_InputKeys))
+                    { InputPort = IcDriver.AllocateInputPort(m_Ddk, this, m_Config, name) });
                 return;
             }
 
@@ -354,6 +376,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
             else
             {
                 output.InjectValveDevice = true;
+                output.InputPort = IcDriver.AllocateInputPort(m_Ddk, this, m_Config, name);
                 output.StateText = CommonConstants.InjectValve3States;
                 output.CommandHelpText = CommonConstants.LoadInjectHelpIds;
             }
