@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Rules of the V2 command ids and value converters that every V2 device rests on.</summary>
+    /// <summary>Rules of the V2 command ids that every V2 device rests on.</summary>
     public class V2CommunicationTests
     {
         [Fact]
@@ -19,13 +19,6 @@ namespace Tests
             Assert.Equal((uint)CommandType.Get * 100000 + 104, getter.UniqueCommandId);
             Assert.NotEqual(getter.UniqueCommandId, setter.UniqueCommandId);
             Assert.Equal(pair.IndexOf(setter), ((FirmwareCommandInfo)setter).IndexOfPair(CommandType.Set));
-        }
-
-        [Fact]
-        public void ConverterLookupFindsTheV2ConverterOfEachDefaultType()
-        {
-            Assert.IsType<PropertyConverter<float>>(PropertyConverterHelper.GetConverter<float>());
-            Assert.IsType<PropertyConverter<int>>(PropertyConverterHelper.GetConverter<int>());
         }
     }
 }

@@ -1,3 +1,3 @@
-// Build shims (host-api.md §7): bare AuditLevel clashes with System.ServiceModel.AuditLevel, and files importing only CmHelpers write UnitConversion.PhysUnitEnum.
+// AuditLevel alone would also name System.ServiceModel.AuditLevel; files that import only CmHelpers write UnitConversion.PhysUnitEnum.
 global using AuditLevel = Mivotor.Chromeleon.Symbols.AuditLevel;
 global using UnitConversion = CmHelpers.UnitConversion;

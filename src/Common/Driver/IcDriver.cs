@@ -26,9 +26,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
     /// </remarks>
     public class IcDriver : ICommunicationProvider, ICommunicationContext, IPortUsingDriver, ILogger
     {
-        private enum InputOutputKind { Relay, InjectValve, IntransitValve, TtlInput }
+        internal enum InputOutputKind { Relay, InjectValve, IntransitValve, TtlInput }
 
-        private static readonly Tuple<string, InputOutputKind>[] s_InputsOutputs =
+        internal static readonly Tuple<string, InputOutputKind>[] InputsOutputs =
         {
             Tuple.Create("Relay_1", InputOutputKind.Relay),
             Tuple.Create("Relay_2", InputOutputKind.Relay),
@@ -39,7 +39,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
         };
 
         // Minimum, maximum and default temperature.
-        private static readonly IDictionary<ConfigNode, double[]> s_TemperatureRanges = new Dictionary<ConfigNode, double[]>
+        internal static readonly IDictionary<ConfigNode, double[]> TemperatureRanges = new Dictionary<ConfigNode, double[]>
         {
             { ConfigNode.CellHeater, new[] { 15.0, 60.0, 35.0 } },
             { ConfigNode.Column_TC, new[] { 5.0, 85.0, 30.0 } },
@@ -57,8 +57,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                                      CalibrationId.Range3, CalibrationId.Range4, CalibrationId.DAC } },
         };
 
-        private static readonly double[] s_QdDataCollectionRates = { 1, 2, 5, 10, 20, 25, 50, 100 };
-        private static readonly int s_TrendPrecision = 3;
+        internal static readonly double[] QdDataCollectionRates = { 1, 2, 5, 10, 20, 25, 50, 100 };
+        internal static readonly int TrendPrecision = 3;
         private static readonly int s_DownloadBlockSize = 1024;
         private static readonly string s_DemoFileExtension = ".ICS4000";
 
@@ -127,7 +127,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
             {
                 if (m_Config.IsChecked(ConfigNode.Option, temperature.Key, false))
                 {
-                    double[] range = s_TemperatureRanges[temperature.Key];
+                    double[] range = TemperatureRanges[temperature.Key];
                     // No emulator reads the ready delta, so it has no firmware command.
                     var parameters = new TemperatureParameters(Table<TemperatureOption>(temperature.Value, TemperatureOption.ReadyDelta),
                         range[0], range[1], range[2], temperature.Key.ToString());
@@ -135,12 +135,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                 }
             }
 
-            for (int i = 0; i < s_InputsOutputs.Length; i++)
+            for (int i = 0; i < InputsOutputs.Length; i++)
             {
-                string name = s_InputsOutputs[i].Item1;
+                string name = InputsOutputs[i].Item1;
                 if (SharedHelper.IsTrue(m_Config.GetNodeValue(ConfigNode.Option, name, ConfigNode.Checked.ToString(), CommonConstants.False)))
                 {
-                    CreateInputOutput(name, s_InputsOutputs[i].Item2, FirmwareIds.InputsOutputs + FirmwareIds.InputOutputSize * i);
+                    CreateInputOutput(name, InputsOutputs[i].Item2, FirmwareIds.InputsOutputs + FirmwareIds.InputOutputSize * i);
                 }
             }
         }
@@ -187,15 +187,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
             {
                 group.DoTasksAfterConnect();
             }
-            foreach (var detector in m_Detectors)
-            {
-                IList<ConfigNode> channels = DetectorConstants.DetectorConfigNodes[detector.Value];
-                string unit = m_Config.GetNodeValue(ConfigNode.Detectors, detector.Value, channels[1], ConfigNode.Unit,
-                    DetectorConstants.ChannelsDefault[channels[1]].Unit);
-                detector.Key.InitializeTrend(m_Ddk, detector.Key.Device, m_Config.GetDetectorTrendFunction(detector.Value),
-                    m_Config.GetDetectorTrendSeconds(detector.Value), s_TrendPrecision, unit, null);
-                PumpFlowPortUserHelper.AddPumpFlowPortUserDevice(m_PumpFlowPortUsers, detector.Key);
-            }
+            StartTrendsAndPumpLinks(m_Detectors, m_Config, m_PumpFlowPortUsers, (detector, function, seconds, unit) =>
+                detector.InitializeTrend(m_Ddk, detector.Device, function, seconds, TrendPrecision, unit, null));
             Log.Init(this);
             m_Connected = true;
         }
@@ -222,6 +215,23 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                 group.Dispose();
             }
             Log.Init();
+        }
+
+        /// <summary>
+        /// Starts each detector's trend in the unit of its second channel (its timer reads the data)
+        /// and its pump flow link.
+        /// </summary>
+        internal static void StartTrendsAndPumpLinks<T>(IDictionary<T, ConfigNode> detectors, ConfigManager config,
+            List<IIcPumpFlowPortUser> pumpFlowPortUsers, Action<T, TrendFunction, int, string> initializeTrend) where T : IIcPumpFlowPortUser
+        {
+            foreach (var detector in detectors)
+            {
+                IList<ConfigNode> channels = DetectorConstants.DetectorConfigNodes[detector.Value];
+                string unit = config.GetNodeValue(ConfigNode.Detectors, detector.Value, channels[1], ConfigNode.Unit,
+                    DetectorConstants.ChannelsDefault[channels[1]].Unit);
+                initializeTrend(detector.Key, config.GetDetectorTrendFunction(detector.Value), config.GetDetectorTrendSeconds(detector.Value), unit);
+                PumpFlowPortUserHelper.AddPumpFlowPortUserDevice(pumpFlowPortUsers, detector.Key);
+            }
         }
 
         private SerialPortParameters GetSerialPortParameters()
@@ -267,7 +277,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                 qd.CellControlOptions = new List<string>(QDConstants.QDCellControlOptions);
                 PrepareDetector(qd, block);
                 qd.Create(name, createAnalogOut, analogOut, calibrations,
-                    new DetectorParams(s_QdDataCollectionRates, 5.0, QDConstants.QDModuleDataCollectionRate));
+                    new DetectorParams(QdDataCollectionRates, 5.0, QDConstants.QDModuleDataCollectionRate));
                 detector = qd;
             }
             else

@@ -24,37 +24,17 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
     /// config.xml (element names are ConfigNode names where one exists): General holds the module
     /// name, the simulation mode and Connection/UsbAddress; Detectors holds CD, CD2, ED, ED2 and QD;
     /// Option holds the temperature devices (CellHeater, Column_TC, Compartment_TC), the relays,
-    /// valves and TTL inputs of s_InputsOutputs, Cartridge and Suppressor (Andromeda true for the
+    /// valves and TTL inputs of IcDriver.InputsOutputs, Cartridge and Suppressor (Andromeda true for the
     /// Andromeda block), each present when its Checked is true.
     /// </remarks>
     public class IcDriverV2 : ICommunicationProvider, ICommunicationContext, IPortUsingDriver, IErrorContext
     {
-        private enum InputOutputKind { Relay, InjectValve, TtlInput }
-
-        private static readonly Tuple<string, InputOutputKind>[] s_InputsOutputs =
-        {
-            Tuple.Create("Relay_1", InputOutputKind.Relay),
-            Tuple.Create("Relay_2", InputOutputKind.Relay),
-            Tuple.Create("InjectValve_1", InputOutputKind.InjectValve),
-            Tuple.Create("InjectValve_2", InputOutputKind.InjectValve),
-            Tuple.Create("TTL_Input_1", InputOutputKind.TtlInput),
-            Tuple.Create("TTL_Input_2", InputOutputKind.TtlInput),
-        };
-
         private static readonly string s_Cartridge = "Cartridge";
         private static readonly string s_Suppressor = "Suppressor";
         private static readonly string s_Andromeda = "Andromeda";
 
         // The hardware options the module reports, in the order of their ids.
         private static readonly ConfigNode[] s_HardwareOptions = { ConfigNode.CellHeater, ConfigNode.Column_TC, ConfigNode.Compartment_TC };
-
-        // Minimum, maximum and default temperature.
-        private static readonly IDictionary<ConfigNode, double[]> s_TemperatureRanges = new Dictionary<ConfigNode, double[]>
-        {
-            { ConfigNode.CellHeater, new[] { 15.0, 60.0, 35.0 } },
-            { ConfigNode.Column_TC, new[] { 5.0, 85.0, 30.0 } },
-            { ConfigNode.Compartment_TC, new[] { 10.0, 40.0, 30.0 } },
-        };
 
         private static readonly CalibrationId[] s_TemperatureCalibrations = { CalibrationId.Temperature, CalibrationId.Temperature2,
             CalibrationId.CoefficientLow, CalibrationId.CoefficientHigh, CalibrationId.OffsetLow, CalibrationId.OffsetHigh };
@@ -134,9 +114,6 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
             { InputState.CommandKey.InputCtrlFunc, s_Int },
         };
 
-        private static readonly double[] s_QdDataCollectionRates = { 1, 2, 5, 10, 20, 25, 50, 100 };
-        private static readonly int s_TrendPrecision = 3;
-
         private readonly IDDK m_Ddk;
         private readonly ConfigManager m_Config;
         private readonly IDevice m_Module;
@@ -169,7 +146,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
             {
                 if (m_Config.IsChecked(ConfigNode.Option, temperature.Key, false))
                 {
-                    double[] range = s_TemperatureRanges[temperature.Key];
+                    double[] range = IcDriver.TemperatureRanges[temperature.Key];
                     var device = new TemperatureDevice(this, new TemperatureParameters(Table(temperature.Value, s_TemperatureKeys),
                         range[0], range[1], range[2], temperature.Key.ToString()));
                     device.Create(ddk, m_Module, temperature.Key.ToString(), string.Empty);
@@ -181,11 +158,11 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
                 }
             }
 
-            for (int i = 0; i < s_InputsOutputs.Length; i++)
+            for (int i = 0; i < IcDriver.InputsOutputs.Length; i++)
             {
-                if (IsOptionChecked(s_InputsOutputs[i].Item1))
+                if (IsOptionChecked(IcDriver.InputsOutputs[i].Item1))
                 {
-                    CreateInputOutput(s_InputsOutputs[i].Item1, s_InputsOutputs[i].Item2, FirmwareIds.InputsOutputs + FirmwareIds.InputOutputSize * i);
+                    CreateInputOutput(IcDriver.InputsOutputs[i].Item1, IcDriver.InputsOutputs[i].Item2, FirmwareIds.InputsOutputs + FirmwareIds.InputOutputSize * i);
                 }
             }
 
@@ -249,15 +226,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
             {
                 group.DoTasksAfterConnect();
             }
-            foreach (var detector in m_Detectors)
-            {
-                IList<ConfigNode> channels = DetectorConstants.DetectorConfigNodes[detector.Value];
-                string unit = m_Config.GetNodeValue(ConfigNode.Detectors, detector.Value, channels[1], ConfigNode.Unit,
-                    DetectorConstants.ChannelsDefault[channels[1]].Unit);
-                detector.Key.InitializeTrend(m_Ddk, detector.Key.Device, m_Config.GetDetectorTrendFunction(detector.Value),
-                    m_Config.GetDetectorTrendSeconds(detector.Value), s_TrendPrecision, unit, null);
-                PumpFlowPortUserHelper.AddPumpFlowPortUserDevice(m_PumpFlowPortUsers, detector.Key);
-            }
+            IcDriver.StartTrendsAndPumpLinks(m_Detectors, m_Config, m_PumpFlowPortUsers, (detector, function, seconds, unit) =>
+                detector.InitializeTrend(m_Ddk, detector.Device, function, seconds, IcDriver.TrendPrecision, unit, null));
             m_Connected = true;
         }
 
@@ -314,7 +284,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
                 qd.CommandsData = Table(block + FirmwareIds.DeviceCommands, s_QdKeys);
                 qd.CellControlOptions = new List<string>(QDConstants.QDCellControlOptions);
                 PrepareDetector(qd, block, channels);
-                qd.Create(name, new DetectorParams(s_QdDataCollectionRates, 5.0, QDConstants.QDModuleDataCollectionRate));
+                qd.Create(name, new DetectorParams(IcDriver.QdDataCollectionRates, 5.0, QDConstants.QDModuleDataCollectionRate));
                 var calibration = new QdCalibration(m_Ddk, this, qd.Device, calibrations)
                 {
                     OffsetSlopeCommandName = QdCalibration.OffsetSlope,
@@ -358,17 +328,20 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
             detector.AddPumpDeviceNameProperty = true;
         }
 
-        private void CreateInputOutput(string name, InputOutputKind kind, int block)
+        /// <summary>
+        /// Both of V1's valve kinds are inject valves here: their actual state shows the transit.
+        /// </summary>
+        private void CreateInputOutput(string name, IcDriver.InputOutputKind kind, int block)
         {
-            if (kind == InputOutputKind.TtlInput)
+            if (kind == IcDriver.InputOutputKind.TtlInput)
             {
                 m_SymbolGroups.Add(new InputState(m_Ddk, m_Module, this, name, Table(block, s_InputKeys))
                     { InputPort = IcDriver.AllocateInputPort(m_Ddk, this, m_Config, name) });
                 return;
             }
 
-            var output = new OutputState(this, Table(block, kind == InputOutputKind.Relay ? s_RelayKeys : s_ValveKeys));
-            if (kind == InputOutputKind.Relay)
+            var output = new OutputState(this, Table(block, kind == IcDriver.InputOutputKind.Relay ? s_RelayKeys : s_ValveKeys));
+            if (kind == IcDriver.InputOutputKind.Relay)
             {
                 output.StateText = CommonConstants.RelayOpenClosedStates;
                 output.CommandHelpText = CommonConstants.RelayOpenClosedHelpIds;
