@@ -23,12 +23,6 @@ namespace Mivotor.Chromeleon.HostStub
 		public string InstrumentName { get; }
 		public AuditTrail AuditTrail { get; } = new AuditTrail();
 
-		/// <summary>The top-level devices (channels and sub-devices are under their owners).</summary>
-		public IEnumerable<Device> Devices
-		{
-			get { return m_Devices.Cast<Device>(); }
-		}
-
 		#region IDDK
 		public IDevice CreateDevice(string name, string helpText)
 		{

@@ -4,7 +4,6 @@
 // input port of a driver's digital input keeps its state and prints each change.
 using System;
 using Mivotor.Chromeleon.DDK;
-using Mivotor.Chromeleon.Symbols;
 
 namespace Mivotor.Chromeleon.HostStub
 {
@@ -13,11 +12,9 @@ namespace Mivotor.Chromeleon.HostStub
 		/// <param name="link">"driver\port"; the pump device name is the port part.</param>
 		public PumpFlowPort(string link)
 		{
-			Link = link;
 			PumpDeviceName = link.Substring(link.LastIndexOf('\\') + 1);
 		}
 
-		public string Link { get; }
 		public string PumpDeviceName { get; set; }
 		public float FlowRate { get; private set; }
 		public bool VirtualMode { get; set; }
@@ -58,12 +55,6 @@ namespace Mivotor.Chromeleon.HostStub
 		{
 			FlowRate = flowRate;
 			OnSetFlowRate?.Invoke(this, flowRate);
-		}
-
-		/// <summary>Pump side: setting the flow to flowRate is checked (raises PreflightOnSetFlowRate).</summary>
-		public void PreflightSetFlowRate(IRunContext runContext, float flowRate)
-		{
-			PreflightOnSetFlowRate?.Invoke(this, runContext, flowRate);
 		}
 	}
 

@@ -1,7 +1,7 @@
 // Stand-in for the host's symbols: the concrete symbol, property, struct, parameter and command
 // classes behind ISymbol, IIntProperty/IDoubleProperty/IStringProperty, IStruct, IParameter and
-// ICommand. The driver stores values with Update; the host sets them with Set/SetFromHost (which
-// raise OnSetProperty) and checks them with Preflight/PreflightFromHost (OnPreflightSetProperty).
+// ICommand. The driver stores values with Update; the host sets them with SetFromHost (which
+// raises OnSetProperty) and checks them with PreflightFromHost (OnPreflightSetProperty).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -266,18 +266,6 @@ namespace Mivotor.Chromeleon.HostStub
 			Value = newValue;
 		}
 
-		/// <summary>Host side: the user or a program sets the value (raises OnSetProperty).</summary>
-		public void Set(int? newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaiseSet(new SetIntPropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
-		}
-
-		/// <summary>Host side: setting the value is checked (raises OnPreflightSetProperty).</summary>
-		public void Preflight(int? newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaisePreflightSet(new SetIntPropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
-		}
-
 		protected override SetPropertyEventArgs CreateArgs(string text, IRunContext runContext, RetentionTime time)
 		{
 			return new SetIntPropertyEventArgs(this, runContext, time, ((TypeInt)DataType).Parse(text));
@@ -302,16 +290,6 @@ namespace Mivotor.Chromeleon.HostStub
 			Value = newValue;
 		}
 
-		public void Set(double? newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaiseSet(new SetDoublePropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
-		}
-
-		public void Preflight(double? newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaisePreflightSet(new SetDoublePropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
-		}
-
 		protected override SetPropertyEventArgs CreateArgs(string text, IRunContext runContext, RetentionTime time)
 		{
 			return new SetDoublePropertyEventArgs(this, runContext, time, ((TypeDouble)DataType).Parse(text));
@@ -334,16 +312,6 @@ namespace Mivotor.Chromeleon.HostStub
 		public void Update(string newValue)
 		{
 			Value = newValue;
-		}
-
-		public void Set(string newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaiseSet(new SetStringPropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
-		}
-
-		public void Preflight(string newValue, IRunContext runContext = null, RetentionTime time = null)
-		{
-			RaisePreflightSet(new SetStringPropertyEventArgs(this, runContext ?? Ddk.ManualContext(), time ?? new RetentionTime(), newValue));
 		}
 
 		protected override SetPropertyEventArgs CreateArgs(string text, IRunContext runContext, RetentionTime time)

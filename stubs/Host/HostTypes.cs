@@ -25,7 +25,6 @@ namespace Mivotor.Chromeleon.HostStub
 		public int Maximum { get; set; }
 		public string Unit { get; set; }
 		public bool NamedValuesOnly { get; set; }
-		public IList<KeyValuePair<string, int>> NamedValues { get { return m_NamedValues; } }
 
 		public void AddNamedValue(string name, int value)
 		{
@@ -92,7 +91,6 @@ namespace Mivotor.Chromeleon.HostStub
 		public double Maximum { get; set; }
 		public int Digits { get; set; }
 		public string Unit { get; set; }
-		public IList<KeyValuePair<string, double>> NamedValues { get { return m_NamedValues; } }
 
 		public void AddNamedValue(string name, double value)
 		{

@@ -123,17 +123,14 @@ namespace Mivotor.Chromeleon.Symbols
 
 	public enum GradientCurve
 	{
-		Linear,
 	}
 
 	public enum LicenseFeature
 	{
-		None,
 	}
 
 	public enum FractionTriggerReason
 	{
-		None,
 	}
 	#endregion
 
@@ -443,11 +440,6 @@ namespace Mivotor.Chromeleon.Symbols
 	{
 		public RetentionTime()
 		{
-		}
-
-		public RetentionTime(int hundredthSeconds)
-		{
-			HundredthSeconds = hundredthSeconds;
 		}
 
 		public int HundredthSeconds { get; set; }
