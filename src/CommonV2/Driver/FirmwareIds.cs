@@ -50,7 +50,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
         public const ushort TemperatureCalibrationCommands = 100;
 
         /// <summary>
-        /// Relays, valves and TTL inputs: InputOutputSize ids each, in the order of IcDriverV2's list.
+        /// Relays, valves and TTL inputs: InputOutputSize ids each, in the order of IcDriver's list.
         /// </summary>
         public const ushort InputsOutputs = 7000;
         public const ushort InputOutputSize = 10;
