@@ -57,6 +57,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                                      CalibrationId.Range3, CalibrationId.Range4, CalibrationId.DAC } },
         };
 
+        internal static readonly string LinkNotOpen = "The instrument link did not open; the module runs in simulation mode.";
         internal static readonly double[] QdDataCollectionRates = { 1, 2, 5, 10, 20, 25, 50, 100 };
         internal static readonly int TrendPrecision = 3;
         private static readonly int s_DownloadBlockSize = 1024;
@@ -174,7 +175,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
                 }
                 if (!real)
                 {
-                    AuditMessage(AuditLevel.Warning, "The instrument link did not open; the module runs in simulation mode.");
+                    AuditMessage(AuditLevel.Warning, LinkNotOpen);
                 }
             }
             if (!real)

@@ -201,7 +201,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Driver
                 }
                 m_Communication.Close();
                 m_Communication.Dispose();
-                AuditMessage(AuditLevel.Warning, "The instrument link did not open; the module runs in simulation mode.");
+                AuditMessage(AuditLevel.Warning, IcDriver.LinkNotOpen);
             }
             if (Open(new Emulator(m_SymbolGroups, m_Config.UsbAddress, m_Config.ModuleName)))
             {
