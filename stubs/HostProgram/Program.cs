@@ -184,15 +184,15 @@ namespace Mivotor.Chromeleon.HostStub
         /// <summary>The configuration program: the driver answers the dialogs' requests.</summary>
         private static int Configure(string command, string file, string argument)
         {
-            var config = new ConfigManager(File.ReadAllText(file));
-            var driver = new IcDriver(new Ddk(), config.ToString());
-            bool save;
             if (command == "download" && !File.Exists(argument))
             {
                 // The configuration program hands over only files that exist.
                 Console.WriteLine("error: no file " + argument);
                 return 1;
             }
+            var config = new ConfigManager(File.ReadAllText(file));
+            var driver = new IcDriver(new Ddk(), config.ToString());
+            bool save;
             if (command == "download")
             {
                 driver.Connect();
