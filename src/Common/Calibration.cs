@@ -104,6 +104,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             {
                 // A value supplied with the command wins; otherwise the property's current value
                 // is used.
+                calibrationValue = 0;
                 IDoubleParameterValue val = arguments.ParameterValue(arguments.Command.FindParameter(ParameterList[count].Name)) as IDoubleParameterValue;
                 if(val == null)
                 {
@@ -222,7 +223,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                     return new FirmwareCalibrationData()
                     {
                         Values = ValueProperty.Select(item => (float)item.Value.Value).ToList(),
-                        Date = DateTimeHelper.GetFirmwareDateTimeOffsetMinutesAcceptDefaultDate(DateProperty.Value)
+                        Date = DateTimeHelper.GetFirmwareDateTimeOffsetMinutesAcceptDefaultDate(args.NewValue)
                     };
                 }
             }
