@@ -27,9 +27,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         public bool CanExecuteCommand(Command command)
         {
             // Needs a permitted list. With the three-argument constructor PermittedCommands is
-            // null, and Enumerable.Contains throws ArgumentNullException. The id is cast to uint
+            // null, and no command is permitted. The id is cast to uint
             // to match the list.
-            return PermittedCommands.Contains((uint)command.CmdId);
+            return PermittedCommands != null && PermittedCommands.Contains((uint)command.CmdId);
         }
 
     }
