@@ -1004,7 +1004,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         /// </summary>
         private void StartThread()
         {
-            if (m_Thread == null)
+            if (m_Thread == null || (m_Thread.ThreadState & System.Threading.ThreadState.Stopped) != 0)
             {
                 CreateThread();
             }
