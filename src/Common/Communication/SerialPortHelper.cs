@@ -41,6 +41,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         public static void CreateVirtualCommunication(ICommunicationContext communicationContext, IEnumerable<ISymbolGroup> symbolGroups, ref ICommunication communication,
             ref bool previousRealCommunicationExisted)
         {
+            CloseCommunication(ref communication, ref previousRealCommunicationExisted);
+
             //Create a new driver interface implementation using simulator as a data provider.
             IDataProvider dataProvider = new Emulator(symbolGroups);
             // The Emulator is built from symbolGroups and stands in for the serial port; the
