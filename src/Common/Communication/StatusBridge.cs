@@ -56,10 +56,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                 throw new InvalidOperationException("StatusBridge not initialized");
             }
 
-            // The out argument replaces m_Value, so afterwards DataSize is the length of the
-            // converted array.
-            if (ByteConverterHelper.TryConvertToValue(data, out m_Value))
+            // On success the converted array replaces m_Value, so afterwards DataSize is the length
+            // of the converted array.
+            char[] converted;
+            if (ByteConverterHelper.TryConvertToValue(data, out converted))
             {
+                m_Value = converted;
                 // Trailing NUL padding is dropped: "AB\0\0" becomes "AB".
                 var value = new string(m_Value).TrimEnd(new char[] { '\0' });
 
