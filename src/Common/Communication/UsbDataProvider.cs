@@ -121,9 +121,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                 if (temp == 0)
                 {
                     // Counting from 0 with a > test, the 12th consecutive empty read returns after
-                    // 11 waits, without assigning bytes.
+                    // 11 waits, reporting the bytes read so far.
                     if (timeOutCount > s_ReadMax)
                     {
+                        bytes = totalBytesRead;
                         return;
                     }
                     UsbTcp.WaitForIO(s_WaitForIO);
