@@ -778,7 +778,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
 
                 // Polarity 1 also sends an autozero, but only when the autozero command exists.
                 if ((short)DriverHelper.GetNewValue<int>(args) == 1
-                    && SymbolsData.ContainsKey(AutozeroCommand)) {
+                    && AutozeroCommand != null && SymbolsData.ContainsKey(AutozeroCommand)) {
                     Communication.Execute(Command.CreateOneWayCommand(SymbolsData[AutozeroCommand].Setter));
                 }
             }
