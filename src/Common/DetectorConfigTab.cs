@@ -738,7 +738,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         private void GetVirtualModeFilesCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // RunWorkerCompleted is raised on the UI thread, so the combo box can be bound here.
-            if (e.Cancelled == false)
+            if (e.Cancelled == false && e.Error == null)
             {
                 if (e.Result != null)
                 {
