@@ -1971,7 +1971,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 
 
 			/// <summary>
-			/// A state of 0, or no value, records the newest sample's time for terminateStore.
+			/// A state of 0, or no value, records the newest sample's time and lets terminateStore
+			/// end the run; any other state lets the next run go on.
 			/// </summary>
 			void OnAcqStatusChanged(SetPropertyEventArgs args)
 			{
@@ -1980,6 +1981,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 					if (m_Channel.AcquisitionStateProperty.Value.GetValueOrDefault() == 0)
 					{
 						AcqOffTime = AbsoluteTime;
+						Terminate = true;
+					}
+					else
+					{
+						Terminate = false;
 					}
 				}
 			}
