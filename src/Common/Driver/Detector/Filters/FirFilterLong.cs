@@ -216,6 +216,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
             long sum = Taps.Aggregate(0L, (currentSum, nextValue) => currentSum + nextValue);
             // Truncated to long: a tap sum of 10 at gain 3 gives a scale of 3, not 3.33.
             m_Scale = (long)(sum/Gain);
+            // A zero scale (taps summing to zero, or to less than the gain) leaves the sum unscaled.
+            if (m_Scale == 0)
+            {
+                m_Scale = 1;
+            }
         }
     }
 }
