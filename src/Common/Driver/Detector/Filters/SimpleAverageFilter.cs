@@ -85,7 +85,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
         {
             m_Points.Add(point);
 
-            if (m_Points.Count == BunchWidth)
+            if (m_Points.Count >= BunchWidth)
             {
                 // Averaged as double, so values beyond 2^53 lose precision. Math.Round rounds
                 // midpoints to even: 1 and 2 give 2, and 2 and 3 also give 2.
