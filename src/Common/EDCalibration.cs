@@ -265,6 +265,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// </summary>
         private void UpdatepHCalibrationResult()
         {
+            if (this.pHCalibrationResultProperty == null)
+            {
+                return;
+            }
             short result = 0;
             // The read is two bytes long to match the short the firmware returns for the result
             // code.
@@ -280,7 +284,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             get
             {
                 // True only for code 2. An offset failure (1) leaves this false.
-                return this.pHCalibrationResultProperty.Value == (int)pHCalibrationResult.SlopeFailed;
+                return this.pHCalibrationResultProperty != null && this.pHCalibrationResultProperty.Value == (int)pHCalibrationResult.SlopeFailed;
             }
         }
 
@@ -289,7 +293,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             get
             {
                 // True only for code 1. The slope preflight reads this to decide whether to warn.
-                return this.pHCalibrationResultProperty.Value == (int)pHCalibrationResult.OffsetFailed;
+                return this.pHCalibrationResultProperty != null && this.pHCalibrationResultProperty.Value == (int)pHCalibrationResult.OffsetFailed;
             }
         }
         #endregion
