@@ -1155,7 +1155,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 DetectorNode,
                 totalSignalSource,
                 ConfigNode.Factor,
-                DetectorConstants.ChannelsDefault[signalSource].Factor.ToString(CultureInfo.InvariantCulture)),
+                DetectorConstants.ChannelsDefault[totalSignalSource].Factor.ToString(CultureInfo.InvariantCulture)),
                 CultureInfo.InvariantCulture);
             // Same decimal round-trip as the main factor. Both factors are divided by
             // UnitConversionFactor because the stored signal values are scaled by it in
