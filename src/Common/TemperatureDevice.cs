@@ -467,7 +467,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
       // registered in PropertiesData.
       Communication.Execute(Command.CreateOneWayCommand(PropertiesData[args.Property].Setter, args, PropertiesData[args.Property].PropertyConverter));
 
-      if (args.Property == TemperatureSetProperty)
+      if (args.Property == TemperatureSetProperty && ModeProperty != null)
       {
         // Writing a set point also switches the module on, so a new set point takes effect even
         // while the module is off.
