@@ -69,7 +69,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                     return new FirmwareCalibrationData
                     {
                         Values = ValueProperty.Select(item => (float)item.Value.GetValueOrDefault()).ToList(),
-                        Date = DateTimeHelper.GetFirmwareDateTimeOffsetMinutesAcceptDefaultDate(DateProperty.Value)
+                        Date = DateTimeHelper.GetFirmwareDateTimeOffsetMinutesAcceptDefaultDate(datePropertyArguments.NewValue)
                     };
                 }
             }
