@@ -199,7 +199,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
 
                             callbackEvent.Set();
                         }
-                        , CallbackTime.AfterReceived));
+                        , CallbackTime.AfterReceived)
+                        , !disconnectCommand);
                 }
                 else
                 {
@@ -781,7 +782,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                                 // BitConverter.ToString uses three characters per byte except the
                                 // last, so 32 characters show the first 11 bytes.
                                 Context.AuditMessage(Symbols.AuditLevel.Message, string.Format(CultureInfo.CurrentCulture, Error.InvalidPacketDelimiter, totalBytes / 16, totalBytes % 16, BitConverter.ToString(byteArray).Substring(0, Math.Min(s_MaxBytesLogged, byteArray.Length))));
-                                return true;
+                                return false;
                             }
                         }
                         else if (bytesRead != 0u)
@@ -1265,9 +1266,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
         private void CheckBlockingExecution(IFirmwareCommand command)
         {
             // Multi-packet and firmware download commands clear m_CanExecuteCommand before
-            // sending. It is set again only by the end-of-multiple marker or by the response to
-            // the end-download command, so queued commands and polling are held for the whole
-            // sequence.
+            // sending. It is set again by the end-of-multiple marker, by the response to the
+            // end-download command, or when reading a multi-packet response ends early, so queued
+            // commands and polling are held for the whole sequence.
             if (BlockingExecutionCommand(command))
             {
                 // Block the execution of commands until we get all the packets.
@@ -1346,6 +1347,14 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                                         if (StopTask || m_ThreadStopEvent.WaitOne(0)) // Exit loop, when this thread is stopping
                                         {
                                             break;
+                                        }
+                                    }
+                                    if (!m_CanExecuteCommand)
+                                    {
+                                        m_CanExecuteCommand = true;
+                                        if (IsGetAllCommand(command))
+                                        {
+                                            m_GetAllDone = true;
                                         }
                                     }
                                     packetBytes = null;
