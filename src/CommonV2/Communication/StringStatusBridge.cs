@@ -65,8 +65,9 @@ internal class StringStatusBridge : IStatusBridge
 
         
         // When conversion fails, the property is left unchanged.
-        if (ByteConverterHelper.TryConvertToValue(bytes, out m_Chars))
+        if (ByteConverterHelper.TryConvertToValue(bytes, out char[] chars))
         {
+            m_Chars = chars;
             var result = Helper.GetTextTrimmedZeroTerminated(m_Chars);
 
             // An IStringProperty is updated in place. Any other property type receives the string
