@@ -278,8 +278,9 @@ public class UsbDataProvider : IDataProvider,IDisposable
                 {
                     //timeout
                     m_Stopwatch.Stop();
-                    // On timeout, Read returns without assigning bytes. Callers get the elapsed
-                    // time but not the count received so far.
+                    // On timeout, Read sets bytes to the count received so far and returns the
+                    // elapsed time.
+                    bytes = totalRead;
                     return m_Stopwatch.ElapsedMilliseconds;
                 }
 
