@@ -58,9 +58,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		{
 			get
 			{
-				// Requires the result property, which stays null when CommandsData has no result
-				// id; reading this flag then throws.
-				int? value = pHCalibrationResultProperty.Value;
+				// The result property stays null when CommandsData has no result id; the value is
+				// then null too.
+				int? value = pHCalibrationResultProperty?.Value;
 				int slopeFailed = (int)pHCalibrationResult.SlopeFailed;
 				// The result is a nullable int compared with an int, so a null value reads as not
 				// failed rather than throwing.
@@ -72,7 +72,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		{
 			get
 			{
-				int? value = pHCalibrationResultProperty.Value;
+				int? value = pHCalibrationResultProperty?.Value;
 				int offsetFailed = (int)pHCalibrationResult.OffsetFailed;
 				return value == offsetFailed;
 			}
