@@ -1056,7 +1056,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
       var totalSignalFactor = Convert.ToSingle(ConfigManager.GetNodeValue(
         ConfigNode.Detectors, DetectorNode, totalSignalNode, ConfigNode.Factor,
-        DetectorConstants.ChannelsDefault[signalNode].Factor.ToString(CultureInfo.InvariantCulture)),
+        DetectorConstants.ChannelsDefault[totalSignalNode].Factor.ToString(CultureInfo.InvariantCulture)),
         CultureInfo.InvariantCulture);
 
       TotalSignalFactor = (double)(decimal)(totalSignalFactor / UnitConversionFactor);
@@ -1261,7 +1261,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
         ModuleDataCollectionRateProperty.Update(waveform.DataCollectionRate);
       }
-      SetDataFromWaveform(waveform);
+      if (waveform != null)
+      {
+        SetDataFromWaveform(waveform);
+      }
     }
 
     internal static Waveform GetDefaultWaveform(EDConstants.EdMode mode, double voltage)
