@@ -545,7 +545,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
                 var answerList = new List<byte[]>();
 
-                GetOffsetSimulationData(answerList, CommandsData, CalibrationId.DAC, m_TempData.Value, m_CurrentDacVoltageOffset, m_PreviousDacVoltageOffset, m_FactoryDacVoltageOffset);
+                GetOffsetSimulationData(answerList, CommandsData, CalibrationId.VoltageDAC, m_TempData.Value, m_CurrentDacVoltageOffset, m_PreviousDacVoltageOffset, m_FactoryDacVoltageOffset);
 
                 return CommunicationHelper.PacketListToBytesArray(answerList);
             }
