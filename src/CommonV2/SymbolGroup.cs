@@ -171,9 +171,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             var bytes = new byte[Emulator.GetAllBufferSize];
             int index = 0;
 
-            // This reads the field and not the StatusCommands property. StatusCommands must have
-            // been read before, or this throws on null.
-            foreach (var command in m_StatusCommands)
+            // This reads the StatusCommands property, which builds the commands on first access.
+            foreach (var command in StatusCommands)
             {
                 // skip async commands
                 if (command.FirmwareCommandInfo.CommandType == CommandType.UploadData)
