@@ -49,8 +49,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
             // type must appear in the permitted set on its own. The command and its
             // FirmwareCommandInfo must not be null, because both are dereferenced before the
             // lookup. The decision rests entirely on PermittedCommands as built by the base class
-            // from the lock command and the exclusive list.
-            return PermittedCommands.Contains(command.FirmwareCommandInfo.UniqueCommandId);
+            // from the lock command and the exclusive list; without a list no command is permitted.
+            return PermittedCommands != null && PermittedCommands.Contains(command.FirmwareCommandInfo.UniqueCommandId);
         }
     }
 }
