@@ -1105,7 +1105,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 // command, but only if an AutoZero command was created.
                 if (DriverHelper.GetNewValueV2<int>(args) == (int)DetectorConstants.DataPolarityOptions.Negative)
                 {
-                    if (SymbolsData.ContainsKey(AutozeroCommand))
+                    if (AutozeroCommand != null && SymbolsData.ContainsKey(AutozeroCommand))
                     {
                         DriverHelper.AddCommand(Communication, SymbolsData[AutozeroCommand].Setter());
                     }
