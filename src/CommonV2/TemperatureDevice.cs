@@ -678,7 +678,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			{
 				DriverHelper.AddCommand(Communication, SymbolsData[args.Property], args);
 				// If the set point temperature changes, then the mode should automatically switch to On
-				if (args.Property == TemperatureSetProperty)
+				if (args.Property == TemperatureSetProperty && ModeProperty != null)
 				{
 					// The mode command is queued after the setpoint command, so a new setpoint
 					// always leaves the device On.
