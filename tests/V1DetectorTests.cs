@@ -209,6 +209,12 @@ namespace Tests
             new SimpleAverageFilter(average, 2).AddPoints(new long[] { 1, 2, 3, 6, 7 });
             // Halves round to even; the unfinished bunch waits.
             Assert.Equal(new long[] { 2, 4 }, average);
+            // A bunch width narrowed below the points already held averages them at the next point.
+            var narrowed = new SimpleAverageFilter(average, 3);
+            narrowed.AddPoints(new long[] { 1, 2 });
+            narrowed.BunchWidth = 1;
+            narrowed.AddPoints(new long[] { 3, 5 });
+            Assert.Equal(new long[] { 2, 4, 2, 5 }, average);
 
             var downsampled = new Sink();
             new DownsamplingFilter<long>(downsampled, 3).AddPoints(new long[] { 1, 2, 3, 4, 5, 6, 7 });

@@ -177,6 +177,13 @@ namespace Tests
                 V1DeviceTests.WaitFor(ddk, "Status.Level", "7");
                 ((Property)ddk.Find("Status.Level")).SetFromHost("42");
                 V1DeviceTests.WaitFor(ddk, "Status.Level", "42");
+                // A closed link opens again and carries commands as before.
+                var link = (SerialPortCommunication)group.Link;
+                link.Close();
+                Assert.True(link.Open());
+                link.ExecuteStatusCommands = true;
+                ((Property)ddk.Find("Status.Level")).SetFromHost("9");
+                V1DeviceTests.WaitFor(ddk, "Status.Level", "9");
                 Assert.Throws<ArgumentException>(() => new GetStatusAttribute(1, typeof(string)));
             }
             finally
