@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// V1-12 and V1-13: the configuration dialogs and the firmware download, opened as the host's
+    /// The configuration dialogs and the firmware download, opened as the host's
     /// configuration program does (HostProgram config/download) and driven as a user does: a value
     /// set in a control, OK pressed, then the saved config (or the requests sent) read. Needs an X
     /// display (xvfb-run).

@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// V1-2, V1-3, V1-4, V1-10 and V1-11: the ED and QD detectors, their channels, trend and pump
+    /// The ED and QD detectors, their channels, trend and pump
     /// link, driven as the host program does on the sample config in simulation mode.
     /// </summary>
     public class V1DetectorTests
@@ -22,7 +22,7 @@ namespace Tests
         private const string PumpLink = @"Pump_1\Pump";
 
         [Fact]
-        public void V1_2_EdSettingsReachTheEmulatorAndTheWaveformIsUploadedAgain()
+        public void EdSettingsReachTheEmulatorAndTheWaveformIsUploadedAgain()
         {
             using (V1Session session = Start())
             {
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void V1_3_QdCellAndVoltageReachTheEmulatorAndAcquisitionGivesPoints()
+        public void QdCellAndVoltageReachTheEmulatorAndAcquisitionGivesPoints()
         {
             using (V1Session session = Start())
             {
@@ -71,7 +71,7 @@ namespace Tests
         }
 
         [Fact]
-        public void V1_4_AcquisitionPutsFilteredPointsIntoTheMainAndTotalChannels()
+        public void AcquisitionPutsFilteredPointsIntoTheMainAndTotalChannels()
         {
             using (V1Session session = Start())
             {
@@ -85,7 +85,7 @@ namespace Tests
         }
 
         [Fact]
-        public void V1_10_TrendOfTheTotalSignalIsAuditedAtAcquisitionOff()
+        public void TrendOfTheTotalSignalIsAuditedAtAcquisitionOff()
         {
             // Record 3: the trend is written when the acquisition stops.
             using (V1Session session = Start(V1Session.SampleConfig.Replace("<Record>2</Record>", "<Record>3</Record>")))
@@ -98,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void V1_11_EdFollowsTheLinkedPump()
+        public void EdFollowsTheLinkedPump()
         {
             using (var session = new V1Session())
             {

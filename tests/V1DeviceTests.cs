@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>V1-5 to V1-9: analog out, temperature, relays and valves, TTL inputs and calibrations, through the driver.</summary>
+    /// <summary>Analog out, temperature, relays and valves, TTL inputs and calibrations, through the driver.</summary>
     public class V1DeviceTests
     {
         /// <summary>Waits until the property shows the text: the driver reads the firmware back once a second.</summary>

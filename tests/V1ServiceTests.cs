@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>V1-14 to V1-17: logging, module data, USB and master list, status mapping and helpers.</summary>
+    /// <summary>Logging, module data, USB and master list, status mapping and helpers.</summary>
     public class V1ServiceTests
     {
         /// <summary>A module's service data, as a driver derives it.</summary>

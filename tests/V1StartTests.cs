@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>V1-1: the driver's start on the sample config in simulation mode.</summary>
+    /// <summary>The driver's start on the sample config in simulation mode.</summary>
     public class V1StartTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// V2-2, V2-3, V2-4 and V2-13: the V2 detectors on the sample config in simulation mode, driven
+    /// The V2 detectors on the sample config in simulation mode, driven
     /// as the host program does, then the rules they rest on.
     /// </summary>
     public class V2DetectorTests

@@ -13,7 +13,7 @@ using UsbCommunication = Mivotor.Chromeleon.DDK.IC.CommonV2.Communication.Commun
 namespace Tests
 {
     /// <summary>
-    /// V2-5 to V2-11: the V2 devices as the host program drives them, on the sample config in
+    /// The V2 devices as the host program drives them, on the sample config in
     /// simulation mode.
     /// </summary>
     public class V2DeviceTests

@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// V2-12 and V2-14 to V2-16: firmware errors, manufacturing date, status mapping by attribute
-    /// and gradient data, through their first-commit classes (the emulator never reports an error
+    /// Firmware errors, manufacturing date, status mapping by attribute
+    /// and gradient data, through their classes directly (the emulator never reports an error
     /// and the driver has no user of the others).
     /// </summary>
     public class V2ServiceTests

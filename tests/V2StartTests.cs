@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>V2-1: the V2 driver's start on the sample config in simulation mode.</summary>
+    /// <summary>The V2 driver's start on the sample config in simulation mode.</summary>
     public class V2StartTests
     {
         [Fact]
