@@ -215,7 +215,7 @@ namespace Tests
                 HardwareOption option = session.Driver.HardwareOptions[1];
                 var emulator = (Emulator)((UsbCommunication)session.Driver.Communication).DataProvider;
                 // The module reports the column heater removed, as a change.
-                emulator.SymbolGroups = emulator.SymbolGroups.Concat(new[] { new ModuleChange(option.FirmwareCommandInfo, (short)0) }).ToList();
+                emulator.SymbolGroups = emulator.SymbolGroups.Concat(new[] { new ModuleChange(option.FirmwareCommandInfo, 0) }).ToList();
 
                 OptionChangedEventArgs change = null;
                 Until(() => changes.TryPeek(out change));

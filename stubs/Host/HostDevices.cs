@@ -253,7 +253,7 @@ namespace Mivotor.Chromeleon.HostStub
 			stateType.AddNamedValue("Running", 1);
 			AcquisitionStateProperty = Add(new IntProperty(this, "AcqState", string.Empty, stateType) { Writeable = false });
 			AcquisitionStateProperty.Update(0);
-			AverageProperty = (IIntProperty)CreateBooleanProperty("Average", string.Empty, "Off", "On");
+			AverageProperty = CreateBooleanProperty("Average", string.Empty, "Off", "On");
 			AverageProperty.ExcludeFromSymbolTable = true;
 			// Point interval = TimeStepFactor / TimeStepDivisor * 10 ms.
 			TimeStepFactorProperty = Add(new IntProperty(this, "TimeStepFactor", string.Empty, new TypeInt(1, int.MaxValue)));
