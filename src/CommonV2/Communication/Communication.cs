@@ -331,15 +331,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                 IsCommunicationClosed = true;
                 StopThread();
             }
-            catch (SEHException tmp)
+            catch (SEHException ex)
             {
                 Context.DisconnectDriver();
-                AuditException(Symbols.AuditLevel.Error, tmp);
+                AuditException(Symbols.AuditLevel.Error, ex);
             }
-            catch (Exception tmp)
+            catch (Exception ex)
             {
                 Context.DisconnectDriver();
-                AuditException(Symbols.AuditLevel.Error, tmp);
+                AuditException(Symbols.AuditLevel.Error, ex);
             }
             finally
             {
@@ -459,13 +459,11 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                     hasThreadEnded = m_Thread.Join(s_DefaultStopThreadTimeout);
                     if (!hasThreadEnded)
                     {
-                        string sRet = string.Format(CultureInfo.CurrentCulture, "Communication thread could be terminated after {0} seconds", 2 * s_DefaultStopThreadTimeout.Seconds);
-                        DriverHelper.DebugLog(Context, sRet);
+                        DriverHelper.DebugLog(Context, string.Format(CultureInfo.CurrentCulture, "Communication thread could be terminated after {0} seconds", 2 * s_DefaultStopThreadTimeout.Seconds));
                     }
                     else
                     {
-                        string sRet = string.Format(CultureInfo.CurrentCulture, "Communication thread terminates after {0} seconds", s_DefaultStopThreadTimeout.Seconds);
-                        DriverHelper.DebugLog(Context, sRet);
+                        DriverHelper.DebugLog(Context, string.Format(CultureInfo.CurrentCulture, "Communication thread terminates after {0} seconds", s_DefaultStopThreadTimeout.Seconds));
                     }
 
                     m_Thread = null;
@@ -752,9 +750,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                         bytesRead = 0;
                         // totalBytes includes the length prefix already read, so only the rest of
                         // the packet is requested.
-                        byte[] buffer = new byte[totalBytes - 2];
-                        waitMax = this.DataProvider.Read(buffer, (uint)(totalBytes - 2), ref bytesRead);
-                        if ((uint)bytesRead == buffer.Length)
+                        byte[] buffer = new byte[totalBytes - CommunicationHelper.LengthBytes];
+                        waitMax = this.DataProvider.Read(buffer, (uint)(totalBytes - CommunicationHelper.LengthBytes), ref bytesRead);
+                        if (bytesRead == buffer.Length)
                         {
                             // This is negative when the packet is longer than the 13388-byte
                             // receive buffer. The copy below is clipped, so the tail is dropped
@@ -844,10 +842,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                 {
                     if (waitMax > s_LogTimeout)
                     {
-                        string sAudit = string.Format(CultureInfo.CurrentCulture, Error.ReadPacketWaitOverlimit, waitMax, (totalBytes / 16), totalBytes % 16, System.BitConverter.ToString(bytes));
+                        string message = string.Format(CultureInfo.CurrentCulture, Error.ReadPacketWaitOverlimit, waitMax, (totalBytes / 16), totalBytes % 16, System.BitConverter.ToString(bytes));
                         // The whole formatted message, not just the hex dump, is cut to 32
                         // characters.
-                        Context.AuditMessage(s_DebugLevel, sAudit.Substring(0, Math.Min(sAudit.Length, s_MaxBytesLogged)));
+                        Context.AuditMessage(s_DebugLevel, message.Substring(0, Math.Min(message.Length, s_MaxBytesLogged)));
                     }
                 }
             }
@@ -1042,7 +1040,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
 
         private bool CheckResponseMatching(IFirmwareCommand sentCommand, IFirmwareCommand receivedCommand, bool checkMismatching)
         {
-            bool mismatchingFound = true;
+            bool responseMatches = true;
             // The check is skipped for multi-packet commands, whose responses carry many status
             // ids, and for SingleChange, whose reply carries the id of the changed item. At most 5
             // mismatches are audited between Opens.
@@ -1054,9 +1052,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
                 var error = string.Format(CultureInfo.CurrentCulture, Error.ProcessedResponseMismatch, receivedCommand, sentCommand);
                 Context.AuditMessage(Symbols.AuditLevel.Warning, error);
                 ++m_CommandMismatchLoggedCount;
-                mismatchingFound = false;
+                responseMatches = false;
             }
-            return mismatchingFound;
+            return responseMatches;
         }
 
         private bool IsGetAllCommand(IFirmwareCommand command)

@@ -62,7 +62,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
         /// </summary>
         public static ushort GetPacketLength(IFirmwareCommand command)
         {
-            return (ushort)(LengthBytes + s_OperationSize + s_CommandIdSize + 1 + command.FirmwareCommandInfo.CommandName.Length + 1 + (long)command.CommandDataSize + 1);
+            return (ushort)(LengthBytes + s_OperationSize + s_CommandIdSize + s_DelimiterSize + command.FirmwareCommandInfo.CommandName.Length + s_DelimiterSize + (long)command.CommandDataSize + s_DelimiterSize);
         }
 
         public static CommandType GetCommandType(byte[] packet)
@@ -237,7 +237,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
             {
                 // A type without a char writes no operation byte, which shifts every later field
                 // left by one.
-                senderBuffer[index++] = (byte)FirmwareCommandInfo.CommandTypeChars[command.FirmwareCommandInfo.CommandType];
+                senderBuffer[index++] = FirmwareCommandInfo.CommandTypeChars[command.FirmwareCommandInfo.CommandType];
             }
 
             //

@@ -259,21 +259,21 @@ public class Emulator : IDataProvider, IDisposable
     {
         // The groups' combined GetAll output must fit in 50 maximum-size USB buffers, or
         // Array.Copy throws.
-        var response1 = new byte[GetAllBufferTotalSize];
-        var index1 = 0;
+        var responses = new byte[GetAllBufferTotalSize];
+        var length = 0;
         foreach (var item in SymbolGroups)
         {
-            var response2 = item.EmulateGetAll();
-            if (response2 is null || response2.Length == 0) continue;
-            Array.Copy(response2, 0, response1, index1, response2.Length);
-            index1 += response2.Length;
+            var groupResponse = item.EmulateGetAll();
+            if (groupResponse is null || groupResponse.Length == 0) continue;
+            Array.Copy(groupResponse, 0, responses, length, groupResponse.Length);
+            length += groupResponse.Length;
         }
 
         var getAllResponse = CommunicationHelper.GetAllResponse;
-        var newResponse = new byte[index1 + getAllResponse.Length];
-        Array.Copy(response1, 0, newResponse, 0, index1);
+        var newResponse = new byte[length + getAllResponse.Length];
+        Array.Copy(responses, 0, newResponse, 0, length);
         // The GetAll terminator always goes last, after every group's data.
-        Array.Copy(getAllResponse, 0, newResponse, index1, getAllResponse.Length);
+        Array.Copy(getAllResponse, 0, newResponse, length, getAllResponse.Length);
 
         return newResponse;
     }
@@ -282,18 +282,18 @@ public class Emulator : IDataProvider, IDisposable
     {
         // The groups' combined changes must fit in 10 maximum-size USB buffers, or Array.Copy
         // throws.
-        var response1 = new byte[GetSimulatedChangesBufferTotalSize];
-        var index1 = 0;
+        var responses = new byte[GetSimulatedChangesBufferTotalSize];
+        var length = 0;
         foreach (var item in SymbolGroups)
         {
-            var response2 = item.EmulateGetSimulatedChanges();
-            if (response2 is null || response2.Length == 0) continue;
-            Array.Copy(response2, 0, response1, index1, response2.Length);
-            index1 += response2.Length;
+            var groupResponse = item.EmulateGetSimulatedChanges();
+            if (groupResponse is null || groupResponse.Length == 0) continue;
+            Array.Copy(groupResponse, 0, responses, length, groupResponse.Length);
+            length += groupResponse.Length;
         }
 
-        var newResponse = new byte[index1];
-        Array.Copy(response1, 0, newResponse, 0, index1);
+        var newResponse = new byte[length];
+        Array.Copy(responses, 0, newResponse, 0, length);
 
         return newResponse;
     }

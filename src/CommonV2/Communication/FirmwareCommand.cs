@@ -41,7 +41,7 @@ public class FirmwareCommand : IFirmwareCommand, IEquatable<IFirmwareCommand>
     /// <summary>
     /// The firmware command data size.
     /// </summary>
-    public uint CommandDataSize => CommandData == null ? (uint)0 : (uint)CommandData.Length;
+    public uint CommandDataSize => CommandData == null ? 0 : (uint)CommandData.Length;
 
     /// <summary>
     /// The firmware command packet size.

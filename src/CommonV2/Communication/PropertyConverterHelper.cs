@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Mivotor.Chromeleon.DDK.IC.Common;
 using Mivotor.Chromeleon.Symbols;
-using GC = Mivotor.Chromeleon.DDK.IC.Common.CommonConstants;
 
 namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
 {
@@ -17,11 +16,11 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2.Communication
         ///     Serial number converter.
         ///     This converter must only be used in the instrument DDK.
         /// </summary>
-        public static readonly IPropertyConverter SerialNumberConverter = new FirmwareStringPropertyConverter(32);
+        public static readonly IPropertyConverter SerialNumberConverter = new FirmwareStringPropertyConverter(CommonConstants.SerialNumberSize);
         /// <summary>
         ///     Allows converting to and from a property for a reported module ID string.
         /// </summary>
-        public static readonly IPropertyConverter IdStringConverter = new FirmwareStringPropertyConverter(GC.ModelVariantSize);
+        public static readonly IPropertyConverter IdStringConverter = new FirmwareStringPropertyConverter(CommonConstants.ModelVariantSize);
         /// <summary>
         /// Converters registered at run time through SetCustomConverter. The table is static, so a
         /// registration is shared by every driver in the process for the lifetime of the
