@@ -222,7 +222,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         /// <returns>The created command.</returns>
         public static Command CreateOneWayCommand<T>(ushort commandId, T value)
         {
-            return CreateOneWayCommand<T>(commandId, value, (byte)1);
+            return CreateOneWayCommand<T>(commandId, value, 1);
         }
 
         /// <summary>
@@ -403,12 +403,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
 
             // Arguments keeps the originating event args with the command; FirmwareDataType is
             // left unset.
-            var cmd = new Command(cmdId, DriverHelper.GetBytesFromProperty<TFirmwareDataType>(args), 0, null, 1)
+            return new Command(cmdId, DriverHelper.GetBytesFromProperty<TFirmwareDataType>(args), 0, null, 1)
                     {
                         Arguments = args
                     };
-
-            return cmd;
         }
 
         /// <summary>
@@ -480,9 +478,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
             // The lambda ignores the response bytes and only invokes the supplied action. Each
             // call creates a new delegate, so two null commands built from the same action are not
             // equal.
-            Action callbackCopy = deviceCallback;
-
-            return CreateNullCommand((byte[] data) => callbackCopy.Invoke());
+            return CreateNullCommand((byte[] data) => deviceCallback.Invoke());
         }
 
         #endregion
@@ -551,7 +547,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         {
             if (x == null && y == null) { return true; }
 
-            return (x == null && y == null) || (x != null && y != null && x.Equals(y));
+            return x != null && y != null && x.Equals(y);
         }
 
         public int GetHashCode(Command obj)

@@ -14,7 +14,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         /// <summary>
         /// Gets a well known property converter for a value type.
         /// </summary>
-        public static readonly IPropertyConverter SerialNumberConverter = new FirmwareStringPropertyConverter(32);
+        public static readonly IPropertyConverter SerialNumberConverter = new FirmwareStringPropertyConverter(CommonConstants.SerialNumberSize);
         /// <summary>
         /// Shared instances kept outside the dictionaries. GetConverter&lt;FirmwareString&gt;()
         /// returns the default entry, not these.

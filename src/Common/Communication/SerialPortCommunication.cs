@@ -19,17 +19,17 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
     {
         #region private constants
         /// <summary>
-        /// The marker position.
+        /// The position of the transfer-mode byte.
         /// </summary>
-        private static readonly int m_MarkerPosition = 0;
+        private static readonly int m_TransferModePosition = 0;
         /// <summary>
-        /// The low byte.
+        /// The position of the length's high byte.
         /// </summary>
-        private static readonly int m_LowByte = 1;
+        private static readonly int m_LengthHighByte = 1;
         /// <summary>
-        /// The high byte.
+        /// The position of the length's low byte.
         /// </summary>
-        private static readonly int m_HighByte = 2;
+        private static readonly int m_LengthLowByte = 2;
         /// <summary>
         /// The packet header size.
         /// </summary>
@@ -807,9 +807,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                     m_DataProvider.Read(readBuffer, 3, ref NumberOfBytesRead);
                     if (NumberOfBytesRead == 3 && readBuffer[0] == 0x43)//transfer mode (should be ASCII)
                     {
-                        ReceivedBuffer[1] = readBuffer[m_MarkerPosition];
-                        ReceivedBuffer[2] = readBuffer[m_LowByte];
-                        ReceivedBuffer[3] = readBuffer[m_HighByte];
+                        ReceivedBuffer[1] = readBuffer[m_TransferModePosition];
+                        ReceivedBuffer[2] = readBuffer[m_LengthHighByte];
+                        ReceivedBuffer[3] = readBuffer[m_LengthLowByte];
                         // The top bit of the length field is the ASCII flag and is masked off. The
                         // length counts the two command bytes plus the data: bytes 0x80 0x0A give
                         // 10, and 10 + 6 = 16 bytes are read next, being 2 command bytes, 8 data
@@ -945,7 +945,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                 {
                     // An error reply carries its code in byte 5, the low byte of the command
                     // field.
-                    var respError = (SerialPortResponseError)ReceivedBuffer[(ushort)(m_ErrorCodePostion)];
+                    var respError = (SerialPortResponseError)ReceivedBuffer[m_ErrorCodePostion];
 
                     string errorMessage = SerialPortCommunicationHelper.GetErrorMessage(respError, cmd.CmdId);
                     // If the message is empty or the limit has been reached, nothing is thrown and

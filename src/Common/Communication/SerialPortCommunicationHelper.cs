@@ -89,8 +89,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         {
             // Always four upper-case hex digits with leading zeros, e.g. 0x00AF gives "00AF";
             // m_CrcSize relies on that fixed width.
-            var geexString = value.ToString("X4", CultureInfo.InvariantCulture);
-            return Encoding.ASCII.GetBytes(geexString);
+            var hexString = value.ToString("X4", CultureInfo.InvariantCulture);
+            return Encoding.ASCII.GetBytes(hexString);
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
             // The CRC covers marker through data, bytes 0–8 for 3 data bytes, and is written as
             // four ASCII hex characters at bytes 9–12.
             Array.Copy(ConvertUshortToAsciiBytes(ComputeCRC16(sendBuffer, (ushort)(m_PacketHeaderSize + dataBytes))), 0, sendBuffer, dataBytes + m_PacketHeaderSize, m_CrcSize);
-            sendBuffer[dataBytes + m_PacketHeaderSize + 4] = 0x0D;
+            sendBuffer[dataBytes + m_PacketHeaderSize + m_CrcSize] = 0x0D;
             // Example: 3 data bytes give 14 bytes to write, ending in the single 0x0D.
             return (uint)(dataBytes + m_PacketHeaderSize + m_CrcSize + 1);
         }
@@ -153,7 +153,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
         {
             // The top 4 bits carry the system command and the low 12 the command id; higher id
             // bits are dropped. Example: system 3 with id 0x002 gives 0x3002.
-            return (ushort)((systemCmd << 12) | (((ushort)subCmd) & 0x0FFF));
+            return (ushort)((systemCmd << 12) | (subCmd & 0x0FFF));
         }
 
         public static byte GetSystemCmd(byte highCmdByte)

@@ -53,7 +53,6 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
             if (m_SerialPort.BytesToRead > 0)
             {
                 uint readBytes = 0;
-                uint bytesExpected = size;
 
                 // Bytes are collected in a local array and copied only after all size bytes
                 // arrive; if ReadByte throws (for example on a read timeout), buffer is left
@@ -65,7 +64,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                 {
                     readByte = m_SerialPort.ReadByte();
                     data[readBytes++] = (byte)readByte;
-                } while (readBytes < bytesExpected);
+                } while (readBytes < size);
 
                 data.CopyTo(buffer, 0);
 

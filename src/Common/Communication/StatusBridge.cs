@@ -156,7 +156,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
 
         private static int GetDataSize()
         {
-            if (!m_DataSize.HasValue || !m_DataSize.HasValue)
+            if (!m_DataSize.HasValue)
             {
                 m_DataSize = DriverHelper.GetTransmitSize<TFirmwareType>();
             }

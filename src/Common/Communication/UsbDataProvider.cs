@@ -110,15 +110,15 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
             // Each read asks for size - totalBytesRead, which must fit in this buffer.
             byte[] tmpBuffer = new byte[SerialPortCommunication.m_MaxUsbBufferSize];
             uint totalBytesRead = 0;
-            uint temp;
+            uint bytesRead;
             int timeOutCount = 0;
 
             while (totalBytesRead < size)
             {
-                temp = 0;
-                UsbTcp.Read(tmpBuffer, size - totalBytesRead, ref temp);
+                bytesRead = 0;
+                UsbTcp.Read(tmpBuffer, size - totalBytesRead, ref bytesRead);
 
-                if (temp == 0)
+                if (bytesRead == 0)
                 {
                     // Counting from 0 with a > test, the 12th consecutive empty read returns after
                     // 11 waits, reporting the bytes read so far.
@@ -132,8 +132,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
                 }
                 else
                 {
-                    Array.Copy(tmpBuffer, 0, buffer, totalBytesRead, temp);
-                    totalBytesRead += temp;
+                    Array.Copy(tmpBuffer, 0, buffer, totalBytesRead, bytesRead);
+                    totalBytesRead += bytesRead;
                     // Any data resets the counter, so the limit applies to consecutive empty
                     // reads, not the total.
                     timeOutCount = 0;

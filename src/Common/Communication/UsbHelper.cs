@@ -27,23 +27,23 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Communication
 
             List<string> results = new List<string>();
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_USBControllerDevice");
-            foreach (ManagementObject obj in searcher.Get())
+            foreach (ManagementObject controllerDevice in searcher.Get())
             {
                 // Keeps the text after the first '=' of the Dependent object path, with quotes
                 // removed.
-                var usb = obj["Dependent"].ToString().Replace("\"", string.Empty).Split('=')[1];
+                var usb = controllerDevice["Dependent"].ToString().Replace("\"", string.Empty).Split('=')[1];
                 // Case-sensitive substring match.
                 if (usb.Contains(vidPid))
                 {
                     // Removes every occurrence of vidPid, not only the first.
-                    var res = usb.Replace(vidPid, string.Empty);
+                    var suffix = usb.Replace(vidPid, string.Empty);
                     // A leading underscore becomes a space, so a remainder "_2" yields "USB- 2".
-                    if (res[0] == '_')
+                    if (suffix[0] == '_')
                     {
-                        res = res.Remove(0, 1);
-                        res = " " + res;
+                        suffix = suffix.Remove(0, 1);
+                        suffix = " " + suffix;
                     }
-                    results.Add("USB-" + res);
+                    results.Add("USB-" + suffix);
                 }
             }
             // Empty when no device matches.
