@@ -376,10 +376,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 
 			else if ((xfrom + step) >= m_ChannelFlags.AcqOffTime)
 			{
-				Int64 ySum = 0;
+				Int64 yMean = 0;
 				// Sum is divided before step is reassigned below, so the mean uses the group
 				// length passed in.
-				ySum = (Int64)(m_CompressionData.Sum / step);
+				yMean = (Int64)(m_CompressionData.Sum / step);
 
 				step = TimeStepTable.NextLegalStep(m_ChannelFlags.AcqOffTime - xfrom);
 
@@ -393,7 +393,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 				}
 
 				StoreRawPoint(yfrom);
-				StoreRawPoint(ySum);
+				StoreRawPoint(yMean);
 
 				m_ChannelFlags.Finished = true;
 				return true;
@@ -1978,7 +1978,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 			{
 				if (m_Channel != null)
 				{
-					if (m_Channel.AcquisitionStateProperty.Value.GetValueOrDefault() == 0)
+					if (m_Channel.AcquisitionStateProperty.Value.GetValueOrDefault() == (int)CommonConstants.AcquisitionState.Idle)
 					{
 						AcqOffTime = AbsoluteTime;
 						Terminate = true;
@@ -2023,13 +2023,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 		/// </summary>
 		class CompressionData
 		{
-			public CompressionData(ChannelFlags channel)
+			public CompressionData(ChannelFlags flags)
 			{
-				Reset(channel);
+				Reset(flags);
 			}
 
 
-			public void Reset(ChannelFlags channel)
+			public void Reset(ChannelFlags flags)
 			{
 				for (var i = 0; i < Buffer.Length; i++)
 				{
@@ -2043,9 +2043,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 				DerivativeTimeWindow = AverageFilter.s_ParobolaLengthMax;
 				DerivativeStep = DerivativeTimeWindow / AverageFilter.s_ParabolaIntervals;
 				HalfWidth = DerivativeTimeWindow / 2;
-				FromX = channel.AbsoluteTime;
-				MiddleX = channel.AbsoluteTime;
-				FixAcquisitionStep = channel.AcqStep;
+				FromX = flags.AbsoluteTime;
+				MiddleX = flags.AbsoluteTime;
+				FixAcquisitionStep = flags.AcqStep;
 
 				if (FixAcquisitionStep != 0)
 				{
@@ -2055,15 +2055,15 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
 				// The first 512 samples after a reset leave the status invalid.
 				BufferEmptiness = AverageFilter.s_BufferLength;
 				OptimizationStepRate = 0;
-				BufferStatus = 0;
+				BufferStatus = AverageFilter.s_BufferInvalid;
 				TimeWindowCorrectionCounter = 0;
 				Nup = 0;
 				Ndn = 0;
 				Threshold = 0;
 				SecondDerivativeMax = 0;
-				StepLimit = channel.AcqStep != 0 ? channel.MaxAutoStep : TimeStepTable.MAX_STEP_LIMIT;
+				StepLimit = flags.AcqStep != 0 ? flags.MaxAutoStep : TimeStepTable.MAX_STEP_LIMIT;
 
-				channel.NoRawPointStored = true;
+				flags.NoRawPointStored = true;
 			}
 
 

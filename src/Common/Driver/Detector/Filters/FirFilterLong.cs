@@ -173,7 +173,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
             {
                 m_SampleCount = 0;
 
-                int index2=m_PointIndex;
+                int historyIndex=m_PointIndex;
                 int count = Taps.Length;
                 long sum = 0;
                 while(count>0)
@@ -182,14 +182,14 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver.Detector.Filters
                     count--;
                     // Walks backward from the newest point, pairing it with the last tap and older
                     // points with earlier taps.
-                    index2--;
-                    if (index2 < 0)
+                    historyIndex--;
+                    if (historyIndex < 0)
                     {
-                        index2 = m_Points.Length - 1;
+                        historyIndex = m_Points.Length - 1;
                     }
                     // With the positive LowPass taps the sum stays within long only while points
                     // stay below about 1.17e11 in magnitude (78748030 × 1.17e11 ≈ 9.2e18).
-                    sum += m_Points[index2] * Taps[count];
+                    sum += m_Points[historyIndex] * Taps[count];
                 }
                 // Integer division truncates toward zero.
                 NextFilter.AddPoint(sum / m_Scale);
