@@ -106,13 +106,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 				// Every Port must sit under a Driver element, and both must carry a name
 				// attribute, or this throws NullReferenceException.
 				string driverName = node.ParentNode.Attributes.GetNamedItem(m_Name).Value;
-				string pn = node.Attributes.GetNamedItem(m_Name).Value;
-				string text = driverName + "\\" + pn;
+				string port = node.Attributes.GetNamedItem(m_Name).Value;
+				string entry = driverName + "\\" + port;
 
 				if (driverName.IndexOf("ICS-") >= 0)
 				{
-					comboBox.Items.Add(text);
-					if (text == portName)
+					comboBox.Items.Add(entry);
+					if (entry == portName)
 					{
 						comboBox.SelectedIndex = comboBox.Items.Count - 1;
 					}

@@ -28,9 +28,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// </summary>
         private enum ColumnIndex
         {
-            Column0,
-            Column1,
-            Column2,
+            Name,
+            Unit,
+            Factor,
             TotalColumns
         };
 
@@ -396,12 +396,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                     {
                         if (DialogResult.OK == dlg.ShowDialog())
                         {
-                            selectedItem.SubItems[(int) ColumnIndex.Column0].Text = dlg.ChannelName;
-                            selectedItem.SubItems[(int)ColumnIndex.Column1].Text = dlg.Unit;
+                            selectedItem.SubItems[(int) ColumnIndex.Name].Text = dlg.ChannelName;
+                            selectedItem.SubItems[(int)ColumnIndex.Unit].Text = dlg.Unit;
                             // The factor is shown with three decimals in the UI culture, for
                             // example 2.5 becomes "2.500" or "2,500". SaveSignalPage stores it
                             // in the invariant culture.
-                            selectedItem.SubItems[(int) ColumnIndex.Column2].Text = dlg.Factor.ToString("F3",CultureInfo.CurrentCulture);
+                            selectedItem.SubItems[(int) ColumnIndex.Factor].Text = dlg.Factor.ToString("F3",CultureInfo.CurrentCulture);
                         }
                     }
                     break;
@@ -559,7 +559,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         {
             int selectedIndex = m_ComboBoxTrendTime.SelectedIndex;
             // The selected index is saved as the trend record, which relies on the same item order
-            // as TrendFunction. Reordering the items at 284-287 changes what is stored.
+            // as TrendFunction. Reordering the items added in FillTrendPage changes what is stored.
             ConfigManager.SetDetectorTrendRecord(DetectorNode, selectedIndex.ToString());
             int trendSeconds = (int) m_NumericUpDownTrendSeconds.Value;
             ConfigManager.SetDetectorTrendSeconds(DetectorNode, trendSeconds.ToString());
@@ -642,7 +642,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
             // Check duplication in the channel names in the det config
             IEnumerable<string> names = m_ListViewDetectorChannels.Items.Cast<ListViewItem>()
-                .Select(item => item.SubItems[(int) ColumnIndex.Column0].Text.ToUpper(CultureInfo.InvariantCulture));
+                .Select(item => item.SubItems[(int) ColumnIndex.Name].Text.ToUpper(CultureInfo.InvariantCulture));
             // Names are upper-cased with the invariant culture, so the check ignores case. For
             // example, "Ch1" and "CH1" count as duplicates.
             if (m_ListViewDetectorChannels.Items.Count != names.Distinct().Count())
@@ -657,7 +657,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             var allNames = new List<string>(names);
 
             names = m_ListViewAnalogOut.Items.Cast<ListViewItem>()
-                .Select(item => item.SubItems[(int) ColumnIndex.Column0].Text.ToUpper(CultureInfo.InvariantCulture));
+                .Select(item => item.SubItems[(int) ColumnIndex.Name].Text.ToUpper(CultureInfo.InvariantCulture));
 
             // Check duplication in the analog out names
             if (m_ListViewAnalogOut.Items.Count != names.Distinct().Count())

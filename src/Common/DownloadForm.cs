@@ -101,7 +101,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 // The bar has one step per KiB and advances one step per DownloadFirmware call,
                 // capped at Maximum. A 50,000-byte file gives Maximum 48. A file under 1024 bytes
                 // gives 0.
-                m_ProgressBar.Maximum = (int)fileSize / 1024;
+                m_ProgressBar.Maximum = (int)fileSize / CommonConstants.Size1K;
                 String identifier = "StartDownloadFirmware" + CommonConstants.Delimiter +
                                  m_UsbAddress + CommonConstants.Delimiter + m_FileName;
                 ShowDisconnectStatus(Properties.Resources.Disconnecting);

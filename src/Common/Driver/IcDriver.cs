@@ -22,7 +22,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common.Driver
     /// simulation mode and Connection (UsbAddress, or the serial port Name, BaudRate, Parity,
     /// DataBits, StopBits and Handshake); Detectors holds CD, CD2, ED, ED2 and QD; Option holds the
     /// temperature devices (CellHeater, Column_TC, Compartment_TC) and the relays, valves and TTL
-    /// inputs of s_InputsOutputs, each present when its Checked is true.
+    /// inputs of InputsOutputs, each present when its Checked is true.
     /// </remarks>
     public class IcDriver : ICommunicationProvider, ICommunicationContext, IPortUsingDriver, ILogger
     {
