@@ -49,7 +49,6 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // Command responses come from the emulator's CellOffset, which returns the default
             // command response for the request bytes.
             var command = CreateCommand(s_OffsetCommand, WellnessHelpId.CellOffset, calibrationId, AuditLevel.Level32732, m_Emulator.CellOffset);
-            CalibrationId.Fine.ToString();
 
             var fineHistoryId = CalibrationIdHelper.GetOffsetHistoryId(CalibrationId.Fine, CalibrationHistory.Current);
             // One type object serves fine, mid and coarse, so all three share the same range and
@@ -76,7 +75,6 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // Command responses come from the emulator's CellSlope, which returns the default
             // command response for the request bytes.
             var command = CreateCommand(s_SlopeCommand, WellnessHelpId.CellSlope, calibrationId, AuditLevel.Level32732, m_Emulator.CellSlope);
-            CalibrationId.Fine.ToString();
 
             var fineHistoryId = CalibrationIdHelper.GetSlopeHistoryId(CalibrationId.Fine, CalibrationHistory.Current);
             var typeDouble = DDK.CreateDouble(s_SlopeMin, s_SlopeMax, s_SlopeDigits);

@@ -186,7 +186,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             for(int count = 0; count < m_ValueProperty.Count; count++)
                 ValueProperty[count].Update((double)calibrationData.Values[count]);
             // Shown in the general short date and time format "g".
-            DateProperty.Update(DateTimeHelper.GetFirmwareDateTimeString(calibrationData.Date, "g"));
+            DateProperty.Update(DateTimeHelper.GetFirmwareDateTimeString(calibrationData.Date, DateTimeHelper.DefaultDateTimeFormat));
         }
 
         /// <summary>

@@ -626,11 +626,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         {
             foreach (var calibrationSymbolsPair in CalibrationsDictionary)
             {
-                foreach (var propertiesList in calibrationSymbolsPair.Value.PropertiesList)
+                foreach (var properties in calibrationSymbolsPair.Value.PropertiesList)
                 {
-                    for (int i = 0; i < propertiesList.Count(); i++)
+                    for (int i = 0; i < properties.Count(); i++)
                     {
-                        var calibrationProperties = propertiesList[i];
+                        var calibrationProperties = properties[i];
                         Communication.Execute(calibrationProperties.CreateUpdateCommand(calibrationProperties.CommandData));
                     }
                 }

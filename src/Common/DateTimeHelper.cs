@@ -94,7 +94,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// <param name="minutesUtc"> The minutes UTC. </param>
         /// <param name="format"> The timestamp format. Defaults to the g. </param>
         /// <returns> The firmware date time string. </returns>
-        public static string GetFirmwareDateTimeString(uint minutesUtc, string format = "g")
+        public static string GetFirmwareDateTimeString(uint minutesUtc, string format = DefaultDateTimeFormat)
         {
             string result = Dashes;
             // 0 and the all-ones value both mean no timestamp. 1440 is one day after the epoch,

@@ -184,8 +184,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
 
         IEnumerable<ConfigNode> ChannelNodes {
             get {
-                var channelNodes = m_ChannelNodes;
-                return channelNodes;
+                return m_ChannelNodes;
             }
 
             // A null or empty sequence is ignored and keeps the previous nodes, which are null
@@ -247,7 +246,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
             }
 
             this.DDK = ddk;
-            base.CommunicationProvider = communicationProvider;
+            CommunicationProvider = communicationProvider;
             m_SymbolGroups = symbolGroups;
             ConfigManager = configManager;
             ChannelNodes = channelNodes;
@@ -400,7 +399,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
                 // FilterStep.
                 ModuleDataCollectionRateProperty = Device.CreateProperty(DetectorConstants.ModuleDataCollectionRate, HelpId.ModuleDataCollectionRate, moduleDataCollectionRateProperties);
                 ModuleDataCollectionRateProperty.AuditLevel = AuditLevel.MethodUpdate;
-                (ModuleDataCollectionRateProperty as IDoubleProperty).Update(detectorParams.ModuleDataCollectionRate);
+                ModuleDataCollectionRateProperty.Update(detectorParams.ModuleDataCollectionRate);
                 // The firmware rate command is keyed to the module rate property, not to
                 // DataCollectionRateProperty, so a rate the user sets is applied locally by
                 // OnSetProperty and is never sent to the firmware through SymbolsData.
@@ -454,7 +453,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
             }
 
             if (commandsData.ContainsKey(DetectorCommandType.SerialNo)) {
-                SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNo, DDK.CreateString(32));
+                SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNo, DDK.CreateString(CommonConstants.SerialNumberSize));
                 SerialNoProperty.AuditLevel = AuditLevel.MethodSetup;
                 // Placeholder until DoTasksAfterConnect reads the firmware serial number.
                 SerialNoProperty.Update(CommonStringId.Simulation.ToString());
@@ -946,7 +945,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
             // replayed.
             if (!string.IsNullOrEmpty(demoFile) && FirstChannel != null && m_DemoFileStream == null) {
                 if (!ConfigManager.IsSimulationMode) {
-                    OpenDemoFileForWriting(SharedHelper.GetDemoFileFullName((demoFile)));
+                    OpenDemoFileForWriting(SharedHelper.GetDemoFileFullName(demoFile));
                 } else {
                     OpenDemoFileForReading(SharedHelper.GetDemoFileFullName(demoFile));
                     string message = string.Format(CultureInfo.CurrentCulture, Resources.ReadingFromDemoFile,
@@ -1048,8 +1047,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
 
         protected virtual long GetFactoredValue(float value, double factor) {
             // Math.Round rounds halves to even, so 2.5 gives 2 and 3.5 gives 4.
-            long retVal = (long)Math.Round(value * factor, 0);
-            return retVal;
+            return (long)Math.Round(value * factor, 0);
         }
 
         public override void DoTasksAfterConnect() {
@@ -1059,8 +1057,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common {
             }
 
             if (SerialNoProperty != null && SymbolsData.ContainsKey(SerialNoProperty)) {
-                // 32 matches the size of SerialNoProperty.
-                DriverHelper.UpdateFirmwareStringProperty(Communication, SymbolsData[SerialNoProperty].Getter, SerialNoProperty, 32);
+                // SerialNumberSize matches the size of SerialNoProperty.
+                DriverHelper.UpdateFirmwareStringProperty(Communication, SymbolsData[SerialNoProperty].Getter, SerialNoProperty, CommonConstants.SerialNumberSize);
             }
         }
 

@@ -473,23 +473,23 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         {
             if (args.Property == Channel.AverageProperty)
             {
-                var averageProperty = args as SetIntPropertyEventArgs;
-                if (averageProperty != null)
+                var averageArgs = args as SetIntPropertyEventArgs;
+                if (averageArgs != null)
                 {
                     // The new Average value is compared with the last value set in this preflight,
                     // or with the live property if none was set yet. Any difference while
                     // acquisition runs is an error.
                     if (PreflightAcquisitionRunning(args.RetentionTime) &&
                         (((PreflightData.Average != null) &&
-                          (averageProperty.NewValue != PreflightData.Average)) ||
+                          (averageArgs.NewValue != PreflightData.Average)) ||
                          ((PreflightData.Average == null) &&
-                          (averageProperty.NewValue != Channel.AverageProperty.Value))))
+                          (averageArgs.NewValue != Channel.AverageProperty.Value))))
                     {
                         Channel.AuditMessage(AuditLevel.Error, Resources.CantChangeAcquisitionParameters);
                     }
                     // The value is recorded even after an error, so later changes are compared
                     // against it.
-                    PreflightData.Average = averageProperty.NewValue;
+                    PreflightData.Average = averageArgs.NewValue;
                 }
             }
         }

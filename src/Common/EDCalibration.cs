@@ -220,7 +220,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 this.pHCalibrationResultProperty = DriverHelper.CreateNamedValueIntProperty(this.DDK, this.Device, s_pHCalibrationResult, HelpId.pHCalibrationResult, typeof(pHCalibrationResult));
                 this.pHCalibrationResultProperty.AuditLevel = AuditLevel.Audit;
                 // Shows Pass until the first read after connect or calibration.
-                this.pHCalibrationResultProperty.Update(0);
+                this.pHCalibrationResultProperty.Update((int)pHCalibrationResult.Pass);
                 // Emulated reads of the result are answered with the emulator's stored code.
                 this.EmulatorHelper.Add(this.CommandsData[this.phCalibrationResultId].Getter, m_Emulator.GetpHCalibrationResult);
             }

@@ -140,7 +140,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             /// Stands in for the instrument when the driver runs without hardware. The initial cell
             /// control of 1 equals On in both cell-control enums.
             /// </summary>
-            private short m_CellControl = (short)1;
+            private short m_CellControl = CommonConstants.On;
             private short m_ElectrodeStatus = CommonConstants.On;
             private short m_CellStatus = CommonConstants.On;
             private short m_PdHPower;
@@ -349,11 +349,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 // 1000 / rate is the number of milliseconds between points when the rate is in
                 // points per second. Example: rate 10 gives 100 ms, and 1500 ms elapsed reports 15
                 // points.
-                double pointsPerMillisecond = 1000d/m_DataCollectionRate;
+                double millisecondsPerPoint = 1000d/m_DataCollectionRate;
                 
                 // The count is truncated to short. A very long gap between polls at a high rate
                 // can exceed the short range.
-                m_DataPointsReady = (short) Math.Round((DateTime.Now - m_LastGetDataPointsTime).TotalMilliseconds / pointsPerMillisecond);
+                m_DataPointsReady = (short) Math.Round((DateTime.Now - m_LastGetDataPointsTime).TotalMilliseconds / millisecondsPerPoint);
                 // The poll time is reset so each poll reports only points that accumulated since
                 // the previous poll.
                 m_LastGetDataPointsTime = DateTime.Now;
@@ -510,7 +510,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// <summary>
         /// commands
         /// </summary>
-        public IDictionary<EDCommandType, Chromeleon.DDK.IC.Common.Communication.FirmwareCommandData> CommandsData
+        public IDictionary<EDCommandType, FirmwareCommandData> CommandsData
         {
             get;
             set;
@@ -702,7 +702,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// <param name="channelNodes">channelNodes of the device</param>
         /// <param name="modelNo">model number</param>
         public EDDevice(IDDK ddk,
-            Chromeleon.DDK.IC.Common.Communication.ICommunicationProvider communicationProvider,
+            ICommunicationProvider communicationProvider,
             List<ISymbolGroup> symbolGroups,
             ConfigManager configManager,
             IList<ConfigNode> channelNodes,
@@ -839,7 +839,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 ElectrodeProperty = DriverHelper.CreateNamedValueIntProperty(DDK, Device, EDConstants.Electrode, HelpId.Electrode, typeof(EDConstants.ElectrodeOption));
                 ElectrodeProperty.Writeable = true;
                 ElectrodeProperty.AuditLevel = AuditLevel.Daily;
-                ElectrodeProperty.Update(0);
+                ElectrodeProperty.Update((int)EDConstants.ElectrodeOption.InlineAuxiliary);
                 ElectrodeProperty.OnPreflightSetProperty += PreflightElectrode;
                 ElectrodeProperty.OnSetProperty += OnSetProperty;
                 SymbolsData[ElectrodeProperty] = CommandsData[EDCommandType.Electrode];
@@ -932,13 +932,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 m_Potential = WaveformCommand.AddParameter(EDConstants.Potential, HelpId.Potential, potentialType);
                 m_Potential.Required = true;
 
-                ITypeInt mOnOffType = DriverHelper.CreateNamedValueIntType(DDK, typeof(CommonConstants.OffOnState));
+                ITypeInt onOffType = DriverHelper.CreateNamedValueIntType(DDK, typeof(CommonConstants.OffOnState));
                 // These parameters are optional. If one is missing, LastStep is false and the
                 // other three inherit from the previous step.
-                WaveformCommand.AddParameter(EDConstants.LastStep, HelpId.LastStep, mOnOffType);
-                WaveformCommand.AddParameter(EDConstants.Ramp, HelpId.Ramp, mOnOffType);
-                WaveformCommand.AddParameter(EDConstants.GainRegion, HelpId.GainRegion, mOnOffType);
-                WaveformCommand.AddParameter(EDConstants.Integration, HelpId.Integration, mOnOffType);
+                WaveformCommand.AddParameter(EDConstants.LastStep, HelpId.LastStep, onOffType);
+                WaveformCommand.AddParameter(EDConstants.Ramp, HelpId.Ramp, onOffType);
+                WaveformCommand.AddParameter(EDConstants.GainRegion, HelpId.GainRegion, onOffType);
+                WaveformCommand.AddParameter(EDConstants.Integration, HelpId.Integration, onOffType);
 
                 SymbolsData[WaveformCommand] = CommandsData[EDCommandType.Waveform];
                 EmulatorHelper.Add(SymbolsData[WaveformCommand], m_Emulator.UploadWaveform, m_Emulator.DownloadWaveform);
@@ -1270,10 +1270,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             else
             {
                 WaveformStep step = new WaveformStep();
-                IDoubleParameterValue val = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Time)) as IDoubleParameterValue;
+                IDoubleParameterValue doubleValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Time)) as IDoubleParameterValue;
                 // Seconds are scaled by MilliFactor and truncated toward zero. Time 0 starts a new
                 // waveform.
-                step.Time = (int)(val.Value * CommonConstants.MilliFactor);
+                step.Time = (int)(doubleValue.Value * CommonConstants.MilliFactor);
                 if (step.Time == 0)
                 {
                     // A step at time 0 discards steps collected earlier, including those of a
@@ -1297,21 +1297,21 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                     defaultIntegrationFlag = lastStep.GetFlag(WaveformStep.Flags.Integration);
                 }
 
-                val = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Potential)) as IDoubleParameterValue;
+                doubleValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Potential)) as IDoubleParameterValue;
                 // Volts are scaled by MilliFactor and truncated into a short.
-                step.Potential = (short)(val.Value * CommonConstants.MilliFactor);
+                step.Potential = (short)(doubleValue.Value * CommonConstants.MilliFactor);
 
-                IIntParameterValue val1 = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.LastStep)) as IIntParameterValue;
-                step.SetFlag(WaveformStep.Flags.LastStep, val1 != null && Convert.ToBoolean(val1.Value));
+                IIntParameterValue flagValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.LastStep)) as IIntParameterValue;
+                step.SetFlag(WaveformStep.Flags.LastStep, flagValue != null && Convert.ToBoolean(flagValue.Value));
 
-                val1 = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Ramp)) as IIntParameterValue;
-                step.SetFlag(WaveformStep.Flags.Ramp, val1 != null ? Convert.ToBoolean(val1.Value) : defaultRampFlag);
+                flagValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Ramp)) as IIntParameterValue;
+                step.SetFlag(WaveformStep.Flags.Ramp, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultRampFlag);
 
-                val1 = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.GainRegion)) as IIntParameterValue;
-                step.SetFlag(WaveformStep.Flags.GainRegion, val1 != null ? Convert.ToBoolean(val1.Value) : defaultGainRegionFlag);
+                flagValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.GainRegion)) as IIntParameterValue;
+                step.SetFlag(WaveformStep.Flags.GainRegion, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultGainRegionFlag);
 
-                val1 = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Integration)) as IIntParameterValue;
-                step.SetFlag(WaveformStep.Flags.Integration, val1 != null ? Convert.ToBoolean(val1.Value) : defaultIntegrationFlag);
+                flagValue = args.ParameterValue(WaveformCommand.FindParameter(EDConstants.Integration)) as IIntParameterValue;
+                step.SetFlag(WaveformStep.Flags.Integration, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultIntegrationFlag);
                 m_WaveformStepsList.Add(step);
 
                 // Only a LastStep sends the waveform, which is made of the steps collected since
@@ -1775,7 +1775,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                         // firmware value shows there as Dummy_Cell_On, while the service property
                         // keeps the exact value. Example: firmware 5 (FixedGainRange2) shows as
                         // Dummy_Cell_On.
-                        CellControlProperty.Update((int)value > (int)CellControlPartialOption.Dummy_Cell_On
+                        CellControlProperty.Update(value > (int)CellControlPartialOption.Dummy_Cell_On
                             ? (int)CellControlPartialOption.Dummy_Cell_On
                             : value);
                     }
@@ -2244,8 +2244,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             else
             {
                 WaveformStep currentStep = new WaveformStep();
-                IDoubleParameterValue val = args.ParameterValue(args.Command.FindParameter(EDConstants.Time)) as IDoubleParameterValue;
-                currentStep.Time = (int)(val.Value * CommonConstants.MilliFactor);
+                IDoubleParameterValue timeValue = args.ParameterValue(args.Command.FindParameter(EDConstants.Time)) as IDoubleParameterValue;
+                currentStep.Time = (int)(timeValue.Value * CommonConstants.MilliFactor);
                 // In manual runs a single command may be only part of a form, so time 0 does not
                 // start a new waveform there.
                 if (currentStep.Time == 0 && !args.RunContext.IsManual)
@@ -2344,27 +2344,26 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             }
             else
             {
-                WaveformStep previousStep = new WaveformStep();
-                previousStep = PreflightData.WaveformStepsList[PreflightData.WaveformStepsList.Count - 1];
+                WaveformStep previousStep = PreflightData.WaveformStepsList[PreflightData.WaveformStepsList.Count - 1];
                 defaultRampFlag = previousStep.GetFlag(WaveformStep.Flags.Ramp);
                 defaultGainRegionFlag = previousStep.GetFlag(WaveformStep.Flags.GainRegion);
                 defaultIntegrationFlag = previousStep.GetFlag(WaveformStep.Flags.Integration);
             }
 
-            IDoubleParameterValue val = args.ParameterValue(args.Command.FindParameter(EDConstants.Potential)) as IDoubleParameterValue;
-            step.Potential = (short)(val.Value * CommonConstants.MilliFactor);
+            IDoubleParameterValue potentialValue = args.ParameterValue(args.Command.FindParameter(EDConstants.Potential)) as IDoubleParameterValue;
+            step.Potential = (short)(potentialValue.Value * CommonConstants.MilliFactor);
 
-            IIntParameterValue val1 = args.ParameterValue(args.Command.FindParameter(EDConstants.LastStep)) as IIntParameterValue;
-            step.SetFlag(WaveformStep.Flags.LastStep, val1 != null && Convert.ToBoolean(val1.Value));
+            IIntParameterValue flagValue = args.ParameterValue(args.Command.FindParameter(EDConstants.LastStep)) as IIntParameterValue;
+            step.SetFlag(WaveformStep.Flags.LastStep, flagValue != null && Convert.ToBoolean(flagValue.Value));
 
-            val1 = args.ParameterValue(args.Command.FindParameter(EDConstants.Ramp)) as IIntParameterValue;
-            step.SetFlag(WaveformStep.Flags.Ramp, val1 != null ? Convert.ToBoolean(val1.Value) : defaultRampFlag);
+            flagValue = args.ParameterValue(args.Command.FindParameter(EDConstants.Ramp)) as IIntParameterValue;
+            step.SetFlag(WaveformStep.Flags.Ramp, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultRampFlag);
 
-            val1 = args.ParameterValue(args.Command.FindParameter(EDConstants.GainRegion)) as IIntParameterValue;
-            step.SetFlag(WaveformStep.Flags.GainRegion, val1 != null ? Convert.ToBoolean(val1.Value) : defaultGainRegionFlag);
+            flagValue = args.ParameterValue(args.Command.FindParameter(EDConstants.GainRegion)) as IIntParameterValue;
+            step.SetFlag(WaveformStep.Flags.GainRegion, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultGainRegionFlag);
 
-            val1 = args.ParameterValue(args.Command.FindParameter(EDConstants.Integration)) as IIntParameterValue;
-            step.SetFlag(WaveformStep.Flags.Integration, val1 != null ? Convert.ToBoolean(val1.Value) : defaultIntegrationFlag);
+            flagValue = args.ParameterValue(args.Command.FindParameter(EDConstants.Integration)) as IIntParameterValue;
+            step.SetFlag(WaveformStep.Flags.Integration, flagValue != null ? Convert.ToBoolean(flagValue.Value) : defaultIntegrationFlag);
         }
 
         /// <summary>
@@ -2388,8 +2387,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // first-step, last-step and spacing checks index into the list.
             PreflightData.WaveformStepsList.Sort((step1, step2) => step1.Time.CompareTo(step2.Time));
 
-            WaveformStep wStepToCheck = new WaveformStep();
-            wStepToCheck = PreflightData.WaveformStepsList[0];
+            WaveformStep wStepToCheck = PreflightData.WaveformStepsList[0];
             if (wStepToCheck.Time != 0)
             {
                 PreflightData.wfState = WfState.started;
@@ -2418,16 +2416,16 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             //Offform step means: part of form but not on.
             //OffFormStep(Holdoff+End)>=MinWaveformPeriod-OnFormStep>=200-100020=99980;
             int lastStepTime;
-            int s = 0;
+            int stepTime = 0;
             // Gaps between consecutive sorted step times must lie within
             // MinStepResolution..MaxStepResolution. The loop stops at the first bad gap, so this
             // abort is reported once per waveform.
             for (int i = 1; i < PreflightData.WaveformStepsList.Count; i++)
             {
                 lastStepTime = PreflightData.WaveformStepsList[i - 1].Time;
-                s = PreflightData.WaveformStepsList[i].Time;
-                if ((s - lastStepTime) < EDConstants.MinStepResolution ||
-                    (s - lastStepTime) > EDConstants.MaxStepResolution)
+                stepTime = PreflightData.WaveformStepsList[i].Time;
+                if ((stepTime - lastStepTime) < EDConstants.MinStepResolution ||
+                    (stepTime - lastStepTime) > EDConstants.MaxStepResolution)
                 {
                     Device.AuditMessage(AuditLevel.Abort, Resources.WFStepResolution);
                     break;

@@ -20,7 +20,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
       var subCmd = CommunicationHelper.GetSubCmd(BitConverter.ToUInt16(input, 0));
       var key = CommunicationHelper.CombineCmds(systemCmd, subCmd);
 
-      if (m_EmulatorActions.ContainsKey(key) == true)
+      if (m_EmulatorActions.ContainsKey(key))
       {
         output = m_EmulatorActions[key](input);
         return true;

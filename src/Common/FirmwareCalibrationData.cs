@@ -96,10 +96,10 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             }
             byte[] result = new byte[((ITransmittable)data).Size];
             // Each value occupies sizeof(float), that is 4 bytes.
-            int index = sizeof(float);
+            int valueSize = sizeof(float);
 
             for (int count = 0; count < data.Values.Count; count++)
-                Array.Copy(BitConverter.GetBytes(data.Values[count]), 0, result, count * index, index);
+                Array.Copy(BitConverter.GetBytes(data.Values[count]), 0, result, count * valueSize, valueSize);
 
             // The date follows the last value. Example: two values put the date at offset 8, in a
             // 12-byte result.
@@ -118,16 +118,16 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 throw new ArgumentNullException(nameof(value));
             }
             var data = new FirmwareCalibrationData();
-            int index = sizeof(float);
+            int valueSize = sizeof(float);
             // Every whole 4-byte block before the trailing date is a value; leftover bytes are
             // ignored. Example: 14 bytes give (14 − 4) / 4 = 2 values and the date at offset 8.
             // Fewer than 4 bytes make ToUInt32 throw.
-            int arraySize = (value.Length - sizeof(uint)) / index;
+            int arraySize = (value.Length - sizeof(uint)) / valueSize;
 
             for (int count = 0; count < arraySize; count++)
-                data.Values.Add(BitConverter.ToSingle(value, index * count));
+                data.Values.Add(BitConverter.ToSingle(value, valueSize * count));
 
-            data.Date = BitConverter.ToUInt32(value, arraySize * index);
+            data.Date = BitConverter.ToUInt32(value, arraySize * valueSize);
             return data;
         }
 

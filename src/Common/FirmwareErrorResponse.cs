@@ -33,7 +33,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             FirmwareErrorResponse response = new FirmwareErrorResponse();
             
             // Errors Count
-            ushort count = (ushort)BitConverter.ToUInt16(data, 0);
+            ushort count = BitConverter.ToUInt16(data, 0);
             for (int i = 0; i < count; i++)
             {
                 response.Errors.Add(new FirmwareError(BitConverter.ToUInt16(data, m_CountSize + m_ErrorSize*i),

@@ -252,12 +252,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             }
 
             string trace = callerMethodName + m_Sprt + text;
-            Thread thr = Thread.CurrentThread;
+            Thread thread = Thread.CurrentThread;
 
             // Tab-separated columns are time, apartment state, thread id, name, caller and text.
             // With no thread, two tabs keep the same column count.
             Trace.WriteLine(time + m_Sprt
-                + (thr == null ? m_Sprt : thr.GetApartmentState().ToString() + m_Sprt + thr.ManagedThreadId.ToString()) + m_Sprt
+                + (thread == null ? m_Sprt : thread.GetApartmentState().ToString() + m_Sprt + thread.ManagedThreadId.ToString()) + m_Sprt
                 + name + m_Sprt + trace, TraceCategory);
             return trace;
         }

@@ -186,7 +186,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // names from the state texts in that order.
             m_OffCommand = m_Device.CreateCommand(m_StateText[0], m_CommandHelpText[0]);
             m_OnCommand = m_Device.CreateCommand(m_StateText[1], m_CommandHelpText[1]);
-            ITypeDouble type = ddk.CreateDouble(m_DurationMinimum, 59999.9, 2);
+            ITypeDouble type = ddk.CreateDouble(m_DurationMinimum, m_DurationMaximum, m_DurationPrecision);
             type.Unit = CmHelpers.UnitConversionEx.PhysUnitName(CmHelpers.UnitConversion.PhysUnitEnum.Sec);
             m_OffCommandDurationParameter = m_OffCommand.AddParameter(CommonStringId.Duration.ToString(), HelpId.DeviceStateDuration, type);
             m_OnCommandDurationParameter = m_OnCommand.AddParameter(CommonStringId.Duration.ToString(), HelpId.DeviceStateDuration, type);
@@ -199,13 +199,13 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             // A missing or non-double parameter gives null, and the state is then sent without
             // touching the timer.
             IDoubleParameterValue duration = args.ParameterValue(m_OffCommand.FindParameter(CommonStringId.Duration.ToString())) as IDoubleParameterValue;
-            DoCommand(duration, (short)0);
+            DoCommand(duration, CommonConstants.Off);
         }
 
         private void OnOnCommand(CommandEventArgs args)
         {
             IDoubleParameterValue duration = args.ParameterValue(m_OnCommand.FindParameter(CommonStringId.Duration.ToString())) as IDoubleParameterValue;
-            DoCommand(duration, (short)1);
+            DoCommand(duration, CommonConstants.On);
         }
 
         private void DoCommand(IDoubleParameterValue duration, short state)

@@ -58,7 +58,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             var calCommandId = CalibrationIdHelper.GetOffsetCommandId(CalibrationId.Fine);
             // This check uses the id one past the DAC offset command id. Only board 1 consults it;
             // board 2 adds the DAC properties whether or not this id is present.
-            var dacCommandId = CalibrationIdHelper.GetOffsetCommandId(CalibrationId.DAC) + 1;
+            var dacOffsetHistoryId = CalibrationIdHelper.GetOffsetCommandId(CalibrationId.DAC) + 1;
             if (CommandsData.ContainsKey(calCommandId))
             {
                 // The command takes no parameters.
@@ -79,7 +79,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                     // With this id, the entry gets six property sets; without it, four. Order is
                     // fine offset, fine slope, coarse offset, coarse slope, then DAC offset and
                     // DAC slope.
-                    if (CommandsData.ContainsKey(dacCommandId))
+                    if (CommandsData.ContainsKey(dacOffsetHistoryId))
                     {
                         CalibrationsDictionary[offsetCalibrationHistoryId] = new CalibrationSymbols(slopeOffset, new List<CalibrationProperties[]> {
                             CreateFineOffsetProperties(offsetType),

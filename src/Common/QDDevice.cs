@@ -73,7 +73,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
         /// Used both as the length of the string type and as the expected reply size for serial
         /// number reads.
         /// </summary>
-        private const int s_FirmwareStringSize = 32;
+        private const int s_FirmwareStringSize = CommonConstants.SerialNumberSize;
         private const double s_DefaultCellVoltage = 6.0;
         /// <summary>
         /// System.Timers.Timer intervals are in milliseconds, so this is 300 ms.
@@ -199,7 +199,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             SignalDigits = QDConstants.QDSignalDigits;
 
             // Get the board type for use with emulation mode
-            short boardType = (short)Convert.ToInt16(this.ConfigManager.GetNodeValue(
+            short boardType = Convert.ToInt16(this.ConfigManager.GetNodeValue(
                                                         ConfigNode.Detectors,
                                                         ConfigNode.QD,
                                                         ConfigNode.QdBoardType,
@@ -464,24 +464,23 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             }
 
             // Current
-            var typeDoubleC = DDK.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, SignalDigits);
-            typeDoubleC.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pec_CellCurrentMicroAmp);
-            CurrentProperty = Device.CreateProperty(QDConstants.Current, CommonResources.GetResource<string>(ResourcesType.HelpId, QDConstants.Current), typeDoubleC);
+            var currentType = DDK.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, SignalDigits);
+            currentType.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pec_CellCurrentMicroAmp);
+            CurrentProperty = Device.CreateProperty(QDConstants.Current, CommonResources.GetResource<string>(ResourcesType.HelpId, QDConstants.Current), currentType);
             CurrentProperty.AuditLevel = s_CommandAuditLevel;
             CurrentProperty.Update(1.0);
 
             // TotalCurrent
-            var typeDoubleTC = DDK.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, SignalDigits);
-            typeDoubleTC.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pec_CellCurrentMicroAmp);
-            TotalCurrentProperty = Device.CreateProperty(QDConstants.TotalCurrent, CommonResources.GetResource<string>(ResourcesType.HelpId, QDConstants.TotalCurrent), typeDoubleTC);
+            var totalCurrentType = DDK.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, SignalDigits);
+            totalCurrentType.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pec_CellCurrentMicroAmp);
+            TotalCurrentProperty = Device.CreateProperty(QDConstants.TotalCurrent, CommonResources.GetResource<string>(ResourcesType.HelpId, QDConstants.TotalCurrent), totalCurrentType);
             TotalCurrentProperty.AuditLevel = s_CommandAuditLevel;
             TotalCurrentProperty.Update(1.0);
 
             // CellInstalled (only available if installed in the hardware board)
             if (CommandsData.ContainsKey(QDCommandType.CellInstalled))
             {
-                var auditLevel = s_StatusAuditLevel;
-                CellInstalledProperty = DriverHelper.CreateHardwarePresenceProperty(Device, QDConstants.CellInstalled, auditLevel);
+                CellInstalledProperty = DriverHelper.CreateHardwarePresenceProperty(Device, QDConstants.CellInstalled, s_StatusAuditLevel);
                     
                 SymbolsData[CellInstalledProperty] = CommandsData[QDCommandType.CellInstalled];
                 EmulatorHelper.Add(CommandsData[QDCommandType.CellInstalled].Getter, m_Emulator.GetCellInstalled);
@@ -963,7 +962,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                 int? cellControl = DriverHelper.GetPreflightCellControl(args.RunContext, DetectorNode);
 
                 // Only check flow status during a preflight validation and if cell is turned on.
-                if (m_DoFlowRequiredMessage && args.RunContext.IsSemanticCheck && cellControl != null && cellControl > 0)
+                if (m_DoFlowRequiredMessage && args.RunContext.IsSemanticCheck && cellControl != null && cellControl > s_CellOff)
                 {
                     // Check for a valid flow and mode in the preflight shared properties
                     if (sharedParameters.Flow == null || sharedParameters.Flow <= 0 ||
@@ -1045,7 +1044,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
                         }
                         
                         // Cell presence check
-                        if (CellInstalledProperty != null && CellInstalledProperty.Value == 0)
+                        if (CellInstalledProperty != null && CellInstalledProperty.Value == (int)CommonConstants.InstallState.Not_Installed)
                         {
                             Device.AuditMessage(s_FailureMessageLevel, Resources.QDCellNotInstalled);
                         }
@@ -1146,12 +1145,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
             private float m_AppliedVoltage = 6f;
             private FirmwareString m_SerialNo = new FirmwareString(CommonStringId.Simulation.ToString());
             private FirmwareString m_PreAmpSerNum = new FirmwareString(CommonStringId.Simulation.ToString());
-            private short m_CellInstalled = 1;
+            private short m_CellInstalled = (short)CommonConstants.InstallState.Installed;
             /// <summary>
             /// The activation date starts as today, so the read at connect sees a date that is
             /// already set. In simulation, CheckToSetCellActivationDate then never writes one.
             /// </summary>
-            private uint m_CellActivationDate = (uint)DateTimeHelper.GetOneWiredTodayDate();
+            private uint m_CellActivationDate = DateTimeHelper.GetOneWiredTodayDate();
 
             public QdDeviceEmulator(DetectorBase device)
             {

@@ -53,12 +53,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 		[Conditional("DEBUG")]
 		public static void CheckResourceFiles()
 		{
-			var s = Mivotor.Chromeleon.DDK.IC.Common.Properties.Error.AllocatedBufferShort;
-			s += ";" + Mivotor.Chromeleon.DDK.IC.Common.Properties.HelpId.ActivationDate;
-			s += ";" + Mivotor.Chromeleon.DDK.IC.Common.Properties.Resources.DownloadOK;
-			s += ";" + WellnessHelpId.Calibration;
+			var text = Mivotor.Chromeleon.DDK.IC.Common.Properties.Error.AllocatedBufferShort;
+			text += ";" + Mivotor.Chromeleon.DDK.IC.Common.Properties.HelpId.ActivationDate;
+			text += ";" + Mivotor.Chromeleon.DDK.IC.Common.Properties.Resources.DownloadOK;
+			text += ";" + WellnessHelpId.Calibration;
 
-			Trace.WriteLine("CheckResourceFiles text: " + s);
+			Trace.WriteLine("CheckResourceFiles text: " + text);
 		}
 
 		public static string GetNoLinkString()

@@ -229,12 +229,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       // Set point and actual share this type, so they get the same range, digits and temperature
       // unit.
-      var min = ddk.CreateDouble(Parameters.Min, Parameters.Max, Parameters.Digits);
-      min.Unit = UnitConversionEx.PhysUnitName(PhysUnitEnum.kPhysUnit_Temperature);
+      var temperatureType = ddk.CreateDouble(Parameters.Min, Parameters.Max, Parameters.Digits);
+      temperatureType.Unit = UnitConversionEx.PhysUnitName(PhysUnitEnum.kPhysUnit_Temperature);
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.SetPoint))
       {
-        TemperatureSetProperty = Device.CreateProperty(TemperatureSymbolData.TemperatureSet, HelpId.TemperatureSet, min);
+        TemperatureSetProperty = Device.CreateProperty(TemperatureSymbolData.TemperatureSet, HelpId.TemperatureSet, temperatureType);
 
         TemperatureSetProperty.Writeable = true;
         TemperatureSetProperty.AuditLevel = AuditLevel.ManualChange;
@@ -250,7 +250,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.Actual))
       {
-        TemperatureActualProperty = Device.CreateProperty(TemperatureSymbolData.TemperatureActual, HelpId.TemperatureActual, min);
+        TemperatureActualProperty = Device.CreateProperty(TemperatureSymbolData.TemperatureActual, HelpId.TemperatureActual, temperatureType);
         TemperatureActualProperty.AuditLevel = AuditLevel.ManualChange;
         TemperatureActualProperty.Update(Parameters.DefaultValue);
         // The simulation starts settled: actual and set point both start at the default. If the
@@ -278,8 +278,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.ControlValue))
       {
-        var @int = ddk.CreateInt(TemperatureSymbolData.ControlValueMin, TemperatureSymbolData.ControlValueMax);
-        var property = Device.CreateProperty(TemperatureSymbolData.ControlValue, HelpId.ControlValue, @int);
+        var controlValueType = ddk.CreateInt(TemperatureSymbolData.ControlValueMin, TemperatureSymbolData.ControlValueMax);
+        var property = Device.CreateProperty(TemperatureSymbolData.ControlValue, HelpId.ControlValue, controlValueType);
         property.AuditLevel = AuditLevel.ManualChange;
         property.Update(1);
 
@@ -291,12 +291,12 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.SerialNumber))
       {
-        SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNumber, ddk.CreateString(32));
+        SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNumber, ddk.CreateString(CommonConstants.SerialNumberSize));
         SerialNoProperty.AuditLevel = AuditLevel.Log;
         SerialNoProperty.Update(CommonStringId.Simulation.ToString());
 
         var firmwareCommandData = Parameters.CommandsData[TemperatureOption.SerialNumber];
-        PropertiesData[SerialNoProperty] = Parameters.CommandsData[TemperatureOption.SerialNumber];
+        PropertiesData[SerialNoProperty] = firmwareCommandData;
 
         EmulatorHelper.Add(PropertiesData[SerialNoProperty].Getter, m_Emulator.GetSerialNo);
       }
@@ -316,8 +316,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.TECFrontFanControl))
       {
         // A fan control value occupies one byte, 0 to 255.
-        var @int = ddk.CreateInt(0, 255);
-        var property = Device.CreateProperty(TemperatureSymbolData.TECFrontFanControl, HelpId.TECFrontFanControl, @int);
+        var fanControlType = ddk.CreateInt(0, 255);
+        var property = Device.CreateProperty(TemperatureSymbolData.TECFrontFanControl, HelpId.TECFrontFanControl, fanControlType);
         property.AuditLevel = AuditLevel.Log;
         property.Update(0);
 
@@ -329,8 +329,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.TECRearFanControl))
       {
-        var @int = ddk.CreateInt(0, 255);
-        var property = Device.CreateProperty(TemperatureSymbolData.TECRearFanControl, HelpId.TECRearFanControl, @int);
+        var fanControlType = ddk.CreateInt(0, 255);
+        var property = Device.CreateProperty(TemperatureSymbolData.TECRearFanControl, HelpId.TECRearFanControl, fanControlType);
         property.AuditLevel = AuditLevel.Log;
         property.Update(0);
 
@@ -364,11 +364,11 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.ReadyDelta))
       {
-        var read = ddk.CreateDouble(0, Parameters.ReadyDeltaMax, TemperatureSymbolData.ReadyTempDeltaDigits);
+        var readyDeltaType = ddk.CreateDouble(0, Parameters.ReadyDeltaMax, TemperatureSymbolData.ReadyTempDeltaDigits);
         // Zero is named None and turns the readiness check off.
-        read.AddNamedValue(CommonStringId.None.ToString(), 0);
-        read.Unit = min.Unit;
-        ReadyTempDeltaProperty = Device.CreateProperty(TemperatureSymbolData.ReadyTempDelta, HelpId.ReadyTempDelta, read);
+        readyDeltaType.AddNamedValue(CommonStringId.None.ToString(), 0);
+        readyDeltaType.Unit = temperatureType.Unit;
+        ReadyTempDeltaProperty = Device.CreateProperty(TemperatureSymbolData.ReadyTempDelta, HelpId.ReadyTempDelta, readyDeltaType);
         ReadyTempDeltaProperty.Writeable = true;
         ReadyTempDeltaProperty.AuditLevel = AuditLevel.ManualChange;
         ReadyTempDeltaProperty.Update(0);
@@ -383,9 +383,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
       if (Parameters.CommandsData.ContainsKey(TemperatureOption.HeatsinkTemperature))
       {
-        var read = ddk.CreateDouble(0, TemperatureSymbolData.HeatsinkTemperatureMax, TemperatureSymbolData.HeatsinkTemperatureDigits);
-        read.Unit = min.Unit;
-        HeatsinkTemperatureProperty = Device.CreateProperty(TemperatureSymbolData.HeatsinkTemperature, HelpId.HeatsinkTemperature, read);
+        var heatsinkTemperatureType = ddk.CreateDouble(0, TemperatureSymbolData.HeatsinkTemperatureMax, TemperatureSymbolData.HeatsinkTemperatureDigits);
+        heatsinkTemperatureType.Unit = temperatureType.Unit;
+        HeatsinkTemperatureProperty = Device.CreateProperty(TemperatureSymbolData.HeatsinkTemperature, HelpId.HeatsinkTemperature, heatsinkTemperatureType);
         HeatsinkTemperatureProperty.AuditLevel = AuditLevel.Diagnostic;
         HeatsinkTemperatureProperty.Update(0);
       }
@@ -572,8 +572,8 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
     {
       if (SerialNoProperty != null && PropertiesData.ContainsKey(SerialNoProperty))
       {
-        var converter = new FirmwareStringPropertyConverter(32);
-        var command = new Command(PropertiesData[SerialNoProperty].Getter, 32,
+        var converter = new FirmwareStringPropertyConverter(CommonConstants.SerialNumberSize);
+        var command = new Command(PropertiesData[SerialNoProperty].Getter, CommonConstants.SerialNumberSize,
                                       delegate(byte[] data)
                                       {
                                         converter.TryUpdatePropertyFromBytes(SerialNoProperty, data);

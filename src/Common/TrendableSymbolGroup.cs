@@ -138,9 +138,7 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
     private void OnBroadcast(Symbols.BroadcastEventArgs args)
     {
-      var information = args.Broadcast;
-
-      switch(information)
+      switch(args.Broadcast)
       {
         case Symbols.Broadcast.InjectionStart:
           if(TrendFunction.ProgramStart == m_TrendFunction)
@@ -212,9 +210,9 @@ namespace Mivotor.Chromeleon.DDK.IC.Common
 
         // Precision 2 builds the format "F2", e.g. an average of 12.346 prints as 12.35 with the
         // current culture's decimal separator.
-        string str = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1:F" + decimalPoints + "} {2}", m_Name, results, TrendUnit ?? m_Unit);
+        string message = String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}: {1:F" + decimalPoints + "} {2}", m_Name, results, TrendUnit ?? m_Unit);
 
-        m_Device.AuditMessage(Symbols.AuditLevel.Info, str);
+        m_Device.AuditMessage(Symbols.AuditLevel.Info, message);
       }
 
       // Cleared even when the queue is empty, so each arming logs at most once.
