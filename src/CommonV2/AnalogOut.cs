@@ -145,7 +145,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             {
                 var rangeArguments = arguments as SetDoublePropertyEventArgs;
                 if (rangeArguments != null && Parameters != null
-                    && Math.Abs(Parameters.RangeFactor - 0) > SharedHelper.GetEpsilonFromDigits(Parameters.Digits))
+                    && Math.Abs(Parameters.RangeFactor) > SharedHelper.GetEpsilonFromDigits(Parameters.Digits))
                 {
                     SetRange(rangeArguments.NewValue.GetValueOrDefault());
                     return;
@@ -180,14 +180,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                         {
                             if (x != null)
                             {
-                                var r = DriverHelper.ConvertValue<float, float>(x);
-                                RangeProperty.Update(r*Parameters.RangeFactor);
+                                RangeProperty.Update(DriverHelper.ConvertValue<float, float>(x)*Parameters.RangeFactor);
                             }
                         }));
                     }
                     else
                     {
-                        commands.Add(DriverHelper.CreateUpdateCommand(item.Key as IProperty, Device, item.Value));
+                        commands.Add(DriverHelper.CreateUpdateCommand(property, Device, item.Value));
                     }
                 }
             }

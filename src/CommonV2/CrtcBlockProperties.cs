@@ -111,13 +111,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             string timeUnitName = CmHelpers.UnitConversionEx.PhysUnitName(CmHelpers.UnitConversion.PhysUnitEnum.PL_Hour); // Hour
             // The range stops at int.MaxValue because UpdatePage1Properties stores the rounded
             // hour count as an int.
-            Mivotor.Chromeleon.Symbols.ITypeInt int32TypeId = ddk.CreateInt(0, int.MaxValue);
-            int32TypeId.Unit = timeUnitName + s_Hyphen + CmHelpers.UnitConversionEx.PhysUnitName(CmHelpers.UnitConversion.PhysUnitEnum.PL_Second);
+            Mivotor.Chromeleon.Symbols.ITypeInt hoursType = ddk.CreateInt(0, int.MaxValue);
+            hoursType.Unit = timeUnitName + s_Hyphen + CmHelpers.UnitConversionEx.PhysUnitName(CmHelpers.UnitConversion.PhysUnitEnum.PL_Second);
 
-            string tvhs = s_TotalVoltageHoursSeen;
-            string hid = Chromeleon.DDK.IC.Common.Properties.HelpId.CrtcTotalDrivingVoltageHoursSeen;
-
-            TotalVoltageHoursSeenProperty = device.CreateProperty(tvhs, hid, int32TypeId);
+            TotalVoltageHoursSeenProperty = device.CreateProperty(s_TotalVoltageHoursSeen, Chromeleon.DDK.IC.Common.Properties.HelpId.CrtcTotalDrivingVoltageHoursSeen, hoursType);
             TotalVoltageHoursSeenProperty.AuditLevel = level;
 
             MaxCurrentSeenProperty = ProductDataHelper.CreateMaxDataSeenProperty(ddk, device,
@@ -134,13 +131,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 ProductDataHelper.TotalInjections, Mivotor.Chromeleon.DDK.IC.Common.Properties.HelpId.TotalInjections, level);
 
             // Weeks Info Properties are stored in page 3 ~ page 15, 2 Weeks a page, 13 pages, total 26 weeks
-            Mivotor.Chromeleon.Symbols.ITypeString egcTypeId = ddk.CreateString(s_EgcTypeSize);
+            Mivotor.Chromeleon.Symbols.ITypeString egcType = ddk.CreateString(s_EgcTypeSize);
 
             // Property names come out as EluentTypeSeen01 to EluentTypeSeen10, because the "D2"
             // format pads the one-based index.
             for (int i = 0; i < s_TotalEgcTypes; i++)
             {
-                m_EgcTypesUsed[i] = device.CreateProperty(s_EgcTypeUsed + (i + 1).ToString("D2"), Chromeleon.DDK.IC.Common.Properties.HelpId.EgcTypesUsed, egcTypeId);
+                m_EgcTypesUsed[i] = device.CreateProperty(s_EgcTypeUsed + (i + 1).ToString("D2"), Chromeleon.DDK.IC.Common.Properties.HelpId.EgcTypesUsed, egcType);
                 m_EgcTypesUsed[i].AuditLevel = level;
             }
 

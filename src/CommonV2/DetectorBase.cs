@@ -573,7 +573,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             {
                 AutozeroCommand = Device.CreateCommand(DetectorConstants.Autozero,
                     Chromeleon.DDK.IC.Common.CommonResources.GetResource<string>(Chromeleon.DDK.IC.Common.ResourcesType.HelpId,
-                    DetectorConstants.Autozero)) as ICommand;
+                    DetectorConstants.Autozero));
 
                 AutozeroCommand.AuditLevel = AuditLevel.Method | AuditLevel.User | AuditLevel.Instrument;
                 AutozeroCommand.OnCommand += OnCommand;
@@ -655,7 +655,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 DataPolarityProperty.Writeable = true;
                 DataPolarityProperty.AuditLevel = AuditLevel.Instrument | AuditLevel.LegalKit | AuditLevel.Numeric;
 
-                DataPolarityProperty.Update(0); // DP_POS
+                DataPolarityProperty.Update((int)DetectorConstants.DataPolarityOptions.Positive); // DP_POS
                 DataPolarityProperty.OnSetProperty += OnSetDataPolarity;
                 SymbolsData[DataPolarityProperty] = commandsData[DetectorCommandType.DataPolarity];
                 EmulatorHelper.Add(SymbolsData[DataPolarityProperty].CommandInfos, m_Emulator.GetDataPolarity, m_Emulator.SetDataPolarity);
@@ -663,7 +663,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
             DemoFileNameProperty = Device.CreateProperty(CommonStringId.DemoFileName.ToString(),
                                                         Chromeleon.DDK.IC.Common.Properties.HelpId.DemoFilename,
-                                                        Ddk.CreateString(CommonConstants.DemoFilenameSize)) as IStringProperty;
+                                                        Ddk.CreateString(CommonConstants.DemoFilenameSize));
             DemoFileNameProperty.AuditLevel = AuditLevel.Instrument | AuditLevel.User | AuditLevel.Numeric;
             DemoFileNameProperty.Update(GetDemoFileName());
 
@@ -684,7 +684,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
             if (commandsData.ContainsKey(DetectorCommandType.SerialNo))
             {
-                SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNo, Ddk.CreateString(32));
+                SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNo, Ddk.CreateString(CommonConstants.SerialNumberSize));
                 SerialNoProperty.AuditLevel = AuditLevel.Instrument | AuditLevel.User | AuditLevel.Numeric;
                 // The serial number shows Simulation until a real value is read.
                 SerialNoProperty.Update(CommonStringId.Simulation.ToString());
@@ -785,13 +785,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 // The elapsed time must exceed the interval; at exactly 440 ms the read waits for
                 // the next tick. The stopwatch is reset only when a read is due, so the time
                 // between ticks adds up instead of being lost.
-                var retVal = GetDataStopwatch.ElapsedMilliseconds > GetDataInterval;
-                if (retVal)
+                var isTimeToGetData = GetDataStopwatch.ElapsedMilliseconds > GetDataInterval;
+                if (isTimeToGetData)
                 {
                     GetDataStopwatch.Reset();
                 }
                 GetDataStopwatch.Start();
-                return retVal;
+                return isTimeToGetData;
             }
         }
 
@@ -804,13 +804,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                     // This is the module's point interval in milliseconds, rounded to four places.
                     // For example, 100 Hz gives 10 ms and 3 Hz gives 333.3333 ms.
                     var elapsedMS = Math.Round((1000 / ModuleDataCollectionRateProperty.Value.GetValueOrDefault()), 4);
-                    DetectorChannel firstChannel = Channels.Values.FirstOrDefault(value => value.AcquisitionRunning);
+                    DetectorChannel firstRunningChannel = Channels.Values.FirstOrDefault(value => value.AcquisitionRunning);
                     outputFile.WriteLine("++++++++++ NewCycle FW: DCR = {0:F8}, interval = {1:F8} ms, CurrentReadPoints = {2}", 
                                                 ModuleDataCollectionRateProperty.Value, elapsedMS, dataPoints);
                     // The expected count is the time since AcqOn divided by the point interval.
                     // For example, 5000 ms at 10 ms gives 500, which is logged next to the points
                     // actually stored.
-                    outputFile.WriteLine("FW: ExpectedTotalPoints = {0}, CMStoredPoints = {1}", (int)Math.Round((firstChannel.AcquisitionOnStopwatch.ElapsedMilliseconds / elapsedMS)), firstChannel.AcquiredDataPoints);
+                    outputFile.WriteLine("FW: ExpectedTotalPoints = {0}, CMStoredPoints = {1}", (int)Math.Round((firstRunningChannel.AcquisitionOnStopwatch.ElapsedMilliseconds / elapsedMS)), firstRunningChannel.AcquiredDataPoints);
                     OutputRawData(outputFile);
                 }
             }
@@ -1441,15 +1441,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
         private void SetOutputRawDataFileName()
         {
-            String sPath = s_RawDataPath + @"\" + InstrumentName + @"\";
-            StringBuilder path = new StringBuilder();
+            String rawDataDirectory = s_RawDataPath + @"\" + InstrumentName + @"\";
+            StringBuilder fileNameBuilder = new StringBuilder();
 
             // Setup path if needed.
-            if ((FirstChannel.OutputRawDataFilename == null) && !Directory.Exists(sPath))
+            if ((FirstChannel.OutputRawDataFilename == null) && !Directory.Exists(rawDataDirectory))
             {
                 try
                 {
-                    Directory.CreateDirectory(sPath);
+                    Directory.CreateDirectory(rawDataDirectory);
                 }
                 catch (ArgumentException)
                 {
@@ -1461,13 +1461,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
             // The name has the form "<device> <year> <MMdd> <HH-mm-ss>.txt", which gives a new
             // file for each acquisition start that falls in a different second.
-            path.AppendFormat("{0} {1} {2:00}{3:00} {4:00}-{5:00}-{6:00}.txt",
+            fileNameBuilder.AppendFormat("{0} {1} {2:00}{3:00} {4:00}-{5:00}-{6:00}.txt",
                               Device.Name, now.Year,
                               now.Month, now.Day,
                               now.Hour, now.Minute,
                               now.Second);
 
-            String fileName = sPath + path;
+            String fileName = rawDataDirectory + fileNameBuilder;
 
             // This lock is shared with UpdateChannelsData and FlushBufferCallback, so renaming
             // never happens in the middle of a channel update.
@@ -1625,9 +1625,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                         PumpFlowPortGetFlowTime = PumpFlowPortGetFlowTime.Connect;
                         ConnectStopwatch = Stopwatch.StartNew();
                     }
-                    catch (Exception ioex)
+                    catch (Exception ex)
                     {
-                        System.Diagnostics.Trace.WriteLine(ioex.Message);
+                        System.Diagnostics.Trace.WriteLine(ex.Message);
                         // Every failure is reported as the same InvalidOperationException; the
                         // original message goes only to the trace.
                         throw new InvalidOperationException(Chromeleon.DDK.IC.Common.Properties.Resources.PumpFlowPortNotAvailable);

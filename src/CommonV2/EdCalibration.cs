@@ -28,7 +28,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
 		internal static readonly double s_pHSlopeDefault = 59.17;
 
-		private static readonly string s_phSlopeUnit = $"{UnitConversionEx.PhysUnitName((UnitConversion.PhysUnitEnum)58)}/pH";
+		private static readonly string s_phSlopeUnit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pH) + "/pH";
 
 		/// <summary>
 		/// Parameter limits shared by the pH and electronic slope commands.
@@ -59,12 +59,9 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			get
 			{
 				// The result property stays null when CommandsData has no result id; the value is
-				// then null too.
-				int? value = pHCalibrationResultProperty?.Value;
-				int slopeFailed = (int)pHCalibrationResult.SlopeFailed;
-				// The result is a nullable int compared with an int, so a null value reads as not
-				// failed rather than throwing.
-				return value == slopeFailed;
+				// then null too. The result is a nullable int compared with an int, so a null value
+				// reads as not failed rather than throwing.
+				return pHCalibrationResultProperty?.Value == (int)pHCalibrationResult.SlopeFailed;
 			}
 		}
 
@@ -72,9 +69,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		{
 			get
 			{
-				int? value = pHCalibrationResultProperty?.Value;
-				int offsetFailed = (int)pHCalibrationResult.OffsetFailed;
-				return value == offsetFailed;
+				return pHCalibrationResultProperty?.Value == (int)pHCalibrationResult.OffsetFailed;
 			}
 		}
 
@@ -130,10 +125,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			{
 				return;
 			}
-			string text = CalibrationId.pHElectronic + CalibrationBase.SlopeSuffix;
+			string commandName = CalibrationId.pHElectronic + CalibrationBase.SlopeSuffix;
 			// The parameter is limited to 0–14 on the pH scale, with two decimals and a default of
 			// 10.
-			CommandsDictionary[slopeCommandId] = CreateCommand(text, WellnessHelpId.pHElectronicSlope, slopeCommandId, (AuditLevel)(-48), m_Emulator.pHElectronicSlope, new CalibrationCommandParameterInfo($"{text + CalibrationBase.Parameter}", WellnessHelpId.pHElectronicSlopeParam, Ddk.CreateDouble(s_pHSlopeParamMin, s_pHSlopeParamMax, 2), s_pHSlopeParamDefault));
+			CommandsDictionary[slopeCommandId] = CreateCommand(commandName, WellnessHelpId.pHElectronicSlope, slopeCommandId, (AuditLevel)(-48), m_Emulator.pHElectronicSlope, new CalibrationCommandParameterInfo(commandName + CalibrationBase.Parameter, WellnessHelpId.pHElectronicSlopeParam, Ddk.CreateDouble(s_pHSlopeParamMin, s_pHSlopeParamMax, 2), s_pHSlopeParamDefault));
 		}
 
 		private void CreatePhOffsetCommand()
@@ -154,8 +149,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			{
 				return;
 			}
-			string text = CalibrationId.pH + CalibrationBase.SlopeSuffix;
-			CommandsDictionary[slopeCommandId] = CreateCommand(text, WellnessHelpId.pHSlope, slopeCommandId, (AuditLevel)(-48), m_Emulator.pHSlope, new CalibrationCommandParameterInfo($"{text + CalibrationBase.Parameter}", WellnessHelpId.pHSlopeParam, Ddk.CreateDouble(s_pHSlopeParamMin, s_pHSlopeParamMax, 2), s_pHSlopeParamDefault));
+			string commandName = CalibrationId.pH + CalibrationBase.SlopeSuffix;
+			CommandsDictionary[slopeCommandId] = CreateCommand(commandName, WellnessHelpId.pHSlope, slopeCommandId, (AuditLevel)(-48), m_Emulator.pHSlope, new CalibrationCommandParameterInfo(commandName + CalibrationBase.Parameter, WellnessHelpId.pHSlopeParam, Ddk.CreateDouble(s_pHSlopeParamMin, s_pHSlopeParamMax, 2), s_pHSlopeParamDefault));
 			// Read back from the dictionary after it is stored, so the preflight handler is
 			// attached to the same command instance that is registered.
 			pHSlopeCommand = CommandsDictionary[slopeCommandId].Command;
@@ -169,7 +164,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			CalibrationId offsetHistoryId = CalibrationIdHelper.GetOffsetHistoryId(CalibrationId.pHElectronic, CalibrationHistory.Current);
 			if (CommandsData.ContainsKey(offsetHistoryId))
 			{
-				PropertiesDictionary[offsetHistoryId] = CreateProperties(CalibrationId.pHElectronic + CalibrationBase.OffsetSuffix, Ddk.CreateDouble(CalibrationBase.OffsetMin, CalibrationBase.OffsetMax, CalibrationBase.OffsetDigits), offsetHistoryId, (AuditLevel)(-48), isAudited: false, 0.0, new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicOffsetCurrent, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicOffsetCurrent, WellnessHelpId.pHElectronicOffsetCurrentVal, WellnessHelpId.pHElectronicOffsetCurrentDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicOffsetPrevious, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicOffsetPrevious, WellnessHelpId.pHElectronicOffsetPreviousVal, WellnessHelpId.pHElectronicOffsetPreviousDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicOffsetFactory, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicOffsetFactory, WellnessHelpId.pHElectronicOffsetFactoryVal, WellnessHelpId.pHElectronicOffsetFactoryDate));
+				PropertiesDictionary[offsetHistoryId] = CreateProperties(CalibrationId.pHElectronic + CalibrationBase.OffsetSuffix, Ddk.CreateDouble(CalibrationBase.OffsetMin, CalibrationBase.OffsetMax, CalibrationBase.OffsetDigits), offsetHistoryId, (AuditLevel)(-48), isAudited: false, 0.0, new CalibrationPropertiesParams(m_Emulator.GetpHElectronicOffsetCurrent, m_Emulator.SetpHElectronicOffsetCurrent, WellnessHelpId.pHElectronicOffsetCurrentVal, WellnessHelpId.pHElectronicOffsetCurrentDate), new CalibrationPropertiesParams(m_Emulator.GetpHElectronicOffsetPrevious, m_Emulator.SetpHElectronicOffsetPrevious, WellnessHelpId.pHElectronicOffsetPreviousVal, WellnessHelpId.pHElectronicOffsetPreviousDate), new CalibrationPropertiesParams(m_Emulator.GetpHElectronicOffsetFactory, m_Emulator.SetpHElectronicOffsetFactory, WellnessHelpId.pHElectronicOffsetFactoryVal, WellnessHelpId.pHElectronicOffsetFactoryDate));
 			}
 		}
 
@@ -178,7 +173,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			CalibrationId slopeHistoryId = CalibrationIdHelper.GetSlopeHistoryId(CalibrationId.pHElectronic, CalibrationHistory.Current);
 			if (CommandsData.ContainsKey(slopeHistoryId))
 			{
-				PropertiesDictionary[slopeHistoryId] = CreateProperties(CalibrationId.pHElectronic + CalibrationBase.SlopeSuffix, Ddk.CreateDouble(s_pHElectronicSlopeMin, s_pHElectronicSlopeMax, s_SlopeDigits), slopeHistoryId, (AuditLevel)(-48), isAudited: false, s_pHElectronicSlopeDefault, new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicSlopeCurrent, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicSlopeCurrent, WellnessHelpId.pHElectronicSlopeCurrentVal, WellnessHelpId.pHElectronicSlopeCurrentDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicSlopePrevious, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicSlopePrevious, WellnessHelpId.pHElectronicSlopePreviousVal, WellnessHelpId.pHElectronicSlopePreviousDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHElectronicSlopeFactory, (Func<byte[], byte[]>)m_Emulator.SetpHElectronicSlopeFactory, WellnessHelpId.pHElectronicSlopeFactoryVal, WellnessHelpId.pHElectronicSlopeFactoryDate));
+				PropertiesDictionary[slopeHistoryId] = CreateProperties(CalibrationId.pHElectronic + CalibrationBase.SlopeSuffix, Ddk.CreateDouble(s_pHElectronicSlopeMin, s_pHElectronicSlopeMax, s_SlopeDigits), slopeHistoryId, (AuditLevel)(-48), isAudited: false, s_pHElectronicSlopeDefault, new CalibrationPropertiesParams(m_Emulator.GetpHElectronicSlopeCurrent, m_Emulator.SetpHElectronicSlopeCurrent, WellnessHelpId.pHElectronicSlopeCurrentVal, WellnessHelpId.pHElectronicSlopeCurrentDate), new CalibrationPropertiesParams(m_Emulator.GetpHElectronicSlopePrevious, m_Emulator.SetpHElectronicSlopePrevious, WellnessHelpId.pHElectronicSlopePreviousVal, WellnessHelpId.pHElectronicSlopePreviousDate), new CalibrationPropertiesParams(m_Emulator.GetpHElectronicSlopeFactory, m_Emulator.SetpHElectronicSlopeFactory, WellnessHelpId.pHElectronicSlopeFactoryVal, WellnessHelpId.pHElectronicSlopeFactoryDate));
 			}
 		}
 
@@ -190,10 +185,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				// Uses its own ±60.3 limits and a unit, unlike the electronic offset, which takes
 				// the base class limits and no unit.
 				ITypeDouble typeDouble = Ddk.CreateDouble(s_pHOffsetMin, s_pHOffsetMax, CalibrationBase.OffsetDigits);
-				typeDouble.Unit = UnitConversionEx.PhysUnitName((UnitConversion.PhysUnitEnum)58);
+				typeDouble.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.pH);
 				// pH offset keeps only current and previous history; electronic offset and slope
 				// also have a factory entry.
-				PropertiesDictionary[offsetHistoryId] = CreateProperties(CalibrationId.pH + CalibrationBase.OffsetSuffix, typeDouble, offsetHistoryId, (AuditLevel)(-48), isAudited: false, 0.0, new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHOffsetCurrent, (Func<byte[], byte[]>)m_Emulator.SetpHOffsetCurrent, WellnessHelpId.pHOffsetCurrentVal, WellnessHelpId.pHOffsetCurrentDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHOffsetPrevious, (Func<byte[], byte[]>)m_Emulator.SetpHOffsetPrevious, WellnessHelpId.pHOffsetPreviousVal, WellnessHelpId.pHOffsetPreviousDate));
+				PropertiesDictionary[offsetHistoryId] = CreateProperties(CalibrationId.pH + CalibrationBase.OffsetSuffix, typeDouble, offsetHistoryId, (AuditLevel)(-48), isAudited: false, 0.0, new CalibrationPropertiesParams(m_Emulator.GetpHOffsetCurrent, m_Emulator.SetpHOffsetCurrent, WellnessHelpId.pHOffsetCurrentVal, WellnessHelpId.pHOffsetCurrentDate), new CalibrationPropertiesParams(m_Emulator.GetpHOffsetPrevious, m_Emulator.SetpHOffsetPrevious, WellnessHelpId.pHOffsetPreviousVal, WellnessHelpId.pHOffsetPreviousDate));
 			}
 		}
 
@@ -205,7 +200,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				// Slope limits are 0 to 84.27, shown with six digits, in offset units per pH.
 				ITypeDouble typeDouble = Ddk.CreateDouble(s_pHSlopeMin, s_pHSlopeMax, s_SlopeDigits);
 				typeDouble.Unit = s_phSlopeUnit;
-				PropertiesDictionary[slopeHistoryId] = CreateProperties(CalibrationId.pH + CalibrationBase.SlopeSuffix, typeDouble, slopeHistoryId, (AuditLevel)(-48), isAudited: false, s_pHSlopeDefault, new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHSlopeCurrent, (Func<byte[], byte[]>)m_Emulator.SetpHSlopeCurrent, WellnessHelpId.pHSlopeCurrentVal, WellnessHelpId.pHSlopeCurrentDate), new CalibrationPropertiesParams((Func<byte[], byte[]>)m_Emulator.GetpHSlopePrevious, (Func<byte[], byte[]>)m_Emulator.SetpHSlopePrevious, WellnessHelpId.pHSlopePreviousVal, WellnessHelpId.pHSlopePreviousDate));
+				PropertiesDictionary[slopeHistoryId] = CreateProperties(CalibrationId.pH + CalibrationBase.SlopeSuffix, typeDouble, slopeHistoryId, (AuditLevel)(-48), isAudited: false, s_pHSlopeDefault, new CalibrationPropertiesParams(m_Emulator.GetpHSlopeCurrent, m_Emulator.SetpHSlopeCurrent, WellnessHelpId.pHSlopeCurrentVal, WellnessHelpId.pHSlopeCurrentDate), new CalibrationPropertiesParams(m_Emulator.GetpHSlopePrevious, m_Emulator.SetpHSlopePrevious, WellnessHelpId.pHSlopePreviousVal, WellnessHelpId.pHSlopePreviousDate));
 			}
 		}
 
@@ -221,7 +216,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				pHCalibrationResultProperty.AuditLevel = (AuditLevel)(-48);
 				// Seeded with 0 (Pass), so both failed flags read false until the first status
 				// reply arrives.
-				pHCalibrationResultProperty.Update(0);
+				pHCalibrationResultProperty.Update((int)pHCalibrationResult.Pass);
 				EmulatorHelper.Add(CommandsData[phCalibrationResultId].Getter(), m_Emulator.GetpHCalibrationResult);
 			}
 		}
@@ -230,7 +225,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		{
 			if (pHOffsetFailed)
 			{
-				base.Device.AuditMessage((AuditLevel)2, Resources.pHSlopeIgnoredDueTopHOffsetFailed);
+				Device.AuditMessage((AuditLevel)2, Resources.pHSlopeIgnoredDueTopHOffsetFailed);
 			}
 		}
 
@@ -239,13 +234,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		/// </summary>
 		protected override IEnumerable<IFirmwareCommand> CreateStatusCommands()
 		{
-			List<IFirmwareCommand> list = new List<IFirmwareCommand>();
-			list.AddRange(base.CreateStatusCommands());
+			List<IFirmwareCommand> commands = new List<IFirmwareCommand>();
+			commands.AddRange(base.CreateStatusCommands());
 			// Matches the guard in CreatePhCalibrationResultSymbol, so the result id lookup below
 			// only runs when that id is present in CommandsData.
 			if (pHCalibrationResultProperty != null)
 			{
-				list.Add(new FirmwareCommand(CommandsData[phCalibrationResultId].Getter(), delegate(byte[] x)
+				commands.Add(new FirmwareCommand(CommandsData[phCalibrationResultId].Getter(), delegate(byte[] x)
 				{
 					// A null reply leaves the last known result in place instead of resetting it.
 					if (x != null)
@@ -257,7 +252,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 					}
 				}));
 			}
-			return list;
+			return commands;
 		}
 
 		/// <summary>

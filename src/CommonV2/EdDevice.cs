@@ -201,7 +201,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
       // True when some acquiring channel's device type does not contain the mode name. Mode is
       // non-null whenever this is true, so the enum casts below cannot fail.
-      var onlyAcquisitionRunningPreflightChannel = AllChannels.Values.Count > 0 &&
+      var hasMismatchingAcquiringChannel = AllChannels.Values.Count > 0 &&
         AllChannels.Values.Any(channel => (null != channel.PreflightAcqOnTime) &&
         PreflightData.Mode != null && channel.DeviceType != null && !channel.DeviceType.Value.Contains(((EDConstants.EdMode)PreflightData.Mode).ToString()));
       if (args.RunContext.IsSemanticCheck || args.RunContext.IsSample)
@@ -220,7 +220,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           }
         }
 
-        if (onlyAcquisitionRunningPreflightChannel)
+        if (hasMismatchingAcquiringChannel)
         {
           Device.AuditMessage(AuditLevel.Abort, String.Format(Resources.OnlyMismatchingChannel, ((EDConstants.EdMode)PreflightData.Mode).ToString()));
         }
@@ -228,7 +228,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
       // For semantic checks and samples, one mismatching channel already aborted above. In other
       // contexts the run aborts only when no acquiring channel matches the mode.
-      if (onlyAcquisitionRunningPreflightChannel)
+      if (hasMismatchingAcquiringChannel)
       {
         var atLeastOneChannelMatchingMode = AllChannels.Values.Count > 0 &&
           AllChannels.Values.Any(channel => null != channel.PreflightAcqOnTime &&
@@ -735,12 +735,12 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
       ModeProperty.OnPreflightSetProperty += PreflightMode;
 
       var eluentType = Ddk.CreateInt(0, 1);
-      eluentType.AddNamedValue(EluentType.Acid.ToString(), 0);
-      eluentType.AddNamedValue(EluentType.Base.ToString(), 1);
+      eluentType.AddNamedValue(EluentType.Acid.ToString(), (int)EluentType.Acid);
+      eluentType.AddNamedValue(EluentType.Base.ToString(), (int)EluentType.Base);
       EluentTypeProperty = Device.CreateProperty(EDConstants.EluentType, Properties.HelpId.EluentType, eluentType);
       EluentTypeProperty.Writeable = true;
       EluentTypeProperty.AuditLevel = AuditLevel.Event | AuditLevel.Protocol | AuditLevel.System;
-      EluentTypeProperty.Update(0);
+      EluentTypeProperty.Update((int)EluentType.Acid);
       EluentTypeProperty.OnSetProperty += args => DriverHelper.SimplyUpdatePropertyV2(args);
 
       var concentrationType = Ddk.CreateDouble(1, 1000, 1);
@@ -899,11 +899,11 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         m_Potential = WaveformCommand.AddParameter(EDConstants.Potential, Properties.HelpId.Potential, potentialType);
         m_Potential.Required = true;
 
-        var OnOffToIntType = Common.DriverHelper.CreateNamedValueIntType(Ddk, typeof(CommonConstants.OffOnState));
-        WaveformCommand.AddParameter(EDConstants.LastStep, Properties.HelpId.LastStep, OnOffToIntType);
-        WaveformCommand.AddParameter(EDConstants.Ramp, Properties.HelpId.Ramp, OnOffToIntType);
-        WaveformCommand.AddParameter(EDConstants.GainRegion, Properties.HelpId.GainRegion, OnOffToIntType);
-        WaveformCommand.AddParameter(EDConstants.Integration, Properties.HelpId.Integration, OnOffToIntType);
+        var onOffType = Common.DriverHelper.CreateNamedValueIntType(Ddk, typeof(CommonConstants.OffOnState));
+        WaveformCommand.AddParameter(EDConstants.LastStep, Properties.HelpId.LastStep, onOffType);
+        WaveformCommand.AddParameter(EDConstants.Ramp, Properties.HelpId.Ramp, onOffType);
+        WaveformCommand.AddParameter(EDConstants.GainRegion, Properties.HelpId.GainRegion, onOffType);
+        WaveformCommand.AddParameter(EDConstants.Integration, Properties.HelpId.Integration, onOffType);
 
         SymbolsData[WaveformCommand] = CommandsData[EDCommandType.Waveform];
         EmulatorHelper.Add(SymbolsData[WaveformCommand].CommandInfos, m_Emulator.UploadWaveform, m_Emulator.DownloadWaveform);
@@ -972,12 +972,12 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             if (((SetIntPropertyEventArgs)args).NewValue == CommonConstants.Off &&
                 ElectrodeProperty.Value == (int)EDConstants.ElectrodeOption.PdH)
             {
-              DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], (short)CommonConstants.Off);
+              DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], CommonConstants.Off);
             }
             if (((SetIntPropertyEventArgs)args).NewValue == CommonConstants.On &&
                 ElectrodeProperty.Value == (int)EDConstants.ElectrodeOption.PdH)
             {
-              DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], (short)CommonConstants.On);
+              DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], CommonConstants.On);
             }
           }
         }
@@ -1103,7 +1103,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
       if (arguments as SetDoublePropertyEventArgs != null)
       {
         DownloadWaveform(null);
-        DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], (short)CommonConstants.On);
+        DriverHelper.AddCommand(Communication, SymbolsData[CellControlServiceProperty], CommonConstants.On);
       }
     }
 
@@ -1482,7 +1482,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           // means any fixed gain or auto-range value reported by the firmware shows as
           // Dummy_Cell_On there, while the service property keeps the raw value.
           CellControlProperty.Update((int)Math.Min(result, (short)CellControlPartialOption.Dummy_Cell_On));
-          if (CellControlProperty.Value == 0)
+          if (CellControlProperty.Value == (int)CellControlPartialOption.Off)
           {
             SignalValueProperty.Update(0f);
             TotalSignalValueProperty.Update(0f);
@@ -1622,13 +1622,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
       public byte[] DownloadWaveform(byte[] data)
       {
-        var result = CommunicationHelper.DefaultSetResponse(data, ref m_Waveform);
-        byte[] result2 = null;
+        var response = CommunicationHelper.DefaultSetResponse(data, ref m_Waveform);
+        byte[] collectionRateResponse = null;
         if (m_Device.ModuleDataCollectionRateCommandInfo != null)
         {
-          result2 = FirmwareCommand.ToBytes(FirmwareCommand.CreateCommand(m_Device.ModuleDataCollectionRateCommandInfo, (float)m_Waveform.DataCollectionRate));
+          collectionRateResponse = FirmwareCommand.ToBytes(FirmwareCommand.CreateCommand(m_Device.ModuleDataCollectionRateCommandInfo, (float)m_Waveform.DataCollectionRate));
         }
-        return CommunicationHelper.PacketListToBytesArray(new List<byte[]> { result, result2 });
+        return CommunicationHelper.PacketListToBytesArray(new List<byte[]> { response, collectionRateResponse });
       }
 
       public byte[] UploadWaveform(byte[] data)
@@ -1697,14 +1697,14 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         else
         {
           var bytes = new Byte[EDData.Size * points];
-          int result = m_Device.DemoReader.Read(bytes, 0, bytes.Count());
+          int bytesRead = m_Device.DemoReader.Read(bytes, 0, bytes.Count());
           // On a short read the demo file is rewound and the rest of the buffer is filled from its
           // start, so playback loops. This relies on the file holding at least the missing bytes.
-          if (result != bytes.Count())
+          if (bytesRead != bytes.Count())
           {
-            var blankCount = bytes.Count() - result;
+            var blankCount = bytes.Count() - bytesRead;
             m_Device.DemoReader.BaseStream.Seek(0, SeekOrigin.Begin);      // Rewind the log file
-            m_Device.DemoReader.Read(bytes, result, blankCount);
+            m_Device.DemoReader.Read(bytes, bytesRead, blankCount);
           }
 
           m_DataBuffer = EDData.FromBytes(bytes);

@@ -83,18 +83,18 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             if (null == bytes)
                 throw new ArgumentNullException("bytes");
             var result = new FirmwareCalibrationData();
-            var length = 0;
+            var index = 0;
             var start = 0;
             // Every delimiter byte ends a value field, so field bytes must not contain it. Input
             // with no delimiter yields no values and treats all bytes as the date.
-            for (length = 0; length < bytes.Length; length++)
+            for (index = 0; index < bytes.Length; index++)
             {
-                if (bytes[length] == CommunicationHelper.FieldDelimiter)
+                if (bytes[index] == CommunicationHelper.FieldDelimiter)
                 {
-                    var newBytes = new byte[length - start];
-                    Array.Copy(bytes, start, newBytes, 0, length - start);
+                    var newBytes = new byte[index - start];
+                    Array.Copy(bytes, start, newBytes, 0, index - start);
                     result.Values.Add(DriverHelper.ConvertValue<float, float>(newBytes));
-                    start = length + 1;
+                    start = index + 1;
                 }
             }
 

@@ -160,15 +160,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
             var values = DriverHelper.GetListOfValuesFromBytes<float>(valuesBytes);
 
-            ushort x;
+            ushort curve;
             // At least three values are needed, and only the first three are used. On any
             // conversion failure the result is null, not the default-filled object.
-            if (ByteConverterHelper.TryConvertToValue(curveBytes, out x) && values != null)
+            if (ByteConverterHelper.TryConvertToValue(curveBytes, out curve) && values != null)
             {
                 data.StartConcentration = values[0];
                 data.EndConcentration = values[1];
                 data.Duration = values[2];
-                data.Curve = x;
+                data.Curve = curve;
                 return data;
             }
 

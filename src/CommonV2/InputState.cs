@@ -188,15 +188,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             // Mode and InputCtrlFunc get both get and set emulation. GetInput registers only its
             // getter, so the input is read-only.
             EmulatorHelper.Add(m_CommandData[CommandKey.Mode].CommandInfos,
-                new Func<byte[], byte[]>(m_Emulator.GetMode),
-                new Func<byte[], byte[]>(m_Emulator.SetMode));
+                m_Emulator.GetMode,
+                m_Emulator.SetMode);
 
             EmulatorHelper.Add(m_CommandData[CommandKey.GetInput].Getter(),
-                               new Func<byte[], byte[]>(m_Emulator.GetInput));
+                               m_Emulator.GetInput);
             
             EmulatorHelper.Add(m_CommandData[CommandKey.InputCtrlFunc].CommandInfos,
-                new Func<byte[], byte[]>(m_Emulator.GetCtrlFunc),
-                new Func<byte[], byte[]>(m_Emulator.SetCtrlFunc));
+                m_Emulator.GetCtrlFunc,
+                m_Emulator.SetCtrlFunc);
 
 		}
 

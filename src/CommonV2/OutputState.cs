@@ -276,7 +276,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
       m_OffCommand = Device.CreateCommand(StateText[0], CommandHelpText[0]);
       m_OnCommand = Device.CreateCommand(StateText[1], CommandHelpText[1]);
 
-      var durationType = ddk.CreateDouble(0.01, 59999.9, 2);
+      var durationType = ddk.CreateDouble(s_DurationMinimum, s_DurationMaximum, s_DurationPrecision);
       durationType.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.Second);
       m_OffCommandDurationParameter = m_OffCommand.AddParameter(CommonStringId.Duration.ToString(),
         HelpId.DeviceStateDuration, durationType);

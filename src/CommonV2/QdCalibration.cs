@@ -161,13 +161,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         {
             // A single command covers offset and slope for every range. It is keyed by the Fine
             // offset command id, and its simulated reply reports all four ranges.
-            CalibrationId command = CalibrationId.Fine.GetOffsetCommandId();
+            CalibrationId commandId = CalibrationId.Fine.GetOffsetCommandId();
 
-            if (CommandsData.ContainsKey(command))
+            if (CommandsData.ContainsKey(commandId))
             {
                 //CD Command item
-                CommandsDictionary[command] = CreateCommand(OffsetSlopeCommandName, WellnessHelpId.CellOffsetSlope,
-                    command,
+                CommandsDictionary[commandId] = CreateCommand(OffsetSlopeCommandName, WellnessHelpId.CellOffsetSlope,
+                    commandId,
                     AuditLevel.Long, m_Emulator.SlopeOffset);
             }
         }
@@ -175,13 +175,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         private void CreateCellElectronicCommand()
         {
             // The electronic command has its own id, independent of any gain range.
-            CalibrationId command = CalibrationId.Electronic.GetCommandId();
+            CalibrationId commandId = CalibrationId.Electronic.GetCommandId();
 
-            if (CommandsData.ContainsKey(command))
+            if (CommandsData.ContainsKey(commandId))
             {
                 //CD Command item
-                CommandsDictionary[command] = CreateCommand(ElectronicCommandName, WellnessHelpId.CellElectronic,
-                    command,
+                CommandsDictionary[commandId] = CreateCommand(ElectronicCommandName, WellnessHelpId.CellElectronic,
+                    commandId,
                     AuditLevel.Long, m_Emulator.CellElectronic);
             }
         }

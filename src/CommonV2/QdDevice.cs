@@ -27,7 +27,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 	{
 		#region class member variables
 
-		private static readonly short s_DefaultBoardType = 2;
+		private static readonly short s_DefaultBoardType = (short)QDConstants.QdBoardType.FourRanges;
 
 		private static readonly double s_SetVoltageMin = 2d;
 		private static readonly double s_AppliedVoltageMin = 1d;
@@ -223,7 +223,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			// Create QD package cell serial no symbol
 			if (CommandsData.ContainsKey(QDCommandType.CellSerialNo))
 			{
-				ITypeString type = Ddk.CreateString(32);
+				ITypeString type = Ddk.CreateString(CommonConstants.SerialNumberSize);
 				CellSerialNoProperty = Device.CreateProperty(QDCommandType.CellSerialNo.ToString(),
 					Common.Properties.HelpId.CellSerialNumber, type);
 				CellSerialNoProperty.Writeable = false;
@@ -355,20 +355,20 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			}
 
 			// Create QD package main signal symbol
-			ITypeDouble type2 = Ddk.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, DetectorChannelData.SignalDigits);
-			type2.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.puiAmpere);
+			ITypeDouble currentType = Ddk.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, DetectorChannelData.SignalDigits);
+			currentType.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.puiAmpere);
 			// Current and TotalCurrent are created whatever the command table holds, because
 			// ProcessData updates them on every packet.
 			CurrentProperty = Device.CreateProperty(QDConstants.Current, CommonResources.GetResource<String>(ResourcesType.HelpId,
-				QDConstants.Current), type2);
+				QDConstants.Current), currentType);
 			CurrentProperty.AuditLevel = DetectorConstants.PropertyAuditLevel;
 			CurrentProperty.Update(1);
 
 			// Create QD package total signal symbol
-			ITypeDouble type3 = Ddk.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, DetectorChannelData.SignalDigits);
-			type3.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.puiAmpere);
+			ITypeDouble totalCurrentType = Ddk.CreateDouble(QDConstants.QDSignalMin, QDConstants.QDSignalMax, DetectorChannelData.SignalDigits);
+			totalCurrentType.Unit = UnitConversionEx.PhysUnitName(UnitConversion.PhysUnitEnum.puiAmpere);
 			TotalCurrentProperty = Device.CreateProperty(QDConstants.TotalCurrent, CommonResources.GetResource<String>(ResourcesType.HelpId,
-				QDConstants.TotalCurrent), type3);
+				QDConstants.TotalCurrent), totalCurrentType);
 			TotalCurrentProperty.AuditLevel = DetectorConstants.PropertyAuditLevel;
 			TotalCurrentProperty.Update(1);
 
@@ -507,33 +507,29 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				DataPoints[TotalSignalNode] = new long[m_DataBuffer.Length];
 			}
 
-			bool bCellOn = IsCellOn();
+			bool cellOn = IsCellOn();
 
 			for (int scan = 0; scan < m_DataBuffer.Length; scan++)
 			{
 				long mainValue;
 				long totalValue;
-				// The arguments are passed in the opposite order to the parameter names. The local
-				// totalValue receives the offset-corrected value and mainValue receives the
-				// uncorrected total. As a result, the Signal channel and Current carry total minus
-				// offset, while TotalSignal and TotalCurrent carry the total.
-				GetSignalValues(m_DataBuffer[scan], bCellOn, out totalValue, out mainValue);
+				GetSignalValues(m_DataBuffer[scan], cellOn, out mainValue, out totalValue);
 
 				// Polarity inversion applies only to the offset-corrected value; the total value
 				// is stored as read.
-				CheckToInvertValue(DataPolarityProperty, ref totalValue);
+				CheckToInvertValue(DataPolarityProperty, ref mainValue);
 
 				if (ConfigNode.None != SignalNode)
 				{
-					DataPoints[SignalNode][scan] = totalValue;
+					DataPoints[SignalNode][scan] = mainValue;
 				}
 
 				if (ConfigNode.None != TotalSignalNode)
 				{
-					DataPoints[TotalSignalNode][scan] = mainValue;
+					DataPoints[TotalSignalNode][scan] = totalValue;
 				}
 
-				double? totalSignalValue = mainValue * TotalSignalFactor;
+				double? totalSignalValue = totalValue * TotalSignalFactor;
 				EnqueueTrendData(totalSignalValue);
 
 				// Every scan goes to trend data, but the properties and the raw-data log are
@@ -542,7 +538,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				{
 					// Note: Here is an important step in the DDK
 					//  Here we populate the driver panel and device's properties
-					CurrentProperty.Update(totalValue * SignalFactor);
+					CurrentProperty.Update(mainValue * SignalFactor);
 					TotalCurrentProperty.Update(totalSignalValue);
 					if (!string.IsNullOrEmpty(FirstChannel.OutputRawDataFilename))
 					{
@@ -760,20 +756,20 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
 		protected override void PreflightAcqOn(CommandEventArgs args)
 		{
-			int? PumpFlowPortUser = Common.DriverHelper.GetPreflightCellControl(args.RunContext, DetectorNode);
+			int? preflightCellControl = Common.DriverHelper.GetPreflightCellControl(args.RunContext, DetectorNode);
 			// With an external pump, the cell must have been set On explicitly, so an unset value
 			// is an error. Without one, only an explicit Off is an error and an unset value
 			// passes.
 			if (ExternalPump)
 			{
-				if (PumpFlowPortUser != QDConstants.QDCellControlOptions.IndexOf(QDConstants.CellOn))
+				if (preflightCellControl != QDConstants.QDCellControlOptions.IndexOf(QDConstants.CellOn))
 				{
 					Device.AuditMessage(AuditLevel.Error, QDResources.CellMustOnBeforeAcqOn);
 				}
 			}
 			else
 			{
-				if (PumpFlowPortUser == QDConstants.QDCellControlOptions.IndexOf(QDConstants.CellOff))
+				if (preflightCellControl == QDConstants.QDCellControlOptions.IndexOf(QDConstants.CellOff))
 				{
 					Device.AuditMessage(AuditLevel.Error, QDResources.CellMustOnBeforeAcqOn);
 				}
@@ -931,17 +927,17 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 				}
 				else
 				{
-					byte[] temp = new byte[CDQDData.Size * points];
-					int actualSize = m_Device.DemoReader.Read(temp, 0, temp.Count());
+					byte[] demoBytes = new byte[CDQDData.Size * points];
+					int actualSize = m_Device.DemoReader.Read(demoBytes, 0, demoBytes.Count());
 					// A short read means the demo file ran out. The file is rewound and the rest
 					// of the buffer is filled from its start, so demo playback loops.
-					if (actualSize != temp.Count())
+					if (actualSize != demoBytes.Count())
 					{
-						int until = temp.Count() - actualSize;
+						int missingCount = demoBytes.Count() - actualSize;
 						m_Device.DemoReader.BaseStream.Seek(0, SeekOrigin.Begin);
-						m_Device.DemoReader.Read(temp, actualSize, until);
+						m_Device.DemoReader.Read(demoBytes, actualSize, missingCount);
 					}
-					m_DataBuffer = CDQDData.FromBytes(temp);
+					m_DataBuffer = CDQDData.FromBytes(demoBytes);
 				}
 
 				return CommandHelper.DefaultGetResponse(data, m_DataBuffer);

@@ -133,15 +133,15 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             // The array starts zeroed, so the last 8 bytes of each week page and other unwritten
             // bytes stay zero.
             byte[] bytes = new byte[s_BytesPerBlock];
-            SuppressorBlockData.GetPage0Bytes(data, bytes);
+            GetPage0Bytes(data, bytes);
             int index = s_BytesPerPages;
-            SuppressorBlockData.GetPage1Bytes(data, bytes, ref index);
-            SuppressorBlockData.GetPage2Bytes(data, bytes);
+            GetPage1Bytes(data, bytes, ref index);
+            GetPage2Bytes(data, bytes);
 
             for (int pageIndex = SuppressorBlockProperties.s_WeekStartPage;
                         pageIndex < SuppressorBlockProperties.s_TotalPages; ++pageIndex)
             {
-                SuppressorBlockData.GetTwoWeeksBytes(data, bytes, pageIndex);
+                GetTwoWeeksBytes(data, bytes, pageIndex);
             }
 
             return bytes;
@@ -219,7 +219,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         {
             if (data == null)
                 throw new ArgumentNullException("data");
-            uint now = Mivotor.Chromeleon.DDK.IC.Common.DateTimeHelper.GetFirmwareDateTimeNowOffsetMinutes;
+            uint now = DateTimeHelper.GetFirmwareDateTimeNowOffsetMinutes;
 
             // Backdates the install date by 26 + 1 = 27 weeks, 27 × 10080 = 272160 minutes, in
             // unsigned arithmetic.

@@ -224,7 +224,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           s_ParameterNameHeaterMeasured1,
           s_ParameterNameHeaterMeasured2
         },
-        (data) => m_Emulator.RunCalibration(data)
+        m_Emulator.RunCalibration
       );
 
       CreateHeaterCommand
@@ -239,7 +239,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
           s_ParameterNameHeater2Measured1,
           s_ParameterNameHeater2Measured2
         },
-        (data) => m_Emulator.RunCalibration2(data)
+        m_Emulator.RunCalibration2
       );
     }
 
@@ -604,8 +604,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         s_CoefficientMin,
         s_CoefficientMax,
         s_CoefficientDigit,
-        new Func<byte[], byte[]> (m_Emulator.GetCoefficientLow),
-        new Func<byte[], byte[]>(m_Emulator.SetCoefficientLow),
+        m_Emulator.GetCoefficientLow,
+        m_Emulator.SetCoefficientLow,
         AuditLevel.ManualOrFlagChangeOrDoItYourSelf
       );
 
@@ -617,8 +617,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         s_CoefficientMin,
         s_CoefficientMax,
         s_CoefficientDigit,
-        new Func<byte[], byte[]>(m_Emulator.GetCoefficientHigh),
-        new Func<byte[], byte[]>(m_Emulator.SetCoefficientHigh),
+        m_Emulator.GetCoefficientHigh,
+        m_Emulator.SetCoefficientHigh,
         AuditLevel.ManualOrFlagChangeOrDoItYourSelf
       );
 
@@ -630,8 +630,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         s_OffsetMin,
         s_OffsetMax,
         s_OffsetDigit,
-        new Func<byte[], byte[]>(m_Emulator.GetOffsetLow),
-        new Func<byte[], byte[]>(m_Emulator.SetOffsetLow),
+        m_Emulator.GetOffsetLow,
+        m_Emulator.SetOffsetLow,
         AuditLevel.ManualOrFlagChangeOrDoItYourSelf
       );
 
@@ -643,8 +643,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
         s_OffsetMin,
         s_OffsetMax,
         s_OffsetDigit,
-        new Func<byte[], byte[]>(m_Emulator.GetOffsetHigh),
-        new Func<byte[], byte[]>(m_Emulator.SetOffsetHigh),
+        m_Emulator.GetOffsetHigh,
+        m_Emulator.SetOffsetHigh,
         AuditLevel.ManualOrFlagChangeOrDoItYourSelf
       );
     }
@@ -664,22 +664,22 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
     {
       // The property is created only when the result entry for this id exists. Otherwise null is
       // returned, and the property never gets a status update command.
-      var id2 = id.GetResultId();
-      if (CommandsData.ContainsKey(id2))
+      var resultId = id.GetResultId();
+      if (CommandsData.ContainsKey(resultId))
       {
         var type = Ddk.CreateDouble(min, max, digit);
-        var variable = Device.CreateProperty(name, helpMessage, type);
+        var property = Device.CreateProperty(name, helpMessage, type);
         // The level is assigned as passed. It is not mapped through SymbolsLevel, unlike the
         // heater commands and history properties.
-        variable.AuditLevel = level;
+        property.AuditLevel = level;
         // Shows 0.0 until the first status update reads the device.
-        variable.Update(0.0);
+        property.Update(0.0);
 
         // Registers the simulator's getter and setter on the result entry, so requests for this
         // value are answered without a device.
-        EmulatorHelper.Add(CommandsData[id2].CommandInfos, getter, setter);
-        m_HighLowProperties[id] = variable;
-        return variable;
+        EmulatorHelper.Add(CommandsData[resultId].CommandInfos, getter, setter);
+        m_HighLowProperties[id] = property;
+        return property;
       }
       return null;
     }

@@ -376,7 +376,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 			// Serial Number
 			if (Parameters.CommandsData.ContainsKey(TemperatureOption.SerialNumber))
 			{
-				SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNumber, ddk.CreateString(32));
+				SerialNoProperty = Device.CreateStandardProperty(StandardPropertyID.SerialNumber, ddk.CreateString(CommonConstants.SerialNumberSize));
 				SerialNoProperty.AuditLevel = DriverHelper.GetAuditLevel(SymbolsLevel, AuditLevel.Expert);
 				// Shows the simulation text until the first serial number poll replaces it.
 				SerialNoProperty.Update(CommonStringId.Simulation.ToString());

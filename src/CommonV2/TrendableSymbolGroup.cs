@@ -300,7 +300,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
                 // "Name: 3.14 unit".
                 string prec = TrendPrecision.ToString(CultureInfo.InvariantCulture);
                 string message = string.Format(
-                    System.Globalization.CultureInfo.CurrentCulture,
+                    CultureInfo.CurrentCulture,
                     "{0}: {1:F" + prec + "} {2}", TrendName, trendArg, TrendUnit ?? m_Unit);
 
                 m_Device.AuditMessage(TrendAuditLevel, message);

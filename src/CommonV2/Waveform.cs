@@ -34,8 +34,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		/// leaves Voltage unchanged.
 		/// </summary>
 		public bool ValidMode => DCAmpMode || IntAmpMode;
-		private bool DCAmpMode => (Mode == 1);
-		private bool IntAmpMode => (Mode == 0);
+		private bool DCAmpMode => (Mode == (int)EDConstants.Mode.DCAMP);
+		private bool IntAmpMode => (Mode == (int)EDConstants.Mode.INTAMP);
 		private static readonly int s_NameSize        = 64;
 		private static readonly int s_DescriptionSize = 64;
 		private static readonly int s_ModeSize        = 4;
@@ -136,7 +136,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
 		public static Waveform GetDefaultDCAmpWaveform(double voltage)
 		{
-			var waveform = new Waveform(s_DefaultDCAmpName, s_DefaultDCAmpDescription, 1);
+			var waveform = new Waveform(s_DefaultDCAmpName, s_DefaultDCAmpDescription, (int)EDConstants.Mode.DCAMP);
 			// Voltage × MilliFactor must fit in a short. The cast drops any fraction.
 			var millivoltage = (short)(voltage * CommonConstants.MilliFactor);
 			// Two steps at times 0 and 100 with the same potential. The second carries LastStep,
@@ -149,7 +149,7 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
 		public static Waveform GetDefaultIntAmpWaveform()
 		{
-			var waveform = new Waveform(s_DefaultIntAmpName, s_DefaultIntAmpDescription, 0)
+			var waveform = new Waveform(s_DefaultIntAmpName, s_DefaultIntAmpDescription, (int)EDConstants.Mode.INTAMP)
 			{
 				Steps =
 				{
@@ -236,12 +236,12 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		/// </summary>
 		private static void SetDataCollectionRate(Waveform waveform)
 		{
-			var hasValidSecondStep = waveform.Steps.Count >= 2
+			var hasValidLastStep = waveform.Steps.Count >= 2
 			                         && waveform.Steps[waveform.Steps.Count - 1].Time > 0
 									 && waveform.Steps[waveform.Steps.Count - 1].GetFlag(WaveformStep.Flags.LastStep);
 			// Example: a last step at time 500 with LastStep gives MilliFactor / 500. Otherwise
 			// the ED default rate is used.
-			waveform.DataCollectionRate = hasValidSecondStep
+			waveform.DataCollectionRate = hasValidLastStep
 				? CommonConstants.MilliFactor / waveform.Steps[waveform.Steps.Count - 1].Time
 				: EDConstants.EDDefaultDataCollectionRate;
 		}
