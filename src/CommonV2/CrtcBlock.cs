@@ -80,8 +80,8 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 
         /// <summary>
         /// Values are scaled by 10 and truncated toward zero, so 2.57 is stored as 25 and reads
-        /// back as 2.5. They round-trip unchanged only from 0 to 3276.7, which fits the Int16
-        /// written here.
+        /// back as 2.5. They round-trip unchanged only from 0 to 6553.5, which fits the UInt16
+        /// written here and read by FromBytes.
         /// </summary>
         public static byte[] ToBytes(CrtcBlockWeekData data)
         {
@@ -98,13 +98,13 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
             // Copy week values
             Array.Copy(BitConverter.GetBytes(data.Date), 0, bytes, index, 4);
             index += 4;
-            Array.Copy(BitConverter.GetBytes((Int16)(data.BackgroundConductivity * s_WeekDataFactor)), 0, bytes, index, 2);
+            Array.Copy(BitConverter.GetBytes((UInt16)(data.BackgroundConductivity * s_WeekDataFactor)), 0, bytes, index, 2);
             index += 2;
-            Array.Copy(BitConverter.GetBytes((Int16)(data.AverageFlowrate * s_WeekDataFactor)), 0, bytes, index, 2);
+            Array.Copy(BitConverter.GetBytes((UInt16)(data.AverageFlowrate * s_WeekDataFactor)), 0, bytes, index, 2);
             index += 2;
-            Array.Copy(BitConverter.GetBytes((Int16)(data.AverageCurrent * s_WeekDataFactor)), 0, bytes, index, 2);
+            Array.Copy(BitConverter.GetBytes((UInt16)(data.AverageCurrent * s_WeekDataFactor)), 0, bytes, index, 2);
             index += 2;
-            Array.Copy(BitConverter.GetBytes((Int16)(data.AveragePumpPressure * s_WeekDataFactor)), 0, bytes, index, 2);
+            Array.Copy(BitConverter.GetBytes((UInt16)(data.AveragePumpPressure * s_WeekDataFactor)), 0, bytes, index, 2);
 
             return bytes;
         }
