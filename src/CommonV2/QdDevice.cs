@@ -591,7 +591,10 @@ namespace Mivotor.Chromeleon.DDK.IC.CommonV2
 		protected override void DoTasksBeforeAcquisition(CommandEventArgs args)
 		{
 			// Buffer should be flushed to avoid using old readings when acquisition starts
-			DriverHelper.AddCommand(Communication, CommandsData[QDCommandType.FlushBuffer].Setter(), FlushBufferCallback, CallbackTime.AfterSent);
+			if (CommandsData.ContainsKey(QDCommandType.FlushBuffer))
+			{
+				DriverHelper.AddCommand(Communication, CommandsData[QDCommandType.FlushBuffer].Setter(), FlushBufferCallback, CallbackTime.AfterSent);
+			}
 
 			base.DoTasksBeforeAcquisition(args);
 		}
